@@ -1,0 +1,895 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Windows.Forms;
+using a;
+using RastrNet.Core;
+using RastrNet.Core.Settings;
+using RastrNet.Ui;
+using HostMgd.ApplicationServices;
+using HostMgd.EditorInput;
+using Teigha.DatabaseServices;
+using Teigha.Geometry;
+using Teigha.Runtime;
+using Application = HostMgd.ApplicationServices.Application;
+
+namespace App.Map
+{
+	public partial class MapCommands
+	{
+		/// <summary>
+		/// Подробный вывод всех сообщений в командную строку
+		/// (переключается командой Rstr_Verbose, по умолчанию выключен).
+		/// </summary>
+		public static bool VerboseLogging = false;
+		// ── AI provider settings persistence ────────────────────────────────
+		private static AiChatSettings LoadAiSettings()
+		{
+			string text = GetAiSettingsPath();
+			try
+			{
+				if (File.Exists(text))
+				{
+					string text2 = System.IO.File.ReadAllText(text);
+					return System.Text.Json.JsonSerializer.Deserialize<AiChatSettings>(text2) ?? new AiChatSettings();
+				}
+			}
+			catch (System.Exception ex)
+			{
+				DiagnosticLog.LogLine("[Aiq] load settings fail: " + ex.Message);
+			}
+			AiChatSettings aiqSettings = new AiChatSettings();
+			aiqSettings.A("qwen");
+			aiqSettings.a("https://dashscope-intl.aliyuncs.com/compatible-mode/v1");
+			aiqSettings.b("qwen-vl-max");
+			return aiqSettings;
+		}
+
+		private static void SaveAiSettings(AiChatSettings y)
+		{
+			try
+			{
+				string text = GetAiSettingsPath();
+				string directoryName = System.IO.Path.GetDirectoryName(text);
+				if (!string.IsNullOrEmpty(directoryName) && !System.IO.Directory.Exists(directoryName))
+				{
+					System.IO.Directory.CreateDirectory(directoryName);
+				}
+				string text2 = System.Text.Json.JsonSerializer.Serialize(y);
+				System.IO.File.WriteAllText(text, text2);
+			}
+			catch (System.Exception ex)
+			{
+				DiagnosticLog.LogLine("[Aiq] save settings fail: " + ex.Message);
+			}
+		}
+
+		private static string GetAiSettingsPath()
+		{
+			return System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "RastrNet", "aiq-settings.json");
+		}
+		/// <summary>
+		/// Rstr_Aiq_Settings: настройки AI-провайдера (сохраняются в
+		/// %APPDATA%\RastrNet\aiq-settings.json). Требует активной лицензии.
+		/// </summary>
+		[CommandMethod("Rstr_Aiq_Settings")]
+		public void ShowAiSettings()
+		{
+			Editor editor = Application.DocumentManager.MdiActiveDocument?.Editor;
+			if (editor == null || !LicenseGate.IsLicensed())
+			{
+				return;
+			}
+			try
+			{
+				DiagnosticLog.LogSection("Run Rstr_Aiq_Settings");
+				AiChatSettings aiqSettings = LoadAiSettings();
+				using (FrmAiqSettings frmAiqSettings = new FrmAiqSettings(aiqSettings))
+				{
+					if (HostMgd.ApplicationServices.Application.DocumentManager.MdiActiveDocument != null)
+					{
+						Application.ShowModalDialog(frmAiqSettings);
+					}
+					else
+					{
+						frmAiqSettings.ShowDialog();
+					}
+					if (frmAiqSettings.DialogResult == DialogResult.OK)
+					{
+						SaveAiSettings(aiqSettings);
+						editor.WriteMessage("\n✅ Настройки AI-провайдера сохранены.");
+					}
+				}
+			}
+			catch (System.Exception ex)
+			{
+				DiagnosticLog.LogException("", ex);
+				editor?.WriteMessage("\n❌ " + ex.Message);
+			}
+		}
+		// ── Rstr_Cln ─────────────────────────────────────────────────────────
+		/// <summary>
+		/// Диалог выборочной очистки импортированных объектов: растры групп
+		/// Nspd/FGISLK/Yandex/Google/RSTZ, записи настроек чертежа
+		/// (RastrNet/MapLoad, ServiceLayers, RasterizeSettings, AiqSettings),
+		/// мировые файлы .pgw/.jgw/.tfw/.wld; с опцией удаления файлов с диска.
+		/// </summary>
+		[CommandMethod("Rstr_Cln")]
+		public void CleanRasters()
+		{
+			Editor editor = Application.DocumentManager.MdiActiveDocument?.Editor;
+			if (editor == null || !LicenseGate.IsLicensed())
+			{
+				return;
+			}
+			try
+			{
+				DiagnosticLog.LogSection("");
+				using FrmClean frmClean = new FrmClean();
+				Application.ShowModalDialog(frmClean);
+				if (frmClean.DialogResult != DialogResult.OK)
+				{
+					return;
+				}
+				int num = 0;
+				foreach (string selectedKey in frmClean.SelectedKeys)
+				{
+					int num2 = CleanKey(selectedKey, frmClean.DeleteFilesFromDisk);
+					DiagnosticLog.LogLine($"[Clean] {selectedKey}: removed {num2}");
+					num += num2;
+				}
+				editor.WriteMessage($"\n✅ Очистка завершена: обработано {num} элементов.");
+			}
+			catch (System.Exception ex)
+			{
+				DiagnosticLog.LogException("", ex);
+				editor.WriteMessage("\n❌ " + ex.Message);
+			}
+		}
+
+		/// <summary>
+		/// Очистка одного выбранного ключа. key: "rasters:&lt;svc&gt;" (svc=nspd|fgislk|
+		/// yandex|google|rstrz), "xrec:&lt;key&gt;", "worldfiles".
+		/// Возвращает кол-во затронутых.
+		/// </summary>
+		private void CleanKey(string y, bool an, ref int @as)
+		{
+			@as = 0;
+			Document mdiActiveDocument = global::HostMgd.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
+			if (mdiActiveDocument == null)
+			{
+				return;
+			}
+			Database database = mdiActiveDocument.Database;
+			try
+			{
+				string strA;
+				if (y.StartsWith("rasters:", System.StringComparison.Ordinal))
+				{
+					switch (y.Substring("rasters:".Length))
+					{
+						case "nspd":
+							strA = "RSTR_NSPD";
+							break;
+						case "fgislk":
+							strA = "RSTR_FGISLK";
+							break;
+						case "yandex":
+							strA = "RSTR_YANDEX";
+							break;
+						case "google":
+							strA = "RSTR_GOOGLE";
+							break;
+						case "rstrz":
+							strA = "RSTR_RSTZ";
+							break;
+						default:
+							strA = null;
+							break;
+					}
+					if (strA == null)
+					{
+						return;
+					}
+					@as = EraseGroupRasters(database, strA, an);
+				}
+				else if (y.StartsWith("xrec:", System.StringComparison.Ordinal))
+				{
+					@as = EraseSettingsRecord(database, y.Substring("xrec:".Length));
+				}
+				else if (y == "worldfiles")
+				{
+					@as = DeleteWorldFiles(mdiActiveDocument);
+				}
+			}
+			catch (System.Exception ex)
+			{
+				DiagnosticLog.LogLine("[Clean] " + y + " fail: " + ex.Message);
+			}
+		}
+
+		private int CleanKey(string y, bool an)
+		{
+			int @as = 0;
+			CleanKey(y, an, ref @as);
+			return @as;
+		}
+		// ── Rstr_Map_Settings ────────────────────────────────────────────────
+		/// <summary>
+		/// Диалог настроек загрузки карт.
+		/// </summary>
+		[CommandMethod("Rstr_Map_Settings")]
+		public void ShowMapSettings()
+		{
+			if (!LicenseGate.IsLicensed())
+			{
+				return;
+			}
+			MapLoadSettings mapLoadSettings = MapSettingsStore.LoadMapSettings();
+			using MapLoadForm frmMapLoad = new MapLoadForm(mapLoadSettings, mapLoadSettings.LastProvider);
+			if (frmMapLoad.ShowDialog() == DialogResult.OK)
+			{
+				MapSettingsStore.SaveMapSettings(frmMapLoad.Settings());
+				Editor editor = global::HostMgd.ApplicationServices.Application.DocumentManager.MdiActiveDocument?.Editor;
+				if (editor != null)
+				{
+					editor.WriteMessage("\n✅ Настройки карты сохранены в чертёж.");
+				}
+			}
+		}
+
+		private static void WriteEditorLine(Editor y, string an)
+		{
+			if (y == null || an == null) return;
+			string text = (char)0x0A + an;
+			try { y.WriteMessage(text.Replace(@"%", @"%%")); return; } catch { }
+			try { y.WriteMessage(text.Replace(@"{", @"(").Replace(@"}", @")").Replace(@"%", @"%%")); } catch { }
+		}
+		// ── Rstr_License_Diag ────────────────────────────────────────────────
+		/// <summary>
+		/// Диагностика лицензии (команда Rstr_License_Diag):
+		/// состояние гейта, ключ, маркер Balalaika, whitelist Shaverma, Medved.
+		/// </summary>
+		[CommandMethod("Rstr_License_Diag")]
+		public void LicenseDiag()
+		{
+			Editor editor = global::HostMgd.ApplicationServices.Application.DocumentManager.MdiActiveDocument?.Editor;
+			if (editor == null)
+			{
+				return;
+			}
+			editor.WriteMessage("\n=== ЛИЦЕНЗИЯ: ДИАГНОСТИКА ===");
+			editor.WriteMessage("\nГейт: " + LicenseGate.DescribeState());
+			string text = LicenseGate.KeyFilePath();
+			editor.WriteMessage("\nКлюч: " + text);
+			editor.WriteMessage("\nФайл существует: " + System.IO.File.Exists(text));
+			bool flag = false;
+			try
+			{
+				flag = new RegistrationKeyStore().b();
+			}
+			catch (System.Exception ex)
+			{
+				editor.WriteMessage("\nIsRegistered EXCEPTION: " + ex.Message);
+			}
+			editor.WriteMessage("\nIsRegistered = " + flag);
+			editor.WriteMessage("\nBalalaika=" + SessionState.HasPendingChanges + "  Shaverma.len=" + (SessionState.LastGroupName?.Length ?? 0) + "  Medved=" + SessionState.PendingCount);
+			editor.WriteMessage("\nIsAutocad=" + SessionState.AutoCadMode + "  NativeMethods.IsAutoCAD=" + global::RastrNet.Core.NativeMethods.IsAutoCAD);
+			editor.WriteMessage("\nАнти-отладка обойдена: " + global::RastrNet.Core.NativeMethods.AntiDebugBypassActive);		editor.WriteMessage("\n==============================");
+		}
+		// ── вспомогательные ─────────────────────────────────────────────────
+		private static string GetAssemblyLocation(Assembly y)
+		{
+			try
+			{
+				return string.IsNullOrEmpty(y.Location) ? "(in-memory)" : y.Location;
+			}
+			catch
+			{
+				return "(n/a)";
+			}
+		}
+
+		private static string ComputeFileHash(string y)
+		{
+			try
+			{
+				using System.Security.Cryptography.SHA256 sHA = System.Security.Cryptography.SHA256.Create();
+				using System.IO.FileStream inputStream = System.IO.File.OpenRead(y);
+				return System.BitConverter.ToString(sHA.ComputeHash(inputStream)).Replace("-", "").Substring(0, 12);
+			}
+			catch
+			{
+				return "(n/a)";
+			}
+		}
+
+		private static string[] GetSubdirectories(string y)
+		{
+			try
+			{
+				return System.IO.Directory.GetDirectories(y);
+			}
+			catch
+			{
+				return new string[0];
+			}
+		}
+
+		private static List<double[]> ParseWkt(string y, out bool an)
+		{
+			an = false;
+			List<double[]> result = new List<double[]>();
+			try
+			{
+				y = y.Trim();
+				int num = y.IndexOf('(');
+				if (num < 0)
+				{
+					return result;
+				}
+				string text = y.Substring(0, num).Trim().ToUpperInvariant();
+				string text2 = y.Substring(num).Trim('(', ')', ' ');
+				an = text == "POLYGON";
+				List<string> list = ((!an) ? new List<string> { text2 } : SplitRings(text2));
+				foreach (string item in list)
+				{
+					List<double> list2 = new List<double>();
+					string[] array = item.Split(',');
+					foreach (string text3 in array)
+					{
+						string[] array2 = text3.Trim().Split(new char[1] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries);
+						double result2;
+						double result3;
+						if (array2.Length >= 2 && double.TryParse(array2[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out result2) && double.TryParse(array2[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out result3))
+						{
+							list2.Add(result2);
+							list2.Add(result3);
+						}
+					}
+					if (list2.Count >= 4)
+					{
+						result.Add(list2.ToArray());
+					}
+				}
+			}
+			catch
+			{
+			}
+			return result;
+		}
+
+		private static List<string> SplitRings(string y)
+		{
+			List<string> list = new List<string>();
+			int num = 0;
+			int num2 = -1;
+			for (int i = 0; i < y.Length; i++)
+			{
+				if (y[i] == '(')
+				{
+					if (num == 0)
+					{
+						num2 = i + 1;
+					}
+					num++;
+				}
+				else if (y[i] == ')')
+				{
+					num--;
+					if (num == 0 && num2 >= 0)
+					{
+						list.Add(y.Substring(num2, i - num2));
+						num2 = -1;
+					}
+				}
+			}
+			if (list.Count == 0 && y.Length > 0)
+			{
+				list.Add(y);
+			}
+			return list;
+		}
+
+		private static int GetLayerColor(string y, int an)
+		{
+			try
+			{
+				Document mdiActiveDocument = global::HostMgd.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
+				if (mdiActiveDocument == null)
+				{
+					return an;
+				}
+				using Transaction transaction = mdiActiveDocument.Database.TransactionManager.StartTransaction();
+				LayerTable layerTable = (LayerTable)transaction.GetObject(mdiActiveDocument.Database.LayerTableId, OpenMode.ForRead);
+				if (layerTable.Has(y))
+				{
+					System.Drawing.Color colorValue = ((LayerTableRecord)transaction.GetObject(layerTable[y], OpenMode.ForRead)).Color.ColorValue;
+					transaction.Commit();
+					return colorValue.R << 16 | colorValue.G << 8 | colorValue.B;
+				}
+				transaction.Commit();
+			}
+			catch
+			{
+			}
+			return an;
+		}
+
+		private static double GetLayerLineWeight(string y)
+		{
+			try
+			{
+				Document mdiActiveDocument = global::HostMgd.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
+				if (mdiActiveDocument == null)
+				{
+					return 0.3;
+				}
+				using Transaction transaction = mdiActiveDocument.Database.TransactionManager.StartTransaction();
+				LayerTable layerTable = (LayerTable)transaction.GetObject(mdiActiveDocument.Database.LayerTableId, OpenMode.ForRead);
+				if (layerTable.Has(y))
+				{
+					int lineWeight = (int)((LayerTableRecord)transaction.GetObject(layerTable[y], OpenMode.ForRead)).LineWeight;
+					transaction.Commit();
+					if (lineWeight > 0)
+					{
+						return (double)lineWeight / 100.0;
+					}
+				}
+				transaction.Commit();
+			}
+			catch
+			{
+			}
+			return 0.3;
+		}
+
+		private static void AppendCrashLog(string y)
+		{
+			try
+			{
+				CrashLogger.AppendLog(y);
+			}
+			catch
+			{
+			}
+		}
+		// ── Rstr_Rstz_sv ─────────────────────────────────────────────────────
+		[CommandMethod("Rstr_Rstz_sv")]
+		public void SaveRasterizeSettings()
+		{
+			Editor editor = Application.DocumentManager.MdiActiveDocument?.Editor;
+			if (editor == null || !LicenseGate.IsLicensed())
+			{
+				return;
+			}
+			try
+			{
+				DiagnosticLog.LogSection("");
+				ProcessGroup("Rstrz");
+				try
+				{
+					editor.Regen();
+				}
+				catch
+				{
+				}
+			}
+			catch (System.Exception ex)
+			{
+				DiagnosticLog.LogException("", ex);
+				editor.WriteMessage("\n❌ " + ex.Message);
+			}
+		}
+
+		/// <summary>
+		/// Переключает группу растров: "Rstrz" соответствует RSTR_RSTZ,
+		/// остальные имена передаются как есть.
+		/// </summary>
+		private void ToggleGroup(string y)
+		{
+			RasterGroupManager.ToggleAndSelect(y.Equals("Rstrz", System.StringComparison.OrdinalIgnoreCase) ? "RSTR_RSTZ" : y);
+		}
+
+		private void ProcessGroup(string y)
+		{
+			ToggleGroup(y);
+		}
+		// ── Rstr_Rstz_Diag — диагностика: грид и слои с геометрией ──
+		/// <summary>
+		/// Диагностика растеризатора: грид из пригодных растров ModelSpace
+		/// и список слоёв с геометрией.
+		/// </summary>
+		[CommandMethod("Rstr_Rstz_Diag")]
+		public void RasterizeDiag()
+		{
+			Editor editor = global::HostMgd.ApplicationServices.Application.DocumentManager.MdiActiveDocument?.Editor;
+			if (editor == null)
+			{
+				return;
+			}
+			try
+			{
+				editor.WriteMessage("\n=== RSTR_RSTZ DIAG ===");
+				string directoryName = System.IO.Path.GetDirectoryName(typeof(MapCommands).Assembly.Location) ?? "";
+				editor.WriteMessage("\nplugindir: " + directoryName);
+				editor.WriteMessage("\nmap log  : " + DiagnosticLog.GetLogPath());
+				GridInspector o = new GridInspector();
+				double[] origin;
+				string wkt;
+				if (o.A(out var w, out var h, out origin, out wkt))
+				{
+					editor.WriteMessage($"\ngrid: {w}x{h}");
+					editor.WriteMessage($"\n  X0={origin[0]:F3}  pxW={origin[1]:F6}  Y0={origin[3]:F3}  pxH={origin[5]:F6}");
+				}
+				else
+				{
+					editor.WriteMessage("\ngrid: НЕ ОПРЕДЕЛЕНА (нет пригодных растров в ModelSpace)");
+				}
+				IReadOnlyList<string> readOnlyList = o.A();
+				editor.WriteMessage($"\nlayers with geometry: {readOnlyList.Count}");
+				foreach (string item in readOnlyList)
+				{
+					editor.WriteMessage("\n  " + item);
+				}
+				editor.WriteMessage("\n" + o.B());
+				editor.WriteMessage("\n======================");
+			}
+			catch (System.Exception ex)
+			{
+				editor.WriteMessage("\n❌ " + ex.Message);
+			}
+		}
+		// ── Rstr_Nspd ────────────────────────────────────────────────────────
+		/// <summary>
+		/// Интерактивная загрузка карт НСПД.
+		/// </summary>
+		[CommandMethod("Rstr_Nspd")]
+		public void ShowNspdMap()
+		{
+			if (!LicenseGate.IsLicensed())
+			{
+				return;
+			}
+			RunMapLoad(global::RastrNet.Core.Map.MapService.Nspd);
+		}
+		// ── Rstr_Fgislk ──────────────────────────────────────────────────────
+		/// <summary>
+		/// Интерактивная загрузка слоёв ФГИС ЛК.
+		/// </summary>
+		[CommandMethod("Rstr_Fgislk")]
+		public void ShowFgislkMap()
+		{
+			if (!LicenseGate.IsLicensed())
+			{
+				return;
+			}
+			RunMapLoad(global::RastrNet.Core.Map.MapService.FgisLk);
+		}
+		// ── Rstr_Yandex ──────────────────────────────────────────────────────
+		/// <summary>
+		/// Интерактивная загрузка подложки/выбранных слоёв Яндекс.Карт.
+		/// </summary>
+		[CommandMethod("Rstr_Yandex")]
+		public void ShowYandexMap()
+		{
+			if (!LicenseGate.IsLicensed())
+			{
+				return;
+			}
+			RunMapLoad(global::RastrNet.Core.Map.MapService.Yandex);
+		}
+		// ── Rstr_Google ──────────────────────────────────────────────────────
+		/// <summary>
+		/// Интерактивная загрузка подложки/выбранных слоёв Google Карт.
+		/// </summary>
+		[CommandMethod("Rstr_Google")]
+		public void ShowGoogleMap()
+		{
+			if (!LicenseGate.IsLicensed())
+			{
+				return;
+			}
+			RunMapLoad(global::RastrNet.Core.Map.MapService.Google);
+		}
+
+		/// <summary>Слой загружается тайлами web-карты — если его тип Kind
+		/// равен TMS.</summary>
+		private static bool IsTileLayer(global::RastrNet.Core.Map.CustomWmsLayer y)
+		{
+			return string.Equals(y.Kind, "TMS", System.StringComparison.OrdinalIgnoreCase);
+		}
+		// ── Rstr_Verbose: переключение подробного лога в командную строку ──
+		/// <summary>
+		/// Rstr_Verbose — переключить подробный пошаговый вывод в
+		/// командную строку (по умолчанию выключен).
+		/// </summary>
+		[CommandMethod("Rstr_Verbose")]
+		public void ToggleVerbose()
+		{
+			VerboseLogging = !VerboseLogging;
+			Editor editor = global::HostMgd.ApplicationServices.Application.DocumentManager.MdiActiveDocument?.Editor;
+			if (editor != null)
+			{
+				editor.WriteMessage(VerboseLogging ? "\n?? Подробный вывод ВКЛЮЧЁН (все сообщения в командную строку)" : "\n?? Тихий режим: в командной строке только важное, подробности в RastrNet_Map_runtime.log");
+			}
+		}
+		// ── Rstr_Native_Diag: проверка нативной библиотеки ──
+		/// <summary>
+		/// Rstr_Native_Diag — вывод диагностики нативной библиотеки.
+		/// </summary>
+		[CommandMethod("Rstr_Native_Diag")]
+		public void NativeDiag()
+		{
+			Editor editor = global::HostMgd.ApplicationServices.Application.DocumentManager.MdiActiveDocument?.Editor;
+			if (editor == null)
+			{
+				return;
+			}
+			editor.WriteMessage("\n=== НАТИВНАЯ БИБЛИОТЕКА ===");
+			string[] array = global::RastrNet.Core.NativeMethods.Diag().Split('\n');
+			foreach (string y in array)
+			{
+				WriteEditorLine(editor, y.TrimEnd('\r'));
+			}
+			editor.WriteMessage("\n===========================");
+		}
+
+		/// <summary>
+		/// Пишет сообщение в лог; в командную строку — только важные
+		/// сообщения или всё, если включён подробный вывод.
+		/// </summary>
+		internal static void LogMessage(Editor y, string an)
+		{
+			DiagnosticLog.LogLine(an);
+			if (y == null || an == null)
+			{
+				return;
+			}
+			string text = an.TrimStart();
+			bool flag = text.StartsWith("✅") || text.StartsWith("❌") || text.StartsWith("Готово") || text.StartsWith("PIPELINE FAIL") || text.StartsWith("Не удалось") || text.StartsWith("Не выбран") || text.StartsWith("Нет URL") || text.StartsWith("Нет файла") || text.StartsWith("Reproject FAIL") || text.StartsWith("Окно слишком большое") || text.StartsWith("Превышен лимит");
+			if (VerboseLogging || flag)
+			{
+				WriteEditorLine(y, an);
+			}
+		}
+
+		/// <summary>
+		/// Удаляет растры группы, перечисленные в словаре RASTRNET_GROUPS,
+		/// и очищает запись группы. При @as — удаляет и файлы растров
+		/// вместе с их мировыми файлами.
+		/// </summary>
+		private static int EraseGroupRasters(Database y, string an, bool @as)
+		{
+			int by = 0;
+			Document mdiActiveDocument = global::HostMgd.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
+			if (mdiActiveDocument == null)
+			{
+				return 0;
+			}
+			System.Collections.Generic.HashSet<string> hashSet = new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
+			using (mdiActiveDocument.LockDocument())
+			{
+				using (Transaction transaction = y.TransactionManager.StartTransaction())
+				{
+					List<ObjectId> list = new List<ObjectId>();
+					DBDictionary dBDictionary = (DBDictionary)transaction.GetObject(y.NamedObjectsDictionaryId, OpenMode.ForRead);
+					if (dBDictionary.Contains("RASTRNET_GROUPS"))
+					{
+						DBDictionary dBDictionary2 = (DBDictionary)transaction.GetObject(dBDictionary.GetAt("RASTRNET_GROUPS"), OpenMode.ForRead);
+						if (dBDictionary2.Contains(an))
+						{
+							Xrecord xrecord = (Xrecord)transaction.GetObject(dBDictionary2.GetAt(an), OpenMode.ForRead);
+							if (xrecord.Data != null)
+							{
+								ResultBufferEnumerator enumerator = xrecord.Data.GetEnumerator();
+								while (enumerator.MoveNext())
+								{
+									TypedValue current = enumerator.Current;
+									if (current.TypeCode == 340 && current.Value is ObjectId item)
+									{
+										list.Add(item);
+									}
+								}
+							}
+						}
+					}
+					foreach (ObjectId item2 in list)
+					{
+						if (!(item2 == ObjectId.Null) && item2.IsValid)
+						{
+							try
+							{
+								if (!(transaction.GetObject(item2, OpenMode.ForWrite) is RasterImage rasterImage) || rasterImage.IsErased)
+								{
+									continue;
+								}
+								if (@as)
+								{
+									try
+									{
+										if (transaction.GetObject(rasterImage.ImageDefId, OpenMode.ForRead) is RasterImageDef rasterImageDef && !string.IsNullOrEmpty(rasterImageDef.ActiveFileName))
+										{
+											hashSet.Add(rasterImageDef.ActiveFileName);
+										}
+									}
+									catch
+									{
+									}
+								}
+								rasterImage.Erase();
+								by++;
+							}
+							catch
+							{
+							}
+						}
+					}
+					if (list.Count > 0)
+					{
+						try
+						{
+							DBDictionary dBDictionary3 = (DBDictionary)transaction.GetObject(y.NamedObjectsDictionaryId, OpenMode.ForWrite);
+							if (dBDictionary3.Contains("RASTRNET_GROUPS"))
+							{
+								DBDictionary dBDictionary4 = (DBDictionary)transaction.GetObject(dBDictionary3.GetAt("RASTRNET_GROUPS"), OpenMode.ForWrite);
+								if (dBDictionary4.Contains(an))
+								{
+									Xrecord xrecord2 = (Xrecord)transaction.GetObject(dBDictionary4.GetAt(an), OpenMode.ForWrite);
+									xrecord2.Data = new ResultBuffer();
+								}
+							}
+						}
+						catch
+						{
+						}
+					}
+					transaction.Commit();
+				}
+			}
+			if (@as)
+			{
+				foreach (string item3 in hashSet)
+				{
+					try
+					{
+						if (System.IO.File.Exists(item3))
+						{
+							System.IO.File.Delete(item3);
+							string[] array = new string[4] { ".pgw", ".jgw", ".tfw", ".wld" };
+							foreach (string text in array)
+							{
+								string path = System.IO.Path.ChangeExtension(item3, text);
+								try
+								{
+									if (System.IO.File.Exists(path))
+									{
+										System.IO.File.Delete(path);
+									}
+								}
+								catch
+								{
+								}
+							}
+						}
+					}
+					catch (System.Exception ex)
+					{
+						DiagnosticLog.LogLine("[Clean] delete file fail '" + item3 + "': " + ex.Message);
+					}
+				}
+			}
+			return by;
+		}
+
+		private static int EraseSettingsRecord(Database y, string an)
+		{
+			string an2;
+			string key;
+			switch (an)
+			{
+				case "mapload":
+					an2 = "RastrNet";
+					key = "MapLoad";
+					break;
+				case "svclayers":
+					an2 = "RastrNet";
+					key = "ServiceLayers";
+					break;
+				case "rstrz":
+					an2 = "RastrNet";
+					key = "RasterizeSettings";
+					break;
+				case "aiq":
+					an2 = "RastrNet";
+					key = "AiqSettings";
+					break;
+				default:
+					return 0;
+			}
+			int result = 0;
+			Document mdiActiveDocument = global::HostMgd.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
+			if (mdiActiveDocument == null)
+			{
+				return 0;
+			}
+			using (mdiActiveDocument.LockDocument())
+			{
+				using Transaction transaction = y.TransactionManager.StartTransaction();
+				DBDictionary dBDictionary = (DBDictionary)transaction.GetObject(y.NamedObjectsDictionaryId, OpenMode.ForRead);
+				if (dBDictionary.Contains(an2))
+				{
+					DBDictionary dBDictionary2 = (DBDictionary)transaction.GetObject(dBDictionary.GetAt(an2), OpenMode.ForWrite);
+					if (dBDictionary2.Contains(key))
+					{
+						transaction.GetObject(dBDictionary2.GetAt(key), OpenMode.ForWrite).Erase();
+						result = 1;
+					}
+				}
+				transaction.Commit();
+			}
+			return result;
+		}
+
+		private static int DeleteWorldFiles(Document y)
+		{
+			if (y == null || string.IsNullOrEmpty(y.Name))
+			{
+				return 0;
+			}
+			string directoryName = global::System.IO.Path.GetDirectoryName(y.Name);
+			if (string.IsNullOrEmpty(directoryName))
+			{
+				return 0;
+			}
+			if (!System.IO.Directory.Exists(directoryName))
+			{
+				return 0;
+			}
+			int result = 0;
+			try
+			{
+				string[] array = new string[4] { "*.pgw", "*.jgw", "*.tfw", "*.wld" };
+				foreach (string searchPattern in array)
+				{
+					string[] files = System.IO.Directory.GetFiles(directoryName, searchPattern);
+					foreach (string text in files)
+					{
+						try
+						{
+							System.IO.File.Delete(text);
+							result++;
+						}
+						catch
+						{
+						}
+					}
+				}
+			}
+			catch (System.Exception ex)
+			{
+				DiagnosticLog.LogLine("[Clean] worldfiles scan fail: " + ex.Message);
+			}
+			return result;
+		}
+
+		private sealed class WindowHandleWrapper : IWin32Window
+		{
+			private readonly nint handle;
+
+			public nint Handle
+			{
+				get
+				{
+					return handle;
+				}
+			}
+
+			public WindowHandleWrapper(nint y)
+			{
+				handle = y;
+			}
+		}
+	}
+}

@@ -1,0 +1,26 @@
+using System.Collections.Generic;
+
+namespace App
+{
+    /// <summary>
+    /// Plain mutable data holder. ControlPoints stays null until assigned.
+    /// </summary>
+    public sealed class WarpMesh
+    {
+        public SortOrder Mesh;
+
+        public double OriginX;
+        public double OriginY;
+        public double StepX;
+        public double StepY;
+        public double Density;
+
+        public System.Collections.Generic.List<System.ValueTuple<double, double>> ControlPoints;
+
+        public byte ShadeR;
+        public byte ShadeG;
+        public byte ShadeB;
+
+        public int Subdivisions = 1;
+    }
+}
