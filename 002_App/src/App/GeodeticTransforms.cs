@@ -56,7 +56,7 @@ namespace App
             var (lat, lon) = TransverseMercatorInverse(x, y, cs);
             var ecef = GeodeticToGeocentric(lat, lon, height, cs.Ellipsoid);
             ecef = HelmertForward(ecef, cs.DatumShift);
-            var (wgsLat, wgsLon) = GeocentricToGeodetic(ecef.X, ecef.Y, ecef.Z, EllipsoidParams.Wgs84);
+            var (wgsLat, wgsLon) = GeocentricToGeodetic(ecef.X, ecef.Y, ecef.Z, Ellipsoid.Wgs84());
             return GeodeticToWebMercatorRad(wgsLat, wgsLon);
         }
 
@@ -65,7 +65,7 @@ namespace App
         {
             // Runs the ProjectWithDatum chain in reverse, using HelmertInverse.
             var (lat, lon) = WebMercatorToGeodeticRad(mercX, mercY);
-            var ecef = GeodeticToGeocentric(lat, lon, height, EllipsoidParams.Wgs84);
+            var ecef = GeodeticToGeocentric(lat, lon, height, Ellipsoid.Wgs84());
             ecef = HelmertInverse(ecef, cs.DatumShift);
             var (localLat, localLon) = GeocentricToGeodetic(ecef.X, ecef.Y, ecef.Z, cs.Ellipsoid);
             return TransverseMercatorForward(localLat, localLon, cs);
@@ -198,7 +198,7 @@ namespace App
         /// <summary>
         /// ECEF metres; height is above the given ellipsoid.
         /// </summary>
-        private static (double X, double Y, double Z) GeodeticToGeocentric(double lat, double lon, double height, EllipsoidParams ell)
+        private static (double X, double Y, double Z) GeodeticToGeocentric(double lat, double lon, double height, Ellipsoid ell)
         {
             double sinLat = Math.Sin(lat);
             double cosLat = Math.Cos(lat);
@@ -211,7 +211,7 @@ namespace App
                     (n * (1.0 - ell.EccentricitySquared) + height) * sinLat);
         }
 
-        private static (double Lat, double Lon) GeocentricToGeodetic(double x, double y, double z, EllipsoidParams ell)
+        private static (double Lat, double Lon) GeocentricToGeodetic(double x, double y, double z, Ellipsoid ell)
         {
             // Longitude is exact. Latitude starts from the h = 0 guess and iterates up to 20 times
             // until it changes by less than 1e-15 rad. Height is computed but not returned.
@@ -236,7 +236,7 @@ namespace App
             return (lat, lon);
         }
 
-        private static (double X, double Y, double Z) HelmertForward((double X, double Y, double Z) src, HelmertParams shift)
+        private static (double X, double Y, double Z) HelmertForward((double X, double Y, double Z) src, Datum7Params shift)
         {
             // Rotations are arc-seconds and scale is ppm. This is the small-angle linear matrix in
             // the position-vector sign convention; parameters quoted in the coordinate-frame
@@ -255,7 +255,7 @@ namespace App
                     shift.DeltaZ + scale * (z - ry * x + rx * y));
         }
 
-        private static (double X, double Y, double Z) HelmertInverse((double X, double Y, double Z) src, HelmertParams shift)
+        private static (double X, double Y, double Z) HelmertInverse((double X, double Y, double Z) src, Datum7Params shift)
         {
             // Negated rotations and scale undo HelmertForward only to first order; terms in the
             // squares of the rotations and scale remain.
@@ -374,7 +374,7 @@ namespace App
             return EllipsoidalMercatorForward(lat, lon);
         }
 
-        public struct EllipsoidParams
+        public struct Ellipsoid
         {
             public double SemiMajorAxis;
             public double Flattening;
@@ -385,7 +385,7 @@ namespace App
             /// Each accessor builds a new struct value, so changing one copy does not affect later
             /// calls.
             /// </summary>
-            public static EllipsoidParams Krasovsky1940 => new EllipsoidParams
+            public static Ellipsoid Krasovsky1940() => new Ellipsoid
             {
                 SemiMajorAxis = SemiMajorAxisKrasovsky,
                 Flattening = FlatteningKrasovsky,
@@ -393,7 +393,7 @@ namespace App
                 SemiMinorAxis = 6356863.018773047
             };
 
-            public static EllipsoidParams Bessel1841 => new EllipsoidParams
+            public static Ellipsoid Bessel1841() => new Ellipsoid
             {
                 SemiMajorAxis = SemiMajorAxisBessel,
                 Flattening = FlatteningBessel,
@@ -401,7 +401,7 @@ namespace App
                 SemiMinorAxis = 6356078.962818189
             };
 
-            public static EllipsoidParams Wgs84 => new EllipsoidParams
+            public static Ellipsoid Wgs84() => new Ellipsoid
             {
                 SemiMajorAxis = WgsSemiMajorAxis,
                 Flattening = WgsFlattening,
@@ -409,7 +409,7 @@ namespace App
                 SemiMinorAxis = 6356752.314245179
             };
 
-            public static EllipsoidParams Wgs72 => new EllipsoidParams
+            public static Ellipsoid Wgs72() => new Ellipsoid
             {
                 SemiMajorAxis = SemiMajorAxisWgs72,
                 Flattening = FlatteningWgs72,
@@ -418,7 +418,7 @@ namespace App
             };
         }
 
-        public struct HelmertParams
+        public struct Datum7Params
         {
             public double DeltaX;
             public double DeltaY;
@@ -432,7 +432,7 @@ namespace App
             /// Translations are metres, rotations arc-seconds, scale ppm; HelmertForward applies
             /// them from local to WGS-84.
             /// </summary>
-            public static HelmertParams Pulkovo1942Shift => new HelmertParams
+            public static Datum7Params Pulkovo1942Shift => new Datum7Params
             {
                 DeltaX = 23.57,
                 DeltaY = -140.95,
@@ -443,7 +443,7 @@ namespace App
                 ScalePpm = -0.22
             };
 
-            public static HelmertParams PresetShiftTwo => new HelmertParams
+            public static Datum7Params PresetShiftTwo => new Datum7Params
             {
                 DeltaX = 316.151,
                 DeltaY = 78.924,
@@ -464,71 +464,62 @@ namespace App
         public struct Projection
         {
             public string Name;
-            public EllipsoidParams Ellipsoid;
+            public Ellipsoid Ellipsoid;
             public double CentralMeridian;
             public double LatitudeOrigin;
             public double ScaleFactor;
             public double FalseEasting;
             public double FalseNorthing;
-            public HelmertParams DatumShift;
+            public Datum7Params DatumShift;
 
             /// <summary>
             /// Each getter returns a fresh struct. Name matches the default
             /// MapLoadSettings.LocalCsName.
             /// </summary>
-            public static Projection Msk50Zone2
+            public static Projection Msk50Zone2()
             {
-                get
-                {
-                    var p = default(Projection);
-                    p.Name = "МСК-50 зона 2";
-                    p.Ellipsoid = EllipsoidParams.Krasovsky1940;
-                    p.CentralMeridian = 38.483333333333;
-                    p.LatitudeOrigin = 0.0;
-                    p.ScaleFactor = 1.0;
-                    p.FalseEasting = 2250000.0;
-                    p.FalseNorthing = -5712900.566;
-                    p.DatumShift = HelmertParams.Pulkovo1942Shift;
-                    return p;
-                }
+                var p = default(Projection);
+                p.Name = "МСК-50 зона 2";
+                p.Ellipsoid = Ellipsoid.Krasovsky1940();
+                p.CentralMeridian = 38.483333333333;
+                p.LatitudeOrigin = 0.0;
+                p.ScaleFactor = 1.0;
+                p.FalseEasting = 2250000.0;
+                p.FalseNorthing = -5712900.566;
+                p.DatumShift = Datum7Params.Pulkovo1942Shift;
+                return p;
             }
 
             /// <summary>
             /// The origin latitude is non-zero here, so the arc to the origin latitude (m0) is
             /// non-zero in both TM directions.
             /// </summary>
-            public static Projection Mggt
+            public static Projection Mggt()
             {
-                get
-                {
-                    var p = default(Projection);
-                    p.Name = "МГГТ";
-                    p.Ellipsoid = EllipsoidParams.Bessel1841;
-                    p.CentralMeridian = 37.5;
-                    p.LatitudeOrigin = 55.66666666667;
-                    p.ScaleFactor = 1.0;
-                    p.FalseEasting = 16.098;
-                    p.FalseNorthing = 14.512;
-                    p.DatumShift = HelmertParams.PresetShiftTwo;
-                    return p;
-                }
+                var p = default(Projection);
+                p.Name = "МГГТ";
+                p.Ellipsoid = Ellipsoid.Bessel1841();
+                p.CentralMeridian = 37.5;
+                p.LatitudeOrigin = 55.66666666667;
+                p.ScaleFactor = 1.0;
+                p.FalseEasting = 16.098;
+                p.FalseNorthing = 14.512;
+                p.DatumShift = Datum7Params.PresetShiftTwo;
+                return p;
             }
 
-            public static Projection Msk11Zone4
+            public static Projection Msk11Zone4()
             {
-                get
-                {
-                    var p = default(Projection);
-                    p.Name = "МСК-11 зона 4 Республика Коми";
-                    p.Ellipsoid = EllipsoidParams.Krasovsky1940;
-                    p.CentralMeridian = 50.03333333333;
-                    p.LatitudeOrigin = 0.0;
-                    p.ScaleFactor = 1.0;
-                    p.FalseEasting = 4400000.0;
-                    p.FalseNorthing = -6211057.628;
-                    p.DatumShift = HelmertParams.Pulkovo1942Shift;
-                    return p;
-                }
+                var p = default(Projection);
+                p.Name = "МСК-11 зона 4 Республика Коми";
+                p.Ellipsoid = Ellipsoid.Krasovsky1940();
+                p.CentralMeridian = 50.03333333333;
+                p.LatitudeOrigin = 0.0;
+                p.ScaleFactor = 1.0;
+                p.FalseEasting = 4400000.0;
+                p.FalseNorthing = -6211057.628;
+                p.DatumShift = Datum7Params.Pulkovo1942Shift;
+                return p;
             }
         }
     }

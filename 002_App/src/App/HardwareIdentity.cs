@@ -115,7 +115,7 @@ public static class HardwareIdentity
 			stringBuilder.Append(value3).Append(text);
 			stringBuilder.Append(value4).Append(text);
 			// Base64-encoded twice.
-			return _cached = TextCodec.EncodeBase64(TextCodec.EncodeBase64(stringBuilder.ToString()));
+			return _cached = Base64Helper.EncodeBase64(Base64Helper.EncodeBase64(stringBuilder.ToString()));
 		}
 		catch (Exception)
 		{

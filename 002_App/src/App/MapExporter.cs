@@ -446,7 +446,7 @@ namespace App
 
                 var (p, minLon, minLat, maxLon, maxLat, got, total) = LayerCache.BuildFromProvider(
                     source, webMinX, webMinY, webMaxX, webMaxY, size, tmpTiled,
-                    ReportTileLoaded, IsCancelRequested, progress?.CancelToken ?? default);
+                    ReportTileLoaded, IsCancelRequested, progress?.CancelToken ?? default, settings.LayerUrlTemplates);
                 // A null path or zero loaded tiles counts as failure, and the message reports
                 // got/total.
                 if (p == null || got == 0)

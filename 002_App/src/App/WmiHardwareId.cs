@@ -238,7 +238,7 @@ namespace App
                 builder.Append(idsPart);
             raw = builder.ToString();
             log(string.Format("[WMI-COM] raw len={0}", raw.Length));
-            string result = TextCodec.EncodeBase64(TextCodec.EncodeBase64(raw));
+            string result = Base64Helper.EncodeBase64(Base64Helper.EncodeBase64(raw));
             ReleaseComObject(locator);
             return result;
         }
@@ -338,7 +338,7 @@ namespace App
             builder.Append(GetSeparator());
             if (!skipDeviceIds)
                 builder.Append(idsPart);
-            return TextCodec.EncodeBase64(TextCodec.EncodeBase64(builder.ToString()));
+            return Base64Helper.EncodeBase64(Base64Helper.EncodeBase64(builder.ToString()));
         }
 
         private static string GetComProperty(object comObject, string propertyName)

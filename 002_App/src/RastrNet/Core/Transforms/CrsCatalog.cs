@@ -305,6 +305,7 @@ namespace RastrNet.Core.Transforms
                     int z = (int)GetD(map, "zone", 0);
                     if (z >= 1 && z <= 60) lon = -183 + z * 6;
                     x0 = GetD(map, "x_0", 500000);
+                    k = GetD(map, "k", 0.9996);
                 }
                 double dx = 0, dy = 0, dz = 0, rx = 0, ry = 0, rz = 0, s = 0;
                 if (map.TryGetValue("towgs84", out var tw) && !string.IsNullOrEmpty(tw))

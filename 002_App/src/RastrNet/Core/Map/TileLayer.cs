@@ -1,0 +1,7 @@
+namespace RastrNet.Core.Map
+{
+    /// <summary>XYZ-источник пользовательского слоя; грузится и склеивается как слой LayerCache.</summary>
+    public sealed class TileLayer : App.LayerCache.CachedLayer
+    {
+    }
+}

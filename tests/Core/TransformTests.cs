@@ -1,0 +1,48 @@
+using App;
+using RastrNet.Core.Transforms;
+using Xunit;
+
+namespace RastrNet.Tests.Core
+{
+    public class TransformTests
+    {
+        // 55.75°N 38.5°E in WGS 84 / UTM 37N (Krüger series): E 468615.238, N 6178369.029;
+        // in Web Mercator: 4285800.396, 7508807.851.
+        [Fact]
+        public void CatalogUtmZone_RoundTripsKnownPointThroughWebMercator()
+        {
+            var cs = CrsCatalog.Resolve("EPSG:32637", null, null);
+            var (mx, my) = GeodeticTransforms.ProjectWithDatum(468615.238, 6178369.029, cs);
+            Assert.Equal(4285800.396, mx, 1);
+            Assert.Equal(7508807.851, my, 1);
+            var (x, y) = GeodeticTransforms.UnprojectWithDatum(mx, my, cs);
+            Assert.Equal(468615.238, x, 2);
+            Assert.Equal(6178369.029, y, 2);
+        }
+
+        [Fact]
+        public void LocalGridCentre_RoundTripsAndLandsNearMoscow()
+        {
+            var cs = GeodeticTransforms.Projection.Msk50Zone2();
+            var (lat, lon) = GeodeticTransforms.ProjectToWebMercator(2250000, 460000, cs);
+            Assert.InRange(lat, 55.5, 56.0);
+            Assert.InRange(lon, 38.45, 38.52);
+            var (x, y) = GeodeticTransforms.UnprojectFromWebMercator(lat, lon, cs);
+            Assert.Equal(2250000, x, 2);
+            Assert.Equal(460000, y, 2);
+        }
+
+        [Fact]
+        public void Catalog_LoadsEmbeddedList_ParsesProj4_AndFallsBack()
+        {
+            CrsCatalog.EnsureLoaded();
+            Assert.EndsWith("(total 7)", CrsCatalog.LastLoadInfo);
+            Assert.Equal(30.0, CrsCatalog.TryResolve("МСК-78").Value.CentralMeridian);
+            Assert.Equal(39.0, CrsCatalog.TryParseProj4("u", "+proj=utm +zone=37 +ellps=WGS84").Value.CentralMeridian);
+            Assert.Null(CrsCatalog.TryParseProj4("l", "+proj=lcc +lon_0=30"));
+            var p = CrsCatalog.Resolve("nope", "", "МСК-11 зона 4");
+            Assert.Equal(50.03333333333, p.CentralMeridian);
+            Assert.Equal("МСК-50 зона 2", CrsCatalog.Resolve("nope", "", "").Name);
+        }
+    }
+}
