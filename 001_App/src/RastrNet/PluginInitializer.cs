@@ -9,7 +9,7 @@ using RastrNet.Core;
 
 namespace RastrNet
 {
-    public partial class PluginInitializer : IExtensionApplication
+    public partial class PluginInitializer
     {
         /// <summary>
         /// Set once the dependency resolver is in place, so that setup is not repeated.
@@ -18,6 +18,20 @@ namespace RastrNet
         static DependencyLoadContext _deps;
 
         public void Terminate() {}
+
+        /// <summary>
+        /// Called from PluginApplication.Initialize, the plugin's one start: bundled dependencies
+        /// are loaded from the plugin folder through the RastrNet.Deps context.
+        /// </summary>
+        internal static void Install()
+        {
+            if (_installed) return;
+            _installed = true;
+            _pluginDir = Path.GetDirectoryName(typeof(PluginInitializer).Assembly.Location) ?? "";
+            NativeMethods.PluginDirHint = _pluginDir;
+            _deps = new DependencyLoadContext(_pluginDir);
+            AssemblyLoadContext.Default.Resolving += (context, name) => name.Name != null && IsManagedDep(name.Name) ? _deps.LoadFromCandidates(name.Name) : null;
+        }
 
         /// <summary>
         /// Exact, case-sensitive match on the simple assembly name. Only these names count as

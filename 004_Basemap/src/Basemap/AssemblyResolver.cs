@@ -312,6 +312,8 @@ public static partial class AssemblyResolver
         return name.StartsWith("RastrNet", StringComparison.OrdinalIgnoreCase) || name.StartsWith("Quaberia", StringComparison.OrdinalIgnoreCase);
     }
 
+    private static void Log(string message) => RuntimeLog.WriteLine(message);
+
     private static string DescribeLocation(Assembly assembly)
     {
         try

@@ -34,6 +34,16 @@ namespace Basemap
         public static bool IsActivated() => true;
 
         /// <summary>
+        /// Готовность к работе — лицензионный гейт.
+        /// </summary>
+        public static bool IsReady() => LicenseGate2.IsLicensed();
+
+        /// <summary>
+        /// Проверка ключа регистрации.
+        /// </summary>
+        public static bool HasValidKey() => RegistrationCheck.IsRegistered();
+
+        /// <summary>
         /// Заглушка.
         /// </summary>
         public static void ClearSession() { }
@@ -175,6 +185,7 @@ namespace Basemap
         public ObjectId RasterObjectId;
         public string Name = "";
         public string GroupName = "";
+        public override string ToString() => GroupName + ": " + Name;
     }
 
     /// <summary>

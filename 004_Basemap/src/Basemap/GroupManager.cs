@@ -54,15 +54,15 @@ namespace Basemap
         {
             switch (mapProviderId)
             {
-                case MapProviderId.Nspd: return NspdKey;
-                case MapProviderId.Ortho: return NspdKey;
-                case MapProviderId.FGIS: return FgislkKey;
-                case MapProviderId.FGISOrtho: return FgislkKey;
-                case MapProviderId.Yandex: return YandexKey;
+                case MapProviderId.NspdEgrn: return NspdKey;
+                case MapProviderId.NspdBase: return NspdKey;
+                case MapProviderId.FgislkForest: return FgislkKey;
+                case MapProviderId.FgislkBase: return FgislkKey;
+                case MapProviderId.YandexMap: return YandexKey;
                 case MapProviderId.YandexSat: return YandexKey;
-                case MapProviderId.Google: return GoogleKey;
-                case MapProviderId.YandexTransport: return YandexKey;
-                case MapProviderId.GoogleRoadMap: return GoogleKey;
+                case MapProviderId.GoogleHybrid: return GoogleKey;
+                case MapProviderId.YandexMapRu: return YandexKey;
+                case MapProviderId.GoogleHybridEn: return GoogleKey;
                 default: return NspdKey;
             }
         }
@@ -407,7 +407,7 @@ namespace Basemap
                 else
                 {
                     // nod was returned ForRead and must be upgraded before SetAt.
-                    nod.UpgradeOpen();
+                    if (!nod.IsWriteEnabled) nod.UpgradeOpen();
                     var xr = new Xrecord();
                     xr.Data = new ResultBuffer(new TypedValue(340, rasterId));
                     nod.SetAt(groupName, xr);

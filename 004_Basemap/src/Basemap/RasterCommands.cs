@@ -81,7 +81,7 @@ namespace Basemap
                 ed.WriteMessage($"\n💾 World: обновлено {updated}, без изменений {unchanged}; скопировано и перепривязано {relinked}; пропущено {skipped}.");
                 ed.WriteMessage($"\n   Папка растра чертежа: {rasterDir}");
             }
-            catch (Exception ex)
+            catch (System.Exception ex)
             {
                 // Any failure is reported on the command line and not rethrown, so AutoCAD keeps
                 // running.
@@ -175,7 +175,7 @@ namespace Basemap
                     rasters.Add(item);
                     ed.WriteMessage($"\n ✓ {Path.GetFileName(pngPath)}: рамка {item.MaxX - item.MinX:F2}×{item.MaxY - item.MinY:F2} м");
                 }
-                catch (Exception bex)
+                catch (System.Exception bex)
                 {
                     badSize++;
                     ed.WriteMessage($"\n ⚠ {Path.GetFileName(pngPath)}: {bex.Message}");
@@ -211,7 +211,7 @@ namespace Basemap
                     inserted++;
                     ed.WriteMessage($"\n + {Path.GetFileName(item.FilePath)} → {groupKey ?? "без группы"}");
                 }
-                catch (Exception ex)
+                catch (System.Exception ex)
                 {
                     ed.WriteMessage($"\n ❌ {Path.GetFileName(item.FilePath)}: {ex.Message}");
                 }

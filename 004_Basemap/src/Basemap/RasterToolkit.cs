@@ -68,6 +68,30 @@ namespace Basemap
             LicenseGate.SetGroupNameVisible(RasterState.GetSlotString(71), false);
         }
 
+        /// <summary>
+        /// Moves the members of a group onto its layer (port of 001 GroupOperations.UpdateGroupLayer).
+        /// An empty group slot is skipped, and an empty layer name leaves the members untouched.
+        /// </summary>
+        private static void ApplySlotDefault(string groupName, string layerName)
+        {
+            if (string.IsNullOrEmpty(groupName)) return;
+            using (var tr = ActiveDatabase.TransactionManager.StartTransaction())
+            {
+                var dict = (Acad_D.DBDictionary)tr.GetObject(ActiveDatabase.GroupDictionaryId, OpenMode.ForRead);
+                if (dict.Contains(groupName))
+                    foreach (var id in ((Acad_D.Group)tr.GetObject(dict.GetAt(groupName), OpenMode.ForWrite)).GetAllEntityIds())
+                    {
+                        var ent = (Acad_D.Entity)tr.GetObject(id, OpenMode.ForWrite);
+                        if (layerName != "" && ent.Layer != layerName)
+                        {
+                            LicenseGate.SetGroupName(layerName);
+                            ent.Layer = layerName;
+                        }
+                    }
+                tr.Commit();
+            }
+        }
+
         #endregion
 
     #region Операции с растрами AIQ

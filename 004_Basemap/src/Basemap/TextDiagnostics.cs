@@ -10,7 +10,7 @@ namespace Basemap;
 /// Чтение свойств текстовых сущностей (содержимое, позиция, высота, угол, цвет, атрибуты)
 /// и карта их свойств — всё через рефлексию для устойчивости.
 /// </summary>
-public static class EntityReflector
+public static partial class EntityReflector
 {
     private static bool _dumped;
 

@@ -16,6 +16,25 @@ namespace RastrNet
         private static string _pluginDir = "";
         private static DependencyLoadContext? _deps;
 
+        public void Initialize()
+        {
+            if (!_installed)
+            {
+                _installed = true;
+                _pluginDir = Path.GetDirectoryName(typeof(PluginInitializer).Assembly.Location) ?? "";
+                _deps = new DependencyLoadContext(_pluginDir);
+                AssemblyLoadContext.Default.Resolving += (context, name) => name.Name != null && IsManagedDep(name.Name) ? _deps.TryLoadFromCandidates(name.Name) : null;
+            }
+            Basemap.AssemblyResolver.Install(typeof(PluginInitializer).Assembly);
+            App.LicenseBootstrap.Ensure("PluginInitializer.Initialize");
+            Basemap.RasterState.IsAutoCAD = true;
+            Basemap.LicenseGate.ApplyAutoCadFlag();
+            Basemap.GeometryCapture.SetLogSink(Basemap.RuntimeLog.WriteLine);
+            Basemap.GraphicsProbe.SetProbeLogSink(Basemap.RuntimeLog.WriteLine);
+            Basemap.EntityReflector.LogSink = Basemap.RuntimeLog.WriteLine;
+            Basemap.EntityVisibility.LogSink = Basemap.RuntimeLog.WriteLine;
+        }
+
         public void Terminate()
         {
         }

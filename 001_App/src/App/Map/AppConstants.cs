@@ -7,7 +7,7 @@ namespace App.Map;
 /// <summary>
 /// Both constants are private, so nothing outside this class can read them.
 /// </summary>
-public static class AppConstants
+public static partial class AppConstants
 {
     private const string ProductName = "RastrNet";
     private const string SettingsKey = "RasterizeSettings";

@@ -11,6 +11,7 @@ using HostMgd.EditorInput;
 
 namespace App.Map
 {
+    using Document = HostMgd.ApplicationServices.Document;
     /// <summary>
     /// Composes the raster images lying in a drawing window into one flat
     /// base-map image: &lt;dir&gt;\base.png. Image X points east, image Y points south.

@@ -18,6 +18,11 @@ namespace App.Map
             return true;
         }
 
+        /// <summary>
+        /// The licence check of the Kad_* commands and the group commands: the licence gate.
+        /// </summary>
+        public static bool IsLicenseExist() => LicenseGate.IsLicensed();
+
         public static void Reset()
         {
         

@@ -14,5 +14,7 @@ namespace App.Map
         /// Name of the group the raster was found in.
         /// </summary>
         public string GroupKey = "";
+
+        public override string ToString() => GroupKey + ": " + FileName;
     }
 }

@@ -6,6 +6,7 @@ using HostMgd.ApplicationServices;
 
 namespace App.Map
 {
+    using Document = HostMgd.ApplicationServices.Document;
     /// <summary>
     ///   Команды загрузки слоёв NSPD, ФГИС ЛК, Яндекс и Google как растров.
     /// </summary>

@@ -5,6 +5,7 @@ using Teigha.DatabaseServices;
 
 namespace App.Map
 {
+    using Document = HostMgd.ApplicationServices.Document;
     /// <summary>
     /// Controls the <c>IMAGEFRAME</c> system variable (0 = raster frames hidden)
     /// and inspects the raster images shown in model space.

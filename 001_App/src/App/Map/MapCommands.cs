@@ -16,6 +16,7 @@ using Application = HostMgd.ApplicationServices.Application;
 
 namespace App.Map
 {
+	using Document = HostMgd.ApplicationServices.Document;
 	public partial class MapCommands
 	{
 		/// <summary>
@@ -107,6 +108,82 @@ namespace App.Map
 				DiagnosticLog.LogException("", ex);
 				editor?.WriteMessage("\n❌ " + ex.Message);
 			}
+		}
+		// ── Rstr_Aiq ─────────────────────────────────────────────────────────
+		/// <summary>
+		/// Rstr_Aiq: растры окна сводятся в base.png, FrmAiqChat спрашивает AI; по «Да» WKT ответа
+		/// (пиксели base.png) рисуется полилиниями в координатах чертежа. Требует активной лицензии.
+		/// </summary>
+		[CommandMethod("Rstr_Aiq")]
+		public void RunAiq()
+		{
+			Editor editor = Application.DocumentManager.MdiActiveDocument?.Editor;
+			if (editor == null || !LicenseGate.IsLicensed())
+			{
+				return;
+			}
+			try
+			{
+				DiagnosticLog.LogSection("Run Rstr_Aiq");
+				if (WindowPicker.PickWindow(editor, out Point3d p1, out Point3d p2))
+				{
+					RunAiq(editor, p1.X, p1.Y, p2.X, p2.Y, LoadAiSettings());
+				}
+			}
+			catch (System.Exception ex)
+			{
+				DiagnosticLog.LogException("", ex);
+				editor.WriteMessage("\n❌ " + ex.Message);
+			}
+		}
+
+		private static void RunAiq(Editor editor, double x1, double y1, double x2, double y2, AiChatSettings settings)
+		{
+			ViewTransform view = BaseMapBuilder.BuildBaseMap(x1, y1, x2, y2, Path.Combine(Path.GetTempPath(), "RastrNet", "aiq"));
+			App.Texture raster = new App.Texture();
+			raster.SetData(File.ReadAllBytes(view.Name));
+			raster.SetWidth(view.LayerIndex);
+			raster.SetHeight(view.ItemCount);
+			raster.SetBounds(view.Coefficients);
+			raster.SetPath(view.Name);
+			using FrmAiqChat frmAiqChat = new FrmAiqChat(settings, raster);
+			Application.ShowModalDialog(frmAiqChat);
+			if (frmAiqChat.DialogResult == DialogResult.OK)
+			{
+				editor.WriteMessage("\n✅ AI: нарисовано полилиний: " + DrawWkt(Application.DocumentManager.MdiActiveDocument.Database, frmAiqChat.Response, view.Coefficients));
+			}
+		}
+
+		/// <summary>Рисует WKT из ответа (пиксели base.png) полилиниями через геопреобразование GDAL <paramref name="geo"/>.</summary>
+		private static int DrawWkt(Database db, string reply, double[] geo)
+		{
+			int count = 0;
+			using Transaction transaction = db.TransactionManager.StartTransaction();
+			BlockTable blockTable = (BlockTable)transaction.GetObject(db.BlockTableId, OpenMode.ForRead);
+			BlockTableRecord space = (BlockTableRecord)transaction.GetObject(blockTable[BlockTableRecord.ModelSpace], OpenMode.ForWrite);
+			foreach (System.Text.RegularExpressions.Match match in System.Text.RegularExpressions.Regex.Matches(reply ?? "", @"\b(?:POLYGON|LINESTRING)\s*\([-+\d\s.,()eE]*\)", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
+			{
+				foreach (double[] ring in ParseWkt(match.Value, out bool closed))
+				{
+					int n = ring.Length / 2;
+					if (closed && n > 2 && ring[0] == ring[2 * n - 2] && ring[1] == ring[2 * n - 1])
+					{
+						n--;
+					}
+					Polyline polyline = new Polyline();
+					for (int i = 0; i < n; i++)
+					{
+						double px = ring[2 * i], py = ring[2 * i + 1];
+						polyline.AddVertexAt(i, new Point2d(geo[0] + px * geo[1] + py * geo[2], geo[3] + px * geo[4] + py * geo[5]), 0, 0, 0);
+					}
+					polyline.Closed = closed;
+					space.AppendEntity(polyline);
+					transaction.AddNewlyCreatedDBObject(polyline, true);
+					count++;
+				}
+			}
+			transaction.Commit();
+			return count;
 		}
 		// ── Rstr_Cln ─────────────────────────────────────────────────────────
 		/// <summary>
@@ -332,7 +409,8 @@ namespace App.Map
 				string text = y.Substring(0, num).Trim().ToUpperInvariant();
 				string text2 = y.Substring(num).Trim('(', ')', ' ');
 				an = text == "POLYGON";
-				List<string> list = ((!an) ? new List<string> { text2 } : SplitRings(text2));
+				int end = y.LastIndexOf(')');
+				List<string> list = ((!an) ? new List<string> { text2 } : SplitRings(end > num ? y.Substring(num + 1, end - num - 1) : text2));
 				foreach (string item in list)
 				{
 					List<double> list2 = new List<double>();
@@ -552,7 +630,7 @@ namespace App.Map
 			{
 				return;
 			}
-			RunMapLoad(global::RastrNet.Core.Map.MapService.Nspd);
+			RunMapLoad(global::RastrNet.Core.Map.MapService.Default);
 		}
 		// ── Rstr_Fgislk ──────────────────────────────────────────────────────
 		/// <summary>
@@ -565,7 +643,7 @@ namespace App.Map
 			{
 				return;
 			}
-			RunMapLoad(global::RastrNet.Core.Map.MapService.FgisLk);
+			RunMapLoad(global::RastrNet.Core.Map.MapService.Alternative);
 		}
 		// ── Rstr_Yandex ──────────────────────────────────────────────────────
 		/// <summary>
@@ -578,7 +656,7 @@ namespace App.Map
 			{
 				return;
 			}
-			RunMapLoad(global::RastrNet.Core.Map.MapService.Yandex);
+			RunMapLoad(global::RastrNet.Core.Map.MapService.Primary);
 		}
 		// ── Rstr_Google ──────────────────────────────────────────────────────
 		/// <summary>
@@ -591,7 +669,7 @@ namespace App.Map
 			{
 				return;
 			}
-			RunMapLoad(global::RastrNet.Core.Map.MapService.Google);
+			RunMapLoad(global::RastrNet.Core.Map.MapService.Secondary);
 		}
 
 		/// <summary>Слой загружается тайлами web-карты — если его тип Kind

@@ -10,7 +10,7 @@ namespace App.Map
     /// Draws outlines, halos and labels onto overlay bitmaps on a pixel grid aligned to drawing
     /// coordinates.
     /// </summary>
-    public static class MapOverlayRenderer
+    public static partial class MapOverlayRenderer
     {
         private static Action<string> logger;
 

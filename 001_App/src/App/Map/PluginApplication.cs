@@ -9,6 +9,20 @@ namespace App.Map;
 
 public partial class PluginApplication : IExtensionApplication
 {
+    public void Initialize()
+    {
+        RastrNet.PluginInitializer.Install();
+        LicenseBootstrap.Ensure("PluginApplication.Initialize");
+        SessionState.AutoCadMode = false;
+        DialogFactory.ApplyAutoCadMode();
+        GeometryCapture.Logger = DiagnosticLog.LogLine;
+        DrawableProbe.ProbeLogger = DiagnosticLog.LogLine;
+        MapOverlayRenderer.Logger = DiagnosticLog.LogLine;
+        TextEntityFinder.SetLogger(DiagnosticLog.LogLine);
+        LayerVisibility.SetProbeLogger(DiagnosticLog.LogLine);
+        WriteEditorMessage("\n✅ Rstr: плагин загружен | Host=nanoCAD\n");
+    }
+
     public void Terminate() { }
 
     [CommandMethod("Rstr_Map_Ping")]

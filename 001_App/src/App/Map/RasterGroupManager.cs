@@ -39,15 +39,15 @@ namespace App.Map
         {
             switch (providerId)
             {
-                case MapProviderId.NspdXyz: return NspdKey;
-                case MapProviderId.NspdWmts: return NspdKey;
-                case MapProviderId.FgisLKXyz: return FgislkKey;
-                case MapProviderId.FgisLKWmts: return FgislkKey;
-                case MapProviderId.YandexMapXyz: return YandexKey;
-                case MapProviderId.YandexSatXyz: return YandexKey;
-                case MapProviderId.GoogleMapXyz: return GoogleKey;
-                case MapProviderId.GoogleWmts: return YandexKey;
-                case MapProviderId.GoogleWmtsMti: return GoogleKey;
+                case MapProviderId.NspdEgrn: return NspdKey;
+                case MapProviderId.NspdBase: return NspdKey;
+                case MapProviderId.FgislkForest: return FgislkKey;
+                case MapProviderId.FgislkBase: return FgislkKey;
+                case MapProviderId.YandexMap: return YandexKey;
+                case MapProviderId.YandexSat: return YandexKey;
+                case MapProviderId.GoogleHybrid: return GoogleKey;
+                case MapProviderId.YandexMapRu: return YandexKey;
+                case MapProviderId.GoogleHybridEn: return GoogleKey;
                 // Providers not listed fall back to the NSPD group.
                 default: return NspdKey;
             }
@@ -476,7 +476,7 @@ namespace App.Map
                 }
                 else
                 {
-                    repo.UpgradeOpen();
+                    if (!repo.IsWriteEnabled) repo.UpgradeOpen();
                     xrec = new Xrecord();
                     xrec.Data = new ResultBuffer(new TypedValue(SoftPointerCode, id));
                     repo.SetAt(groupName, xrec);

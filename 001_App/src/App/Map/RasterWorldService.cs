@@ -11,6 +11,7 @@ using Teigha.Geometry;
 
 namespace App.Map
 {
+    using Document = HostMgd.ApplicationServices.Document;
     /// <summary>
     /// Writes world files for rasters placed in model space and reads them back to find rasters by
     /// area. Coordinates are in drawing units; the messages call them metres.

@@ -12,7 +12,7 @@ namespace App.Map;
 /// (API менялось между версиями); если ни одно не нашлось — null/0,
 /// чтобы карта не упала, а подпись просто пропала.
 /// </summary>
-public static class TextEntityFinder
+public static partial class TextEntityFinder
 {
     private static bool dumpDone;
     private static System.Action<string>? logger;

@@ -8,6 +8,7 @@ using HostMgd.ApplicationServices;
 
 namespace App.Map
 {
+    using Document = HostMgd.ApplicationServices.Document;
     /// <summary>
     ///   КОМАНДЫ ПРИВЯЗКИ И УСТАНОВКИ РАМОК
     ///   

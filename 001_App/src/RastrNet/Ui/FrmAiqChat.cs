@@ -8,6 +8,7 @@ namespace RastrNet.Ui;
 
 public sealed partial class FrmAiqChat : Form
 {
+#if !AUTOCAD
     /// <summary>
     /// Modal dialog that opens a chat session once it is shown, then sends the prompt together with
     /// the raster bytes. The last reply is kept in Response.
@@ -53,10 +54,13 @@ public sealed partial class FrmAiqChat : Form
     /// DialogResult OK marks a confirmed reply.
     /// </summary>
     public string? Response { get; private set; }
+#endif
+    private readonly App.Texture _raster;
 
-    public FrmAiqChat(AiChatSettings settings)
+    public FrmAiqChat(AiChatSettings settings, App.Texture raster)
     {
         _settings = settings ?? throw new ArgumentNullException(nameof(settings));
+        _raster = raster;
         _provider = new AiChatProvider();
 
         Text = $"RastrNet · AI · {_settings.A()}";
@@ -226,7 +230,9 @@ public sealed partial class FrmAiqChat : Form
         // visible while the status reads connecting and errors can land in the status label.
         Shown += OnShown;
         FormClosing += OnFormClosing;
+        LoadRasterImage();
     }
+#if !AUTOCAD
 
     /// <summary>
     /// The raster is shown only when bytes are present; a null or empty array leaves the picture
@@ -237,11 +243,11 @@ public sealed partial class FrmAiqChat : Form
     {
         try
         {
-            if (_raster.A() is { Length: > 0 } bytes)
+            if (_raster.GetData() is { Length: > 0 } bytes)
             {
                 using var ms = new MemoryStream(bytes);
                 _picRaster.Image = System.Drawing.Image.FromStream(ms);
-                _lblImageInfo.Text = $"Растр {_raster.a()}×{_raster.B()} px, формат: {_raster.c()}, " +
+                _lblImageInfo.Text = $"Растр {_raster.GetWidth()}×{_raster.GetHeight()} px, формат: {_raster.GetFormat()}, " +
                                      $"размер: {bytes.Length:N0} байт";
             }
         }
@@ -270,7 +276,7 @@ public sealed partial class FrmAiqChat : Form
             _session = await _provider.A(_settings, _settings.C(), _cts.Token);
             // Shows at most the first 8 characters of the chat id. A 36-character id shows 8, and
             // a 5-character id shows all 5.
-            _lblStatus.Text = $"Чат: {_session.A()[..Math.Min(8, _session.A().Length)]}… · готово";
+            _lblStatus.Text = $"Чат: {_session.A().Substring(0, Math.Min(8, _session.A().Length))}… · готово";
         }
         catch (Exception ex)
         {
@@ -316,7 +322,7 @@ public sealed partial class FrmAiqChat : Form
         _cts = new CancellationTokenSource();
         try
         {
-            var reply = await _provider.A(_settings, _session, query, _raster.A(), _cts.Token);
+            var reply = await _provider.A(_settings, _session, query, _raster.GetData(), _cts.Token);
             Response = reply;
             _txtResponse.Text = reply;
             _lblStatus.ForeColor = System.Drawing.Color.DarkGreen;
@@ -360,6 +366,7 @@ public sealed partial class FrmAiqChat : Form
             _progress.Visible = false;
         }
     }
+#endif
 
     /// <summary>
     /// The call is awaited so that session errors stay inside the catch of EnsureSessionAsync.

@@ -52,6 +52,17 @@ namespace RastrNet.Ui
         private Label Label16;
         private Button Button4;
 
+        public FrmRegistration()
+        {
+            InitializeComponent();
+            button3.Click += button3_Click;
+            Button1.Click += Button1_Click;
+            Button2.Click += Button2_Click;
+            linkLabel1.LinkClicked += linkLabel1_LinkClicked;
+            linkLabel2.LinkClicked += linkLabel2_LinkClicked;
+            RegistetionKey.TextChanged += RegistetionKey_TextChanged;
+        }
+
         /// <summary>
         /// Returns the fallback when the native string is null, empty or whitespace.
         /// </summary>

@@ -43,13 +43,13 @@ namespace RastrNet.Ui
             {
                 // Any read or decode failure goes to the info label instead of propagating, and
                 // the picture box keeps whatever it showed before.
-                using (var stream = new MemoryStream(_raster.GetBytes()))
+                using (var stream = new MemoryStream(_raster.GetData()))
                 {
                     _picRaster.Image = Image.FromStream(stream);
                     // N0 adds group separators from the current culture, e.g. 1234567 shows as
                     // "1,234,567" under en-US.
                     _lblImageInfo.Text = $"Растр {_raster.GetWidth()}×{_raster.GetHeight()} px, формат: {_raster.GetFormat()}, "
-                                         + $"размер: {_raster.GetBytes().Length:N0} байт";
+                                         + $"размер: {_raster.GetData().Length:N0} байт";
                 }
             }
             catch (Exception ex)
@@ -121,7 +121,7 @@ namespace RastrNet.Ui
             try
             {
                 // The raster bytes are sent again with every prompt, not just the first.
-                var answer = await _provider.SendAsync(_settings, _session, prompt, _raster.GetBytes(), _cts.Token);
+                var answer = await _provider.SendAsync(_settings, _session, prompt, _raster.GetData(), _cts.Token);
                 Response = answer;
                 _txtResponse.Text = answer;
                 _lblStatus.ForeColor = Color.DarkGreen;

@@ -1,0 +1,11 @@
+namespace Basemap;
+
+/// <summary>
+/// Kind of a captured primitive (= 001 PickKind): Start — outline, Middle — hatch loop, End — text.
+/// </summary>
+public enum PointMode
+{
+    Start,
+    Middle,
+    End
+}

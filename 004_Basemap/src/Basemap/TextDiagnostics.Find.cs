@@ -1,0 +1,49 @@
+using System;
+using System.Collections.Generic;
+using Autodesk.AutoCAD.DatabaseServices;
+
+namespace Basemap;
+
+public static partial class EntityReflector
+{
+    /// <summary>
+    /// Видимые тексты пространства модели (и атрибуты блоков при <paramref name="withAttributes"/>) с точкой вставки
+    /// в окне: элементы End — SourceFile текст, ScaleX/Y точка, OriginX высота (нет — <paramref name="fallbackHeight"/>),
+    /// OriginY угол, Layer цвет 0xRRGGBB, IsEnabled — атрибут.
+    /// </summary>
+    public static List<RasterOptions> FindTexts(Database db, double x0, double y0, double x1, double y1, bool withAttributes, double fallbackHeight)
+    {
+        var result = new List<RasterOptions>();
+        var layers = new Dictionary<string, bool[]>(StringComparer.OrdinalIgnoreCase);
+        using (Transaction tr = db.TransactionManager.StartTransaction())
+        {
+            var bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
+            var ms = (BlockTableRecord)tr.GetObject(bt[BlockTableRecord.ModelSpace], OpenMode.ForRead);
+            foreach (ObjectId id in ms)
+            {
+                if (tr.GetObject(id, OpenMode.ForRead) is not Entity e || e.IsErased || !EntityVisibility.IsLayerVisible(e, tr, layers)) continue;
+                AddText(result, e, false, x0, y0, x1, y1, fallbackHeight);
+                if (withAttributes)
+                    foreach (Entity a in GetAllEntities(tr, e)) AddText(result, a, true, x0, y0, x1, y1, fallbackHeight);
+            }
+            tr.Commit();
+        }
+        return result;
+    }
+
+    private static void AddText(List<RasterOptions> result, Entity e, bool attribute, double x0, double y0, double x1, double y1, double fallbackHeight)
+    {
+        if (!IsTextTypeName(e.GetType().Name)) return;
+        string? text = ReadContent(e);
+        if (text == null || !ReadPosition(e, out double x, out double y) || x < x0 || x > x1 || y < y0 || y > y1) return;
+        if (!_dumped) { _dumped = true; EntityDump(e); }
+        double h = ReadHeight(e, HeightProps);
+        var c = ReadColor(e, ColorProps);
+        result.Add(new RasterOptions
+        {
+            Parent = PointMode.End, SourceFile = text, IsEnabled = attribute, ScaleX = x, ScaleY = y,
+            OriginX = h > 0 ? h : fallbackHeight, OriginY = ReadNumeric(e, RotationProps),
+            Layer = c.HasValue ? (c.Value.R << 16) | (c.Value.G << 8) | c.Value.B : 0, GroupName = e.Layer ?? ""
+        });
+    }
+}

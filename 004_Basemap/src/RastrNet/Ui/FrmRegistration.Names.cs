@@ -1,0 +1,9 @@
+// The 001 names the linked form FrmRegistration (001_App/src/RastrNet/Ui/frmRegistration.cs) uses, pointed at their 004 twins.
+namespace App.Map
+{
+    internal static class SessionState { public static bool AutoCadMode => Basemap.RasterState.IsAutoCAD; }
+
+    internal static class LicenseGate { public static void ResetCache() => Basemap.LicenseGate2.ResetCache(); }
+
+    internal class RegistrationKeyStore : Basemap.LicenseRegistrationCheck { }
+}
