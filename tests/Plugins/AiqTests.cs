@@ -120,7 +120,9 @@ namespace RastrNet.Tests.Plugins
 
         /// <summary>
         /// Runs the start while a timer plays FrmAiqChat: once the chat is open, Send; the reply's question gets Yes;
-        /// an error in the status (or 30 s) closes the form. Returns the last status and the size of the picture shown.
+        /// an error in the status (or 30 s) closes the form. Send is posted, not run inside the tick: a reply that comes at once
+        /// opens its message box from the click, and the timer does not tick again until its tick handler returns.
+        /// Returns the last status and the size of the picture shown.
         /// </summary>
         static (string Status, Size Image) Chat(Action run)
         {
@@ -138,7 +140,7 @@ namespace RastrNet.Tests.Plugins
                     status = Get<Label>(f, "_lblStatus").Text;
                     image = Get<PictureBox>(f, "_picRaster").Image?.Size ?? default;
                     if (status.StartsWith("Ошибка") || clock.Elapsed > TimeSpan.FromSeconds(30)) f.Close();
-                    else if (status.StartsWith("Чат:") && !sent) { sent = true; Get<Button>(f, "_btnSend").PerformClick(); }
+                    else if (status.StartsWith("Чат:") && !sent) { sent = true; f.BeginInvoke((Action)Get<Button>(f, "_btnSend").PerformClick); }
                 };
                 timer.Start();
                 run();

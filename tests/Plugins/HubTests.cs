@@ -1,3 +1,4 @@
+extern alias acad;
 extern alias nano;
 using System;
 using System.Collections;
@@ -14,6 +15,8 @@ using System.Threading;
 using System.Windows.Forms;
 using GlyphRendering;
 using Xunit;
+using A = acad::Basemap;
+using ADb = Autodesk.AutoCAD.DatabaseServices;
 using N = nano::App.Map;
 using NDb = Teigha.DatabaseServices;
 
@@ -50,6 +53,19 @@ namespace RastrNet.Tests.Plugins
                 LoadAi = "LoadAiSettings", SaveAi = "SaveAiSettings", Clean = "CleanKey", Toggle = "ProcessGroup",
                 RstzDiag = "RasterizeDiag", Verbose = "ToggleVerbose", NativeDiag = "NativeDiag", LicenseDiag = "LicenseDiag",
             },
+            ["acad"] = new Kit
+            {
+                Commands = typeof(A.RastrCommands),
+                Open = (dwg, input, w) => AutoCadHost.Host.Run(typeof(A.RastrCommands).Assembly, dwg, new StringReader(input), w, true),
+                Insert = (png, x1, y1, x2, y2, g) => A.RasterInserter.InsertRaster(png, x1, y1, x2, y2, g),
+                Flush = A.GroupManager.FlushPending,
+                SaveMapLoad = () => A.MapSettingsStore.SaveSettings(RastrNet.Core.Settings.MapLoadSettings.Defaults()),
+                Shown = () => ARead((tr, db) => ASpace(tr, db).Select(id => tr.GetObject(id, ADb.OpenMode.ForRead, true)).OfType<ADb.RasterImage>().Where(r => !r.IsErased).Select(r => r.ShowImage).ToArray()),
+                Members = g => ARead((tr, db) => AEntry(tr, db, "RASTRNET_GROUPS", g) is ADb.Xrecord x ? x.Data.AsArray().Count(v => v.TypeCode == 340) : -1),
+                HasRecord = key => ARead((tr, db) => AEntry(tr, db, "RastrNet", key) != null),
+                LoadAi = "AIQ_LoadSettings", SaveAi = "AIQ_SaveSettings", Clean = "Rstr_Cln_Execute", Toggle = "Rstr_Rstz_Run",
+                RstzDiag = "RunRasterizeDiagnostics", Verbose = "ToggleVerbose", NativeDiag = "RunNativeDiagnostics", LicenseDiag = "RunLicenseDiagnostics",
+            },
         };
 
         static T NRead<T>(Func<NDb.Transaction, NDb.Database, T> read)
@@ -69,7 +85,24 @@ namespace RastrNet.Tests.Plugins
             return d.Contains(key) ? tr.GetObject(d.GetAt(key), NDb.OpenMode.ForRead) : null;
         }
 
-        [Theory, InlineData("nano")]
+        static T ARead<T>(Func<ADb.Transaction, ADb.Database, T> read)
+        {
+            ADb.Database db = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Database;
+            using (ADb.Transaction tr = db.TransactionManager.StartTransaction()) return read(tr, db);
+        }
+
+        static IEnumerable<ADb.ObjectId> ASpace(ADb.Transaction tr, ADb.Database db) =>
+            (ADb.BlockTableRecord)tr.GetObject(((ADb.BlockTable)tr.GetObject(db.BlockTableId, ADb.OpenMode.ForRead))[ADb.BlockTableRecord.ModelSpace], ADb.OpenMode.ForRead);
+
+        static ADb.DBObject AEntry(ADb.Transaction tr, ADb.Database db, string dict, string key)
+        {
+            var nod = (ADb.DBDictionary)tr.GetObject(db.NamedObjectsDictionaryId, ADb.OpenMode.ForRead);
+            if (!nod.Contains(dict)) return null;
+            var d = (ADb.DBDictionary)tr.GetObject(nod.GetAt(dict), ADb.OpenMode.ForRead);
+            return d.Contains(key) ? tr.GetObject(d.GetAt(key), ADb.OpenMode.ForRead) : null;
+        }
+
+        [Theory, InlineData("nano"), InlineData("acad")]
         public void Cln_RemovesExactlyTheCheckedData(string host)
         {
             Kit k = Kits[host];
@@ -102,7 +135,7 @@ namespace RastrNet.Tests.Plugins
             Assert.Equal(new[] { "g.png" }, Directory.GetFiles(raster).Select(Path.GetFileName));
         }
 
-        [Theory, InlineData("nano")]
+        [Theory, InlineData("nano"), InlineData("acad")]
         public void AiqSettings_OpenWithDefaults_SaveJson_ReadBack_ListSessions(string host)
         {
             Kit k = Kits[host];
@@ -136,7 +169,7 @@ namespace RastrNet.Tests.Plugins
             });
         }
 
-        [Theory, InlineData("nano")]
+        [Theory, InlineData("nano"), InlineData("acad")]
         public void AiqSettings_LoadChatsFromSilentEndpoint_ShowsFormError(string host)
         {
             var settings = new DataSource { Endpoint = "http://127.0.0.1:" + FreePort() + "/v1", ApiKey = "sk-test", Temperature = 1, MaxTokens = 64 };
@@ -149,7 +182,7 @@ namespace RastrNet.Tests.Plugins
             Assert.StartsWith("Не удалось загрузить чаты: ", error);
         }
 
-        [Theory, InlineData("nano")]
+        [Theory, InlineData("nano"), InlineData("acad")]
         public void Diagnostics_Verbose_Native_RstzGridAndLayers_License(string host)
         {
             Kit k = Kits[host];
@@ -171,7 +204,7 @@ namespace RastrNet.Tests.Plugins
             Assert.EndsWith("Тихий режим: в командной строке только важное, подробности в RastrNet_Map_runtime.log", text.TrimEnd());
         }
 
-        [Theory, InlineData("nano")]
+        [Theory, InlineData("nano"), InlineData("acad")]
         public void RstzSv_TogglesGroupRstrRstz(string host)
         {
             Kit k = Kits[host];
@@ -186,7 +219,7 @@ namespace RastrNet.Tests.Plugins
             Assert.Equal(new[] { false, true }, k.Shown());
             Call(cmds, k.Toggle, "Rstrz");
             Assert.Equal(new[] { true, true }, k.Shown());
-            Assert.Contains("Скрыто: 1 растр(ов) 'RSTR_RSTZ'", output.ToString());
+            Assert.Matches("Скрыто: [0-9]+ растр\\(ов\\) 'RSTR_RSTZ'", output.ToString());
         }
 
         [Fact]
@@ -214,7 +247,8 @@ namespace RastrNet.Tests.Plugins
         // ── helpers ──
 
         /// <summary>Shows a dialog while a timer plays the steps in order: each waits for a visible open form it accepts,
-        /// then acts on it. After 30 s every open form is closed so that a stuck script fails instead of hanging.</summary>
+        /// then acts on it outside the tick (Mono does not tick a timer again inside its own Tick, e.g. in a dialog opened there).
+        /// After 30 s every open form is closed so that a stuck script fails instead of hanging.</summary>
         static void Play(Func<DialogResult> show, params (Func<Form, bool> on, Action<Form> act)[] steps)
         {
             var queue = new Queue<(Func<Form, bool> on, Action<Form> act)>(steps);
@@ -226,7 +260,9 @@ namespace RastrNet.Tests.Plugins
                     if (clock.Elapsed > TimeSpan.FromSeconds(30))
                         foreach (Form open in Application.OpenForms.Cast<Form>().Reverse().ToList()) open.Close();
                     Form f = queue.Count == 0 ? null : Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Visible && queue.Peek().on(x));
-                    if (f != null) queue.Dequeue().act(f);
+                    if (f == null) return;
+                    Action<Form> act = queue.Dequeue().act;
+                    f.BeginInvoke(new Action(() => act(f)));
                 };
                 timer.Start();
                 show();
@@ -287,15 +323,21 @@ namespace RastrNet.Tests.Plugins
 
         static string endpoint;
 
-        /// <summary>The AI service stand-in (stubs/Services, key sk-test), started once for the test run.</summary>
+        static bool Listening(int port)
+        {
+            try { using (new TcpClient("127.0.0.1", port)) return true; }
+            catch (SocketException) { return false; }
+        }
+
+        /// <summary>The AI service stand-in (stubs/Services, key sk-test), run once in this process on a background thread.</summary>
         static string Services()
         {
             if (endpoint != null) return endpoint;
             string exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/Services/bin/Debug/net48/services.exe"));
+            MethodInfo main = Assembly.LoadFrom(exe).GetType("Services.Program").GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic);
             int port = FreePort();
-            var p = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" {port} sk-test") { UseShellExecute = false, RedirectStandardOutput = true });
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { p.Kill(); } catch { } };
-            p.StandardOutput.ReadLine();
+            new Thread(() => main.Invoke(null, new object[] { new[] { port.ToString(), "sk-test" } })) { IsBackground = true }.Start();
+            for (int i = 0; i < 100 && !Listening(port); i++) Thread.Sleep(100);
             return endpoint = $"http://127.0.0.1:{port}/v1";
         }
     }

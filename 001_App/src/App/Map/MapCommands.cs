@@ -929,9 +929,10 @@ namespace App.Map
 			try
 			{
 				string[] array = new string[4] { "*.pgw", "*.jgw", "*.tfw", "*.wld" };
+				foreach (string folder in new[] { directoryName, System.IO.Path.Combine(directoryName, System.IO.Path.GetFileNameWithoutExtension(y.Name) + "_raster") })
 				foreach (string searchPattern in array)
 				{
-					string[] files = System.IO.Directory.GetFiles(directoryName, searchPattern);
+					string[] files = System.IO.Directory.Exists(folder) ? System.IO.Directory.GetFiles(folder, searchPattern) : new string[0];
 					foreach (string text in files)
 					{
 						try
