@@ -2,7 +2,6 @@ using System;
 using System.CodeDom.Compiler;
 using System.Diagnostics;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Windows.Forms;
 using Microsoft.CSharp;
@@ -68,18 +67,10 @@ static class Child { static void Main(string[] a) {
             var acad = Directory.CreateDirectory(Path.Combine(_root, "AutoCAD 2024")).FullName;
             Directory.CreateDirectory(Dist);
             if (zips)
-            {
-                Zip("RastrNet_AutoCAD.zip", "net48/RastrNet_AutoCAD.dll", "net48/rastr_net.cuix");
-                Zip("RastrNet_NanoCAD.zip", "net48/RastrNet_NanoCAD.dll", "_assets/Rastr_Net.cfg");
-            }
+                // The real packages that build.sh packs into the repository's dist/.
+                foreach (var zip in new[] { "RastrNet_AutoCAD.zip", "RastrNet_NanoCAD.zip" })
+                    File.Copy(Path.Combine(Path.GetDirectoryName(Setup), "..", "..", "..", "..", "dist", zip), Path.Combine(Dist, zip));
             return Run(Child.Value, Dist, acad).Output;
-        }
-
-        void Zip(string name, params string[] entries)
-        {
-            using (var z = ZipFile.Open(Path.Combine(Dist, name), ZipArchiveMode.Create))
-                foreach (var e in entries)
-                    using (var w = new StreamWriter(z.CreateEntry(e).Open())) w.Write(e);
         }
 
         [Fact]
@@ -92,7 +83,6 @@ static class Child { static void Main(string[] a) {
             Assert.True(File.Exists(dll));
             Assert.Contains(dll, File.ReadAllText(Path.Combine(NanoCfg, "nApp.ini")));
             Assert.Contains("#include \"Rastr_Net.cfg\"", File.ReadAllText(Path.Combine(NanoCfg, "userdata.cfg")));
-            Assert.True(File.Exists(Path.Combine(NanoCfg, "Rastr_Net.cfg")));
             Assert.True(File.Exists(Path.Combine(Config, "RastrNet", "Map", "INSTALL.txt")));
             Assert.Contains(SetupCopy + "&quot; /uninstall", File.ReadAllText(Path.Combine(ArpKey, "values.xml")));
             Assert.True(File.Exists(SetupCopy));

@@ -33,6 +33,7 @@ namespace RastrNet
             Basemap.GraphicsProbe.SetProbeLogSink(Basemap.RuntimeLog.WriteLine);
             Basemap.EntityReflector.LogSink = Basemap.RuntimeLog.WriteLine;
             Basemap.EntityVisibility.LogSink = Basemap.RuntimeLog.WriteLine;
+            App.Map.MapOverlayRenderer.Logger = Basemap.RuntimeLog.WriteLine;
         }
 
         public void Terminate()
