@@ -13,13 +13,13 @@ namespace RastrNet.Tests.Core
         public void WmsUrls_UseLayerTemplateOverride_ElseProviderTemplate()
         {
             var templates = new Dictionary<string, string> { ["FORESTRY"] = "http://127.0.0.1:9/wms?layers={LAYERS}&STYLES={STYLES}&BBOX={BBOX}&WIDTH={WIDTH}&HEIGHT={HEIGHT}" };
-            var urls = MapProviders.BuildLayerUrls(MapProviderId.FgislkForest, new[] { "FORESTRY", "unknown", "QUARTER" },
+            var urls = MapProviders.BuildLayerUrls(MapProviderId.FgislkForest, new[] { "FORESTRY", "unknown", "PHOTOFIXATION_DATE_TAXATION_PIECE" },
                 -1.5, 2, 3, 4.25, 512, 256, templates);
             Assert.Equal(2, urls.Count);
             Assert.Equal("http://127.0.0.1:9/wms?layers=FOREST_LAYERS%3AFORESTRY&STYLES=FOREST_LAYERS%3ASELECTION"
                 + "&BBOX=-1.500000,2.000000,3.000000,4.250000&WIDTH=512&HEIGHT=256", urls[0].Url);
             Assert.StartsWith("https://pub.fgislk.gov.ru/map/geo/geoserver/wms?", urls[1].Url);
-            Assert.Contains("layers=FOREST_LAYERS%3AQUARTER", urls[1].Url);
+            Assert.Contains("layers=FOREST_LAYERS%3APHOTOFIXATION_DATE_TAXATION_PIECE&", urls[1].Url);
         }
 
         [Fact]

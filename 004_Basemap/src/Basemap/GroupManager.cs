@@ -406,7 +406,7 @@ namespace Basemap
                 }
                 else
                 {
-                    // nod was returned ForRead and must be upgraded before SetAt.
+                    // nod must be open for write before SetAt; a newly created one already is.
                     if (!nod.IsWriteEnabled) nod.UpgradeOpen();
                     var xr = new Xrecord();
                     xr.Data = new ResultBuffer(new TypedValue(340, rasterId));
