@@ -9,9 +9,8 @@ namespace Autodesk.AutoCAD.Colors
 
     public sealed class Color
     {
-        Color(ColorMethod method, short index, System.Drawing.Color rgb) { ColorMethod = method; ColorIndex = index; ColorValue = rgb; }
+        Color(ColorMethod method, System.Drawing.Color rgb) { ColorMethod = method; ColorValue = rgb; }
         public ColorMethod ColorMethod { get; }
-        public short ColorIndex { get; }
         public System.Drawing.Color ColorValue { get; }
         public byte Red => ColorValue.R;
         public byte Green => ColorValue.G;
@@ -19,12 +18,12 @@ namespace Autodesk.AutoCAD.Colors
         public bool IsByLayer => ColorMethod == ColorMethod.ByLayer;
         public bool IsByBlock => ColorMethod == ColorMethod.ByBlock;
         public bool IsByColor => ColorMethod == ColorMethod.ByColor;
-        public static Color FromRgb(byte r, byte g, byte b) => new Color(ColorMethod.ByColor, -1, System.Drawing.Color.FromArgb(r, g, b));
+        public static Color FromRgb(byte r, byte g, byte b) => new Color(ColorMethod.ByColor, System.Drawing.Color.FromArgb(r, g, b));
         public static Color FromColorIndex(ColorMethod method, short index) => method switch
         {
-            ColorMethod.ByLayer => new Color(method, 256, Aci(7)),
-            ColorMethod.ByBlock => new Color(method, 0, Aci(7)),
-            _ => new Color(ColorMethod.ByAci, index, Aci(index))
+            ColorMethod.ByLayer => new Color(method, Aci(7)),
+            ColorMethod.ByBlock => new Color(method, Aci(7)),
+            _ => new Color(ColorMethod.ByAci, Aci(index))
         };
 
         // AutoCAD Color Index: 1..9 named colours, 10..249 a hue wheel (15° steps, five shades, odd = pale), 250..255 greys.

@@ -101,7 +101,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         readonly List<HatchLoop> loops = new List<HatchLoop>();
         public int NumberOfLoops => loops.Count;
         public HatchLoop GetLoopAt(int index) => loops[index];
-        public void AppendLoop(HatchLoop loop) => loops.Add(loop);
         internal override IEnumerable<Point3d> Points() => loops.SelectMany(l => l.Polyline).Select(v => new Point3d(v.Vertex.X, v.Vertex.Y, 0));
     }
 

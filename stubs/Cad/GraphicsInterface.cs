@@ -21,11 +21,9 @@ namespace Autodesk.AutoCAD.GraphicsInterface
         public LineWeight LineWeight { get; set; }
     }
 
-    /// <summary>Records what is drawn through it: the drawables a jig or overrule hands to Draw.</summary>
     public sealed class Geometry
     {
-        internal readonly List<Drawable> Drawn = new List<Drawable>();
-        public bool Draw(Drawable value) { Drawn.Add(value); return true; }
+        public bool Draw(Drawable value) => true;
     }
 
     public class WorldDraw

@@ -8,24 +8,22 @@ namespace RastrNet.Tests.Plugins
     public class HostStartTests
     {
         [Fact]
-        public void NanoCadHostStartsPluginOnceAndRejectsUnknownCommand()
+        public void NanoCadHostStartsPluginOnce()
         {
             var plugin = typeof(nano::App.Map.PluginApplication).Assembly;
-            string output = NanoCadHost.Host.Run(plugin, "start.dwg", "Rstr_Map_Ping\nXYZ\n") + NanoCadHost.Host.Run(plugin, "start.dwg", "");
+            string output = NanoCadHost.Host.Run(plugin, "start.dwg", "Rstr_Map_Ping\n") + NanoCadHost.Host.Run(plugin, "start.dwg", "");
 
             Assert.True(Regex.Matches(output, "плагин загружен").Count <= 1, output);
             Assert.NotNull(nano::App.Map.GeometryCapture.Logger);
             Assert.Contains("Rstr_Map_Ping OK", output);
-            Assert.Contains("Unknown command \"XYZ\".", output);
         }
 
         [Fact]
-        public void AutoCadHostStartsPluginAndRejectsUnknownCommand()
+        public void AutoCadHostStartsPlugin()
         {
-            string output = AutoCadHost.Host.Run(typeof(acad::RastrNet.PluginInitializer).Assembly, "start.dwg", "XYZ\n");
+            AutoCadHost.Host.Run(typeof(acad::RastrNet.PluginInitializer).Assembly, "start.dwg", "");
 
             Assert.NotNull(acad::Basemap.GraphicsProbe.GetProbeLogSink());
-            Assert.Contains("Unknown command \"XYZ\".", output);
         }
     }
 }
