@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using App;
@@ -102,7 +101,7 @@ public partial class RastrCommands
 		}
 	}
 
-	/// <summary>World-файл .pgw растра на рамку: шаг пикселя и центр левого верхнего пикселя.</summary>
+	/// <summary>World-файлы .pgw/.wld растра на рамку: шаг пикселя и центр левого верхнего пикселя.</summary>
 	private static void WriteWorldFile(string png, double minX, double minY, double maxX, double maxY)
 	{
 		int w, h;
@@ -112,6 +111,6 @@ public partial class RastrCommands
 			h = bmp.Height;
 		}
 		double a = (maxX - minX) / w, e = (maxY - minY) / h;
-		File.WriteAllLines(Path.ChangeExtension(png, ".pgw"), new[] { a, 0, 0, -e, minX + a / 2, maxY - e / 2 }.Select(v => v.ToString("R", CultureInfo.InvariantCulture)));
+		WorldFileTools.WriteWorldFiles(png, a, 0, 0, -e, minX + a / 2, maxY - e / 2);
 	}
 }

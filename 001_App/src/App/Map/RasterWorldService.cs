@@ -421,7 +421,7 @@ namespace App.Map
         /// either. "R" with the invariant culture keeps a '.' separator and reads back to the same
         /// double.
         /// </summary>
-        private static void WriteWorldFiles(string path, double pixelSizeX, double rotationY, double rotationX, double pixelSizeY, double originX, double originY)
+        internal static void WriteWorldFiles(string path, double pixelSizeX, double rotationY, double rotationX, double pixelSizeY, double originX, double originY)
         {
             CultureInfo invariantCulture = CultureInfo.InvariantCulture;
             System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder();
