@@ -42,9 +42,9 @@ namespace RastrNetInstall
                 // loads next to the new one.
                 RemoveLegacyAutoload(res);
 
-                // One bundle serves every selected AutoCAD. Each TFM's series range is declared in
-                // PackageContents.xml.
-                if (acad.Count > 0)
+                // One bundle serves every selected AutoCAD, and is all that is installed when no target
+                // is selected. Each TFM's series range is declared in PackageContents.xml.
+                if (acad.Count > 0 || nano.Count == 0)
                     InstallAutoCADBundle(setupDir, UserBundle, res);
 
                 if (nano.Count > 0)

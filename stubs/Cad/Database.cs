@@ -184,7 +184,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
         public ObjectId DrawOrderTableId { get { if (drawOrder?.Db == null) Db.Add(drawOrder = new DrawOrderTable(this) { Write = false }, this); return drawOrder.ObjectId; } }
         internal override void RemoveChild(DBObject child) => Entities.Remove(child as Entity);
-        public IEnumerator<ObjectId> GetEnumerator() => Entities.Select(e => e.ObjectId).ToList().GetEnumerator();
+        public IEnumerator<ObjectId> GetEnumerator() => Entities.Where(e => !e.IsErased).Select(e => e.ObjectId).ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 

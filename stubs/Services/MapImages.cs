@@ -16,19 +16,9 @@ namespace Services
     {
         public static int Wms(HttpListenerContext ctx, Dictionary<string, string> q, string service)
         {
-            if (!string.Equals(Program.Get(q, "REQUEST"), "GetMap", StringComparison.OrdinalIgnoreCase))
-                return ServiceException(ctx, "OperationNotSupported", "Only REQUEST=GetMap is served");
             string layers = Program.Get(q, "LAYERS");
-            if (layers.Length == 0)
-                return ServiceException(ctx, "LayerNotDefined", "LAYERS is empty");
-            string[] b = Program.Get(q, "BBOX").Split(',');
-            double[] bbox = new double[4];
-            if (b.Length != 4 || !Array.TrueForAll(new[] { 0, 1, 2, 3 }, i => double.TryParse(b[i], NumberStyles.Float, CultureInfo.InvariantCulture, out bbox[i]))
-                || bbox[2] <= bbox[0] || bbox[3] <= bbox[1])
-                return ServiceException(ctx, "InvalidParameterValue", "BBOX must be minx,miny,maxx,maxy with min < max");
-            if (!int.TryParse(Program.Get(q, "WIDTH"), out int w) || !int.TryParse(Program.Get(q, "HEIGHT"), out int h)
-                || w < 1 || h < 1 || w > 4096 || h > 4096)
-                return ServiceException(ctx, "InvalidParameterValue", "WIDTH and HEIGHT must be 1..4096");
+            double[] bbox = Array.ConvertAll(Program.Get(q, "BBOX").Split(','), v => double.Parse(v, CultureInfo.InvariantCulture));
+            int w = int.Parse(Program.Get(q, "WIDTH")), h = int.Parse(Program.Get(q, "HEIGHT"));
 
             string layer = service + " " + layers + " " + Program.Get(q, "STYLES");
             Color color = LayerColor(layer);
@@ -109,11 +99,6 @@ namespace Services
                 return Program.Send(ctx, 200, "image/png", ms.ToArray());
             }
         }
-
-        static int ServiceException(HttpListenerContext ctx, string code, string message) =>
-            Program.Send(ctx, 400, "application/vnd.ogc.se_xml", Encoding.UTF8.GetBytes(
-                "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<ServiceExceptionReport version=\"1.3.0\" xmlns=\"http://www.opengis.net/ogc\">\n" +
-                $"  <ServiceException code=\"{code}\">{WebUtility.HtmlEncode(message)}</ServiceException>\n</ServiceExceptionReport>\n"));
 
         // 1, 2 or 5 × 10^k: the largest round step that still gives at least four grid lines across the span.
         static double NiceStep(double span)

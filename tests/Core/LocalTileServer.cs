@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 
 namespace RastrNet.Tests.Core
@@ -19,11 +18,7 @@ namespace RastrNet.Tests.Core
         public LocalTileServer(Func<Uri, Bitmap> handler)
         {
             _handler = handler;
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            Root = "http://127.0.0.1:" + port + "/";
+            Root = "http://127.0.0.1:" + RastrNet.Tests.Plugins.RasterCad.FreePort() + "/";
             _listener.Prefixes.Add(Root);
             _listener.Start();
             new Thread(Serve) { IsBackground = true }.Start();

@@ -19,7 +19,7 @@ namespace RastrNet.Tests.Core
             Assert.Equal("http://127.0.0.1:9/wms?layers=FOREST_LAYERS%3AFORESTRY&STYLES=FOREST_LAYERS%3ASELECTION"
                 + "&BBOX=-1.500000,2.000000,3.000000,4.250000&WIDTH=512&HEIGHT=256", urls[0].Url);
             Assert.StartsWith("https://pub.fgislk.gov.ru/map/geo/geoserver/wms?", urls[1].Url);
-            Assert.Contains("layers=FOREST_LAYERS%3APHOTOFIXATION_DATE_TAXATION_PIECE&", urls[1].Url);
+            Assert.Contains("layers=FOREST_LAYERS%3APHOTOFIXATION_DATE_CLEARCUT&", urls[1].Url);
         }
 
         [Fact]

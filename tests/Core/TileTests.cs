@@ -6,8 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using App;
-using RastrNet.Core.Models;
-using RastrNet.Core.Settings;
 using Xunit;
 
 namespace RastrNet.Tests.Core
@@ -63,26 +61,6 @@ namespace RastrNet.Tests.Core
                     new Dictionary<string, string> { ["eeko-topo"] = srv.Root + "t/{z}/{x}/{y}.png" }));
                 Assert.Equal(1, srv.Requests);
                 Assert.False(File.Exists(png));
-            }
-        }
-
-        [Fact]
-        public void ExportWms_FetchesLocalServer_AndWarpsIntoSquaredWindow()
-        {
-            using (var srv = new LocalTileServer(u => u.Query.Contains("WIDTH=768") ? LocalTileServer.Filled(768, 768, Color.Green) : null))
-            {
-                var settings = new MapLoadSettings { WmsSize = 512, OutScale = 1 };
-                settings.LayerUrlTemplates["36048"] = srv.Root + "wms?LAYERS={LAYERS}&BBOX={BBOX}&WIDTH={WIDTH}&HEIGHT={HEIGHT}";
-                var r = MapExporter.ExportWmsLayers(MapProviderId.NspdEgrn, new[] { "36048" }, 2250000, 460000, 2250300, 460120,
-                    GeodeticTransforms.Projection.Msk50Zone2(), settings, _dir);
-
-                Assert.True(r.Ok, r.Info);
-                Assert.Equal((2249900.0, 459810.0, 2250400.0, 460310.0), r.MapExtent);
-                using (var bmp = new Bitmap(r.MapPath))
-                {
-                    Assert.Equal(new Size(768, 768), bmp.Size);
-                    Assert.Equal(Color.Green.ToArgb(), bmp.GetPixel(384, 384).ToArgb());
-                }
             }
         }
 

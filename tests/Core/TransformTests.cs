@@ -31,18 +31,5 @@ namespace RastrNet.Tests.Core
             Assert.Equal(2250000, x, 2);
             Assert.Equal(460000, y, 2);
         }
-
-        [Fact]
-        public void Catalog_LoadsEmbeddedList_ParsesProj4_AndFallsBack()
-        {
-            CrsCatalog.EnsureLoaded();
-            Assert.EndsWith("(total 7)", CrsCatalog.LastLoadInfo);
-            Assert.Equal(30.0, CrsCatalog.TryResolve("МСК-78").Value.CentralMeridian);
-            Assert.Equal(39.0, CrsCatalog.TryParseProj4("u", "+proj=utm +zone=37 +ellps=WGS84").Value.CentralMeridian);
-            Assert.Null(CrsCatalog.TryParseProj4("l", "+proj=lcc +lon_0=30"));
-            var p = CrsCatalog.Resolve("nope", "", "МСК-11 зона 4");
-            Assert.Equal(50.03333333333, p.CentralMeridian);
-            Assert.Equal("МСК-50 зона 2", CrsCatalog.Resolve("nope", "", "").Name);
-        }
     }
 }

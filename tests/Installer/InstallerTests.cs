@@ -17,11 +17,13 @@ namespace RastrNet.Tests.Installer
     public class InstallerTests : IDisposable
     {
         const string Nano = "nanoCAD x64 23.1";
-        // Fake AutoCAD key + install through the same calls MainForm makes; prints the errors.
+        // Fake AutoCAD key + install through the same calls MainForm makes (a third argument: every box unticked); prints the errors.
         const string ChildSource = @"using System; using Microsoft.Win32; using RastrNetInstall;
 static class Child { static void Main(string[] a) {
   using (var k = Registry.LocalMachine.CreateSubKey(@""SOFTWARE\Autodesk\AutoCAD\R24.3\ACAD-7101:409"")) { k.SetValue(""ProductName"", ""AutoCAD 2024""); k.SetValue(""Location"", a[1]); }
-  Console.Write(string.Join(""\n"", InstallService.Install(a[0], CadDiscovery.FindAll()).Errors));
+  var found = CadDiscovery.FindAll();
+  if (a.Length > 2) found.ForEach(c => c.Selected = false);
+  Console.Write(string.Join(""\n"", InstallService.Install(a[0], found).Errors));
 } }";
         static readonly string Setup = typeof(InstallService).Assembly.Location;
         static readonly Lazy<string> Child = new Lazy<string>(() =>
@@ -61,7 +63,7 @@ static class Child { static void Main(string[] a) {
             }
         }
 
-        string Install(bool zips)
+        string Install(bool zips, params string[] unticked)
         {
             Directory.CreateDirectory(Path.Combine(Config, "Nanosoft", Nano));
             var acad = Directory.CreateDirectory(Path.Combine(_root, "AutoCAD 2024")).FullName;
@@ -70,7 +72,7 @@ static class Child { static void Main(string[] a) {
                 // The real packages that build.sh packs into the repository's dist/.
                 foreach (var zip in new[] { "RastrNet_AutoCAD.zip", "RastrNet_NanoCAD.zip" })
                     File.Copy(Path.Combine(Path.GetDirectoryName(Setup), "..", "..", "..", "..", "dist", zip), Path.Combine(Dist, zip));
-            return Run(Child.Value, Dist, acad).Output;
+            return Run(Child.Value, new[] { Dist, acad }.Concat(unticked).ToArray()).Output;
         }
 
         [Fact]
@@ -86,6 +88,14 @@ static class Child { static void Main(string[] a) {
             Assert.True(File.Exists(Path.Combine(Config, "RastrNet", "Map", "INSTALL.txt")));
             Assert.Contains(SetupCopy + "&quot; /uninstall", File.ReadAllText(Path.Combine(ArpKey, "values.xml")));
             Assert.True(File.Exists(SetupCopy));
+        }
+
+        [Fact]
+        public void I1_NothingTicked_InstallsTheAutoCadBundleOnly()
+        {
+            Assert.Equal("", Install(true, "unticked"));
+            Assert.True(File.Exists(Path.Combine(Bundle, "Contents", "Windows", "net48", "RastrNet_AutoCAD.dll")));
+            Assert.False(Directory.Exists(Path.Combine(Config, "RastrNet", "Map", "nanoCAD")));
         }
 
         [Fact]

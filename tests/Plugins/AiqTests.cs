@@ -2,17 +2,15 @@ extern alias nano;
 extern alias acad;
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Windows.Forms;
 using GlyphRendering;
 using Xunit;
+using static RastrNet.Tests.Plugins.RasterCad;
 using ADb = Autodesk.AutoCAD.DatabaseServices;
 using NDb = Teigha.DatabaseServices;
 
@@ -24,10 +22,9 @@ namespace RastrNet.Tests.Plugins
         sealed class Kit
         {
             public Type Commands;
-            public string Run, Draw;
+            public string Draw;
             public Action<string> Open;
-            public Action<string, double, double, double, double> Insert;
-            public Func<object> Editor, Db;
+            public Func<object> Db;
             public Func<List<(bool Closed, string Xy)>> Polylines;
         }
 
@@ -35,10 +32,8 @@ namespace RastrNet.Tests.Plugins
         {
             ["nano"] = new Kit
             {
-                Commands = typeof(nano::App.Map.MapCommands), Run = "RunAiq", Draw = "DrawWkt",
+                Commands = typeof(nano::App.Map.MapCommands), Draw = "DrawWkt",
                 Open = dwg => NanoCadHost.Host.Run(typeof(nano::App.Map.MapCommands).Assembly, dwg, ""),
-                Insert = (png, x1, y1, x2, y2) => nano::App.Map.RasterInserter.InsertRaster(png, x1, y1, x2, y2),
-                Editor = () => HostMgd.ApplicationServices.Application.DocumentManager.MdiActiveDocument.Editor,
                 Db = () => HostMgd.ApplicationServices.Application.DocumentManager.MdiActiveDocument.Database,
                 Polylines = () =>
                 {
@@ -51,10 +46,8 @@ namespace RastrNet.Tests.Plugins
             },
             ["acad"] = new Kit
             {
-                Commands = typeof(acad::Basemap.RastrCommands), Run = "AIQ_Run", Draw = "AIQ_DrawWkt",
+                Commands = typeof(acad::Basemap.RastrCommands), Draw = "AIQ_DrawWkt",
                 Open = dwg => AutoCadHost.Host.Run(typeof(acad::Basemap.RastrCommands).Assembly, dwg, ""),
-                Insert = (png, x1, y1, x2, y2) => acad::Basemap.RasterInserter.InsertRaster(png, x1, y1, x2, y2),
-                Editor = () => Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Editor,
                 Db = () => Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Database,
                 Polylines = () =>
                 {
@@ -67,27 +60,44 @@ namespace RastrNet.Tests.Plugins
             },
         };
 
+        static bool IsChat(Form f, string status) => f.GetType().Name == "FrmAiqChat" && Get<Label>(f, "_lblStatus").Text.StartsWith(status);
+
         [Theory, InlineData("nano"), InlineData("acad")]
         public void Aiq_DrawsServicePolygonOverRastersDarkArea_RefusedKeyDrawsNothing(string host)
         {
             Kit k = Kits[host];
+            var cad = RasterCad.Get(host);
             string dir = Path.Combine(Path.GetTempPath(), "aiq_" + Guid.NewGuid().ToString("N").Substring(0, 8));
-            Directory.CreateDirectory(dir);
-            k.Open(Path.Combine(dir, "plan.dwg"));
-            string png = Path.Combine(dir, "nspd.png");
+            // 100×100 px at 2 units over 1000..1200 × 2000..2200, dark at pixels x 20..69, y 30..79.
+            string png = RasterCad.Png(dir, "nspd.png", 100, 100, 2, 0, 0, -2, 1001, 2199);
             using (var b = new Bitmap(100, 100))
             {
                 using (Graphics g = Graphics.FromImage(b)) { g.Clear(Color.White); g.FillRectangle(Brushes.DarkRed, 20, 30, 50, 50); }
                 b.Save(png, ImageFormat.Png);
             }
-            k.Insert(png, 1000, 2000, 1200, 2200);
+            const string session = "Rstr_Load_Wrd\nRstr_Aiq\n1000,2000\n1200,2200\n";
+            string status = null, output = null;
+            Size image = default;
+            using (cad.OpenGate())
+            {
+                string settings = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "RastrNet", "aiq-settings.json");
+                Directory.CreateDirectory(Path.GetDirectoryName(settings));
+                File.WriteAllText(settings, System.Text.Json.JsonSerializer.Serialize(new DataSource { Endpoint = Services() + "/v1", ApiKey = "sk-wrong-key", ModelName = "qwen-vl-max" }));
+                using (RasterCad.Dialogs(png))
+                    Play(() => cad.Run(Path.Combine(dir, "plan.dwg"), session),
+                        (f => IsChat(f, "Ошибка"), f => { status = Get<Label>(f, "_lblStatus").Text; f.Close(); }));
+                Assert.StartsWith("Ошибка: HTTP 401", status);
+                Assert.Empty(k.Polylines());
 
-            var refused = Chat(() => Call(k.Commands, k.Run, k.Editor(), 1000.0, 2000.0, 1200.0, 2200.0, Settings("sk-wrong-key")));
-            Assert.StartsWith("Ошибка: HTTP 401", refused.Status);
-            Assert.Empty(k.Polylines());
+                File.WriteAllText(settings, System.Text.Json.JsonSerializer.Serialize(new DataSource { Endpoint = Services() + "/v1", ApiKey = "sk-test", ModelName = "qwen-vl-max" }));
+                using (RasterCad.Dialogs(png))
+                    Play(() => output = cad.Run(Path.Combine(dir, "plan.dwg"), session),
+                        (f => IsChat(f, "Чат:"), f => { image = Get<PictureBox>(f, "_picRaster").Image.Size; Get<Button>(f, "_btnSend").PerformClick(); }),
+                        (IsMessageBox, f => f.DialogResult = DialogResult.Yes));
+            }
 
-            var done = Chat(() => Call(k.Commands, k.Run, k.Editor(), 1000.0, 2000.0, 1200.0, 2200.0, Settings("sk-test")));
-            Assert.Equal(new Size(100, 100), done.Image);
+            Assert.Contains("✅ AI: нарисовано полилиний: 1", output);
+            Assert.Equal(new Size(100, 100), image);
             var (closed, xy) = Assert.Single(k.Polylines());
             Assert.True(closed);
             double[] v = xy.Split(' ', ',').Select(double.Parse).ToArray();
@@ -118,64 +128,11 @@ namespace RastrNet.Tests.Plugins
             public int GetHashCode(double d) => 0;
         }
 
-        /// <summary>
-        /// Runs the start while a timer plays FrmAiqChat: once the chat is open, Send; the reply's question gets Yes;
-        /// an error in the status (or 30 s) closes the form. Send is posted, not run inside the tick: a reply that comes at once
-        /// opens its message box from the click, and the timer does not tick again until its tick handler returns.
-        /// Returns the last status and the size of the picture shown.
-        /// </summary>
-        static (string Status, Size Image) Chat(Action run)
-        {
-            string status = null;
-            Size image = default;
-            bool sent = false;
-            var clock = Stopwatch.StartNew();
-            using (var timer = new System.Windows.Forms.Timer { Interval = 50 })
-            {
-                timer.Tick += (s, e) =>
-                {
-                    Form f = Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Visible);
-                    if (f?.GetType().Name == "MessageBoxForm") { f.DialogResult = DialogResult.Yes; return; }
-                    if (f?.GetType().Name != "FrmAiqChat") return;
-                    status = Get<Label>(f, "_lblStatus").Text;
-                    image = Get<PictureBox>(f, "_picRaster").Image?.Size ?? default;
-                    if (status.StartsWith("Ошибка") || clock.Elapsed > TimeSpan.FromSeconds(30)) f.Close();
-                    else if (status.StartsWith("Чат:") && !sent) { sent = true; f.BeginInvoke((Action)Get<Button>(f, "_btnSend").PerformClick); }
-                };
-                timer.Start();
-                run();
-            }
-            return (status, image);
-        }
-
-        static T Get<T>(object o, string field) => (T)o.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
-
         static object Call(Type t, string name, params object[] args)
         {
             MethodInfo m = t.GetMethods(BindingFlags.Static | BindingFlags.NonPublic).Single(x => x.Name == name && x.GetParameters().Length == args.Length);
             try { return m.Invoke(null, args); }
             catch (TargetInvocationException e) { throw e.InnerException; }
-        }
-
-        static DataSource Settings(string key) => new DataSource { Endpoint = Services(), ApiKey = key, ModelName = "qwen-vl-max" };
-
-        static string endpoint;
-
-        /// <summary>The AI service stand-in (stubs/Services, key sk-test) as a child process on a free port, once per run.</summary>
-        static string Services()
-        {
-            if (endpoint != null) return endpoint;
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            string exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/Services/bin/Debug/net48/services.exe"));
-            var p = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" {port} sk-test") { UseShellExecute = false, RedirectStandardOutput = true });
-            EventHandler stop = (s, e) => { try { p.Kill(); } catch { } };
-            AppDomain.CurrentDomain.ProcessExit += stop;
-            AppDomain.CurrentDomain.DomainUnload += stop;
-            p.StandardOutput.ReadLine();
-            return endpoint = $"http://127.0.0.1:{port}/v1";
         }
     }
 }

@@ -1,29 +1,34 @@
-extern alias nano;
-extern alias acad;
-using System.Text.RegularExpressions;
+using System.Diagnostics;
+using System.IO;
 using Xunit;
 
 namespace RastrNet.Tests.Plugins
 {
+    /// <summary>P1: the README's start of each plugin, a host of its own: what this run's start does shows in its output.</summary>
     public class HostStartTests
     {
-        [Fact]
-        public void NanoCadHostStartsPluginOnce()
+        static string Start(string host, string plugin, string input)
         {
-            var plugin = typeof(nano::App.Map.PluginApplication).Assembly;
-            string output = NanoCadHost.Host.Run(plugin, "start.dwg", "Rstr_Map_Ping\n") + NanoCadHost.Host.Run(plugin, "start.dwg", "");
-
-            Assert.True(Regex.Matches(output, "плагин загружен").Count <= 1, output);
-            Assert.NotNull(nano::App.Map.GeometryCapture.Logger);
-            Assert.Contains("Rstr_Map_Ping OK", output);
+            string root = RasterCad.Root;
+            var p = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(root, "stubs/Cad/bin/Debug/net48", host)}\" \"{Path.Combine(root, plugin)}\" start.dwg")
+                { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true });
+            p.StandardInput.Write(input);
+            p.StandardInput.Close();
+            string output = p.StandardOutput.ReadToEnd();
+            p.WaitForExit();
+            return output;
         }
 
-        [Fact]
-        public void AutoCadHostStartsPlugin()
+        [Theory]
+        [InlineData("nanocad-host.exe", "001_App/bin/Debug/net48", "RastrNet_NanoCAD.dll", "False", "Rstr_Map_Ping\n", "✅ Rstr: плагин загружен | Host=nanoCAD\n\nCommand: Rstr_Map_Ping\n✅ Rstr_Map_Ping OK")]
+        [InlineData("autocad-host.exe", "004_Basemap/bin/Debug/net48", "RastrNet_AutoCAD.dll", "True", "", "")]
+        public void Start_RunsOnceBeforeTheFirstCommand_NativeSearchAndHostFlag(string host, string bin, string plugin, string isAutoCad, string input, string says)
         {
-            AutoCadHost.Host.Run(typeof(acad::RastrNet.PluginInitializer).Assembly, "start.dwg", "");
+            string output = Start(host, Path.Combine(bin, plugin), input + "Rstr_Native_Diag\n");
 
-            Assert.NotNull(acad::Basemap.GraphicsProbe.GetProbeLogSink());
+            Assert.StartsWith("\n" + says, output);
+            Assert.Contains("Искали в: " + Path.Combine(RasterCad.Root, bin), output);
+            Assert.Contains("IsAutoCAD: " + isAutoCad, output);
         }
     }
 }

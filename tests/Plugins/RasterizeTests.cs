@@ -60,9 +60,11 @@ namespace RastrNet.Tests.Plugins
             var cad = RasterCad.Get(flavour);
             string dwg = Path.Combine(dir, "plan.dwg"), output;
             decimal reread = 0;
+            object width = null;
             using (cad.OpenGate())
             using (Forms(f =>
                 {
+                    width = Get<DataGridView>(f, "_gridLayers").Rows[0].Cells[3].Value;
                     Get<CheckBox>(f, "_chkTransparent").Checked = false;
                     Get<NumericUpDown>(f, "_numPixelM").Value = 0.5m;
                     Get<Button>(f, "_btnOk").PerformClick();
@@ -95,6 +97,7 @@ namespace RastrNet.Tests.Plugins
             Assert.All(imgs, i => Assert.Equal(new[] { 0.0, 0, 100, 100 }, new[] { i.X0, i.Y0, i.X1, i.Y1 }.Select(v => Math.Round(v, 9))));
             Assert.Equal(imgs.Select(i => i.Id), cad.GroupIds("RSTR_RSTZ"));
             Assert.Equal(0.5m, reread);
+            Assert.Equal("0.3", width);
             Assert.Contains("В окне нет объектов для растеризации.", output);
         }
 

@@ -50,7 +50,7 @@ public partial class RastrCommands
 			RasterizeSettings s = LoadRasterizeSettings(doc.Database);
 			var req = new RasterizeRequest { Rasters = WindowRasters(doc.Database, x0, y0, x1, y1) };
 			foreach (var g in prims.GroupBy(p => p.Group))
-				req.Layers.Add(new LayerStyle { Name = g.Key, Color = g.First().Priority, WidthMm = g.First().Scale / 4.0 });
+				req.Layers.Add(new LayerStyle { Name = g.Key, Color = g.First().Priority, WidthMm = Math.Round(g.First().Scale / 4.0, 2) });
 			req.Run = frm => ExportRasterize(doc, s, req, prims, x0, y0, x1, y1, frm);
 			using var dlg = new FrmRasterizeStyles(s, req);
 			Autodesk.AutoCAD.ApplicationServices.Application.ShowModalDialog(dlg);

@@ -1,3 +1,5 @@
+// Stand-in for the loader of the product's native library RastrNetC64.dll, which is not available: Initialize
+// only looks for the file beside the plugin and logs what it found; nothing is loaded.
 using System;
 using System.Collections.Generic;
 using System.IO;
