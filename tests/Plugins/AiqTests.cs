@@ -23,7 +23,6 @@ namespace RastrNet.Tests.Plugins
         {
             public Type Commands;
             public string Draw;
-            public Action<string> Open;
             public Func<object> Db;
             public Func<List<(bool Closed, string Xy)>> Polylines;
         }
@@ -33,7 +32,6 @@ namespace RastrNet.Tests.Plugins
             ["nano"] = new Kit
             {
                 Commands = typeof(nano::App.Map.MapCommands), Draw = "DrawWkt",
-                Open = dwg => NanoCadHost.Host.Run(typeof(nano::App.Map.MapCommands).Assembly, dwg, ""),
                 Db = () => HostMgd.ApplicationServices.Application.DocumentManager.MdiActiveDocument.Database,
                 Polylines = () =>
                 {
@@ -47,7 +45,6 @@ namespace RastrNet.Tests.Plugins
             ["acad"] = new Kit
             {
                 Commands = typeof(acad::Basemap.RastrCommands), Draw = "AIQ_DrawWkt",
-                Open = dwg => AutoCadHost.Host.Run(typeof(acad::Basemap.RastrCommands).Assembly, dwg, ""),
                 Db = () => Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Database,
                 Polylines = () =>
                 {
@@ -82,14 +79,15 @@ namespace RastrNet.Tests.Plugins
             {
                 string settings = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "RastrNet", "aiq-settings.json");
                 Directory.CreateDirectory(Path.GetDirectoryName(settings));
-                File.WriteAllText(settings, System.Text.Json.JsonSerializer.Serialize(new DataSource { Endpoint = Services() + "/v1", ApiKey = "sk-wrong-key", ModelName = "qwen-vl-max" }));
+                void Key(string key) => File.WriteAllText(settings, System.Text.Json.JsonSerializer.Serialize(new DataSource { Endpoint = Services() + "/v1", ApiKey = key, ModelName = "qwen-vl-max" }));
+                Key("sk-wrong-key");
                 using (RasterCad.Dialogs(png))
                     Play(() => cad.Run(Path.Combine(dir, "plan.dwg"), session),
                         (f => IsChat(f, "Ошибка"), f => { status = Get<Label>(f, "_lblStatus").Text; f.Close(); }));
                 Assert.StartsWith("Ошибка: HTTP 401", status);
                 Assert.Empty(k.Polylines());
 
-                File.WriteAllText(settings, System.Text.Json.JsonSerializer.Serialize(new DataSource { Endpoint = Services() + "/v1", ApiKey = "sk-test", ModelName = "qwen-vl-max" }));
+                Key("sk-test");
                 using (RasterCad.Dialogs(png))
                     Play(() => output = cad.Run(Path.Combine(dir, "plan.dwg"), session),
                         (f => IsChat(f, "Чат:"), f => { image = Get<PictureBox>(f, "_picRaster").Image.Size; Get<Button>(f, "_btnSend").PerformClick(); }),
@@ -110,7 +108,7 @@ namespace RastrNet.Tests.Plugins
         public void DrawWkt_PolygonWithHole_KeepsBothRings_MappedThroughGeotransform(string host)
         {
             Kit k = Kits[host];
-            k.Open(Path.Combine(Path.GetTempPath(), "aiq_wkt.dwg"));
+            RasterCad.Get(host).Run(Path.Combine(Path.GetTempPath(), "aiq_wkt.dwg"), "");
             int n = (int)Call(k.Commands, k.Draw, k.Db(), "Контур (WKT, пиксели):\nPOLYGON((0 0, 10 0, 10 10, 0 10, 0 0), (2 2, 4 2, 4 4, 2 2))",
                 new double[] { 500, 2, 0, 900, 0, -2 });
             Assert.Equal(2, n);

@@ -1,12 +1,11 @@
 extern alias nano;
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
+using static RastrNet.Tests.Plugins.RasterCad;
 using N = nano::App.Map;
 
 namespace RastrNet.Tests.Plugins
@@ -18,27 +17,7 @@ namespace RastrNet.Tests.Plugins
         public RasterizeTests() => Directory.CreateDirectory(dir);
         public void Dispose() { try { Directory.Delete(dir, true); } catch { } }
 
-        static T Get<T>(Form f, string field) => (T)f.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(f);
-
-        /// <summary>Plays each rasterize form, in order, when it shows.</summary>
-        static IDisposable Forms(params Action<Form>[] plays)
-        {
-            var queue = new Queue<Action<Form>>(plays);
-            var seen = new HashSet<Form>();
-            EventHandler idle = (s, e) =>
-            {
-                var f = Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Visible && x.GetType().Name == "FrmRasterizeStyles");
-                if (f != null && seen.Add(f) && queue.Count > 0) queue.Dequeue()(f);
-            };
-            Application.Idle += idle;
-            return new Undo(() => Application.Idle -= idle);
-        }
-
-        sealed class Undo : IDisposable
-        {
-            readonly Action a; public Undo(Action a) { this.a = a; }
-            public void Dispose() => a();
-        }
+        static bool IsStyles(Form f) => f.GetType().Name == "FrmRasterizeStyles";
 
         /// <summary>Count and bounding box [col0, row0, col1, row1] of the dark opaque pixels in a region.</summary>
         static (int n, int[] box) Ink(Bitmap b, int c0 = 0, int r0 = 0, int c1 = int.MaxValue, int r1 = int.MaxValue)
@@ -58,25 +37,27 @@ namespace RastrNet.Tests.Plugins
         public void Rstz_RendersWindowToPngWithWorld_InsertsIntoRstz_RereadsOptions(string flavour)
         {
             var cad = RasterCad.Get(flavour);
-            string dwg = Path.Combine(dir, "plan.dwg"), output;
+            string dwg = Path.Combine(dir, "plan.dwg"), output = null;
             decimal reread = 0;
             object width = null;
+            Form first = null;
             using (cad.OpenGate())
-            using (Forms(f =>
-                {
-                    width = Get<DataGridView>(f, "_gridLayers").Rows[0].Cells[3].Value;
-                    Get<CheckBox>(f, "_chkTransparent").Checked = false;
-                    Get<NumericUpDown>(f, "_numPixelM").Value = 0.5m;
-                    Get<Button>(f, "_btnOk").PerformClick();
-                },
-                f =>
-                {
-                    reread = Get<NumericUpDown>(f, "_numPixelM").Value;
-                    Get<CheckBox>(f, "_chkCaptureScreen").Checked = false;
-                    Get<Button>(f, "_btnOk").PerformClick();
-                }))
-                output = cad.Run(dwg, "LINE\n10,10\n90,10\n\nPLINE\n20,20\n80,20\n80,40\n20,40\nC\nTEXT\n30,60\n8\nEEE\n"
-                    + "Rstr_Rstz\n0,0\n100,100\nRstr_Rstz\n0,0\n100,100\nRstr_Rstz\n200,200\n300,300\n");
+                Play(() => output = cad.Run(dwg, "LINE\n10,10\n90,10\n\nPLINE\n20,20\n80,20\n80,40\n20,40\nC\nTEXT\n30,60\n8\nEEE\n"
+                    + "Rstr_Rstz\n0,0\n100,100\nRstr_Rstz\n0,0\n100,100\nRstr_Rstz\n200,200\n300,300\n"),
+                    (IsStyles, f =>
+                    {
+                        first = f;
+                        width = Get<DataGridView>(f, "_gridLayers").Rows[0].Cells[3].Value;
+                        Get<CheckBox>(f, "_chkTransparent").Checked = false;
+                        Get<NumericUpDown>(f, "_numPixelM").Value = 0.5m;
+                        Get<Button>(f, "_btnOk").PerformClick();
+                    }),
+                    (f => IsStyles(f) && f != first, f =>
+                    {
+                        reread = Get<NumericUpDown>(f, "_numPixelM").Value;
+                        Get<CheckBox>(f, "_chkCaptureScreen").Checked = false;
+                        Get<Button>(f, "_btnOk").PerformClick();
+                    }));
 
             var pngs = Directory.GetFiles(Path.Combine(dir, "plan_raster"), "rstz_*.png").OrderBy(f => f).ToArray();
             Assert.Equal(2, pngs.Length);
