@@ -164,8 +164,9 @@ namespace RastrNetInstall
                     if (src == null) { res.Log.Add("AutoCAD: пропуск " + fw + " (нет в пакете)"); continue; }
                     string dst = Path.Combine(contents, fw);
                     CopyDir(src, dst);
-                    PurgeJunk(dst);
+                    // The native DLL is put in place before PurgeJunk drops the root copy.
                     EnsureNative(dst, "x64");
+                    PurgeJunk(dst);
                     EnsureTrust(dst, setupDir);
                     var cuix = Path.Combine(dst, "rastr_net.cuix");
                     if (!File.Exists(cuix))
@@ -251,10 +252,10 @@ namespace RastrNetInstall
                     string dst = Path.Combine(nanoRoot, SafeName(inst.ProductName), inst.Framework);
                     TryDeleteDir(dst);
                     CopyDir(src, dst);
-                    PurgeJunk(dst);
                     // nanoCAD expects the native DLL under x64_1, while AutoCAD expects it under
-                    // x64.
+                    // x64. It is put there before PurgeJunk drops the root copy.
                     EnsureNative(dst, "x64_1");
+                    PurgeJunk(dst);
                     EnsureTrust(dst, setupDir);
 
                     string dll = Path.Combine(dst, "RastrNet_NanoCAD.dll");

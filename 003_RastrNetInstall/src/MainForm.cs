@@ -198,7 +198,7 @@ namespace RastrNetInstall
             // /purge-license does.
             var r = InstallService.Uninstall(false);
             _log.Text = string.Join("\r\n", r.Log.Concat(r.Errors));
-            _status.Text = "Удаление выполнено.";
+            _status.Text = r.Ok ? "Удаление выполнено." : "Есть ошибки — см. журнал.";
         }
     }
 }

@@ -150,6 +150,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public CoordinateSystem3d Orientation { get; set; }
         public bool ShowImage { get; set; } = true;
         public bool ImageTransparency { get; set; }
+        public bool IsClipped { get; set; }
         public string Path => (ImageDefId.Obj as RasterImageDef)?.SourceFileName ?? "";
         internal override IEnumerable<Point3d> Points()
         {

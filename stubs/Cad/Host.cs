@@ -123,6 +123,19 @@ namespace AutoCadHost
                 var s = Ed.GetString("\nEnter text: ");
                 if (s.Status == PromptStatus.OK && s.StringResult.Length > 0) Append(new DBText { Position = p.Value, Height = h.Value, TextString = s.StringResult });
             },
+            ["ROTATE"] = () =>
+            {
+                // Only what the tries need: turns the last raster image drawn (the "Last" selection) about a base point.
+                var img = Db.ModelSpace.Entities.OfType<RasterImage>().LastOrDefault(e => !e.IsErased);
+                var b = Ed.GetPoint("\nSpecify base point: ");
+                if (b.Status != PromptStatus.OK) return;
+                var a = Ed.GetDouble(new PromptDoubleOptions("\nSpecify rotation angle: "));
+                if (a.Status != PromptStatus.OK || img == null) return;
+                double r = a.Value * Math.PI / 180, c = Math.Cos(r), s = Math.Sin(r);
+                Vector3d Turn(Vector3d v) => new Vector3d(v.X * c - v.Y * s, v.X * s + v.Y * c, v.Z);
+                var o = img.Orientation;
+                img.Orientation = new CoordinateSystem3d(b.Value + Turn(o.Origin - b.Value), Turn(o.Xaxis), Turn(o.Yaxis));
+            },
             ["GROUP"] = () =>
             {
                 var s = Ed.GetString("\nEnter a group name: ");

@@ -19,7 +19,7 @@ namespace RastrNet.Tests.Core
             Assert.Equal("http://127.0.0.1:9/wms?layers=FOREST_LAYERS%3AFORESTRY&STYLES=FOREST_LAYERS%3ASELECTION"
                 + "&BBOX=-1.500000,2.000000,3.000000,4.250000&WIDTH=512&HEIGHT=256", urls[0].Url);
             Assert.StartsWith("https://pub.fgislk.gov.ru/map/geo/geoserver/wms?", urls[1].Url);
-            Assert.Contains("layers=FOREST_LAYERS%3APHOTOFIXATION_DATE_CLEARCUT&", urls[1].Url);
+            Assert.Contains("layers=FOREST_LAYERS%3APHOTOFIXATION_DATE_TAXATION_PIECE&", urls[1].Url);
         }
 
         [Fact]
@@ -43,6 +43,11 @@ namespace RastrNet.Tests.Core
             Assert.Equal(1, clamped.OutScale);
             Assert.NotNull(clamped.LayerUrlTemplates);
             Assert.Equal(1024, MapLoadSettings.FromJson("{broken").WmsSize);
+
+            var w = new MapLoadSettings();
+            w.SetLastWindow(600, 200, 100, 1000);
+            Assert.True(w.TryGetLastWindow(out double x0, out double y0, out double x1, out double y1));
+            Assert.Equal((100.0, 200.0, 600.0, 1000.0), (x0, y0, x1, y1));
         }
     }
 }

@@ -65,6 +65,20 @@ namespace RastrNet.Tests.Core
         }
 
         [Fact]
+        public void WmsExport_EverySubTileMissing_LoadsNoLayer()
+        {
+            using (var srv = new LocalTileServer(u => null))
+            {
+                var s = new RastrNet.Core.Settings.MapLoadSettings { WmsSize = 512, WmsZoomExtra = 1, OutScale = 1 };
+                s.LayerUrlTemplates["36048"] = srv.Root + "wms?LAYERS={LAYERS}&WIDTH={WIDTH}&HEIGHT={HEIGHT}&BBOX={BBOX}";
+                var r = MapExporter.ExportWmsLayers(RastrNet.Core.Models.MapProviderId.NspdEgrn, new[] { "36048" },
+                    2250000, 460000, 2250300, 460120, GeodeticTransforms.Projection.Msk50Zone2(), s, _dir);
+                Assert.Equal(4, srv.Requests);
+                Assert.Equal((false, "Не удалось загрузить ни один слой."), (r.Ok, r.Info));
+            }
+        }
+
+        [Fact]
         public void PngMerger_StacksFramesInOrderAtLargestSize()
         {
             var top = LocalTileServer.Filled(4, 4, Color.Transparent);

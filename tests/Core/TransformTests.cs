@@ -21,6 +21,14 @@ namespace RastrNet.Tests.Core
         }
 
         [Fact]
+        public void Proj4Gsk2011_TakesTheGsk2011Ellipsoid()
+        {
+            var e = CrsCatalog.Resolve("", "+proj=tmerc +lat_0=0 +lon_0=39 +k=1 +x_0=500000 +y_0=0 +ellps=GSK2011 +units=m", "ГСК-2011 / 39").Ellipsoid;
+            Assert.Equal(6378136.5, e.SemiMajorAxis);
+            Assert.Equal(298.2564151, 1 / e.Flattening, 6);
+        }
+
+        [Fact]
         public void LocalGridCentre_RoundTripsAndLandsNearMoscow()
         {
             var cs = GeodeticTransforms.Projection.Msk50Zone2();

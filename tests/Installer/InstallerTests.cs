@@ -2,6 +2,7 @@ using System;
 using System.CodeDom.Compiler;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Windows.Forms;
 using Microsoft.CSharp;
@@ -71,7 +72,11 @@ static class Child { static void Main(string[] a) {
             if (zips)
                 // The real packages that build.sh packs into the repository's dist/.
                 foreach (var zip in new[] { "RastrNet_AutoCAD.zip", "RastrNet_NanoCAD.zip" })
+                {
                     File.Copy(Path.Combine(Path.GetDirectoryName(Setup), "..", "..", "..", "..", "dist", zip), Path.Combine(Dist, zip));
+                    // A package whose native library sits at the framework root only.
+                    using (var z = ZipFile.Open(Path.Combine(Dist, zip), ZipArchiveMode.Update)) z.CreateEntry("net48/RastrNetC64.dll");
+                }
             return Run(Child.Value, new[] { Dist, acad }.Concat(unticked).ToArray()).Output;
         }
 
@@ -81,8 +86,10 @@ static class Child { static void Main(string[] a) {
             Assert.Equal("", Install(true));
             Assert.Contains("net48/rastr_net.cuix", File.ReadAllText(Path.Combine(Bundle, "PackageContents.xml")));
             Assert.True(File.Exists(Path.Combine(Bundle, "Contents", "Windows", "net48", "RastrNet_AutoCAD.dll")));
+            Assert.True(File.Exists(Path.Combine(Bundle, "Contents", "Windows", "net48", "x64", "RastrNetC64.dll")));
             var dll = Path.Combine(Config, "RastrNet", "Map", "nanoCAD", Nano, "net48", "RastrNet_NanoCAD.dll");
             Assert.True(File.Exists(dll));
+            Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(dll), "x64_1", "RastrNetC64.dll")));
             Assert.Contains(dll, File.ReadAllText(Path.Combine(NanoCfg, "nApp.ini")));
             Assert.Contains("#include \"Rastr_Net.cfg\"", File.ReadAllText(Path.Combine(NanoCfg, "userdata.cfg")));
             Assert.True(File.Exists(Path.Combine(Config, "RastrNet", "Map", "INSTALL.txt")));

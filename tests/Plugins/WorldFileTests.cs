@@ -72,6 +72,21 @@ namespace RastrNet.Tests.Plugins
         }
 
         [Theory, InlineData("nano"), InlineData("acad")]
+        public void SaveWrd_RotatedRaster_WritesItsRotation(string flavour)
+        {
+            var cad = RasterCad.Get(flavour);
+            // 20×16 px at 50 → frame 1000..2000 × 2000..2800, turned 30° in the host about its lower-left corner.
+            string src = RasterCad.Png(Path.Combine(dir, "src"), "plan_nspd_1.png", 20, 16, 50, 0, 0, -50, 1025, 2775);
+            using (cad.OpenGate())
+            using (RasterCad.Dialogs(Pick(src)))
+                cad.Run(Dwg, "Rstr_Load_Wrd\nROTATE\n1000,2000\n30\nRstr_Save_Wrd\nAll\n");
+
+            double c = 50 * Math.Cos(Math.PI / 6);
+            Assert.Equal(new[] { c, 25, 25, -c, 1000 + 0.5 * c - 15.5 * 25, 2000 + 0.5 * 25 + 15.5 * c }.Select(v => Math.Round(v, 6)),
+                Numbers(Path.Combine(dir, "plan_raster", "plan_nspd_1.pgw")).Select(v => Math.Round(v, 6)));
+        }
+
+        [Theory, InlineData("nano"), InlineData("acad")]
         public void FrameSv_TogglesImageFrameBetweenZeroAndSavedValue(string flavour)
         {
             var cad = RasterCad.Get(flavour);

@@ -31,7 +31,10 @@ namespace App
             aes.Mode = CipherMode.ECB;
             aes.Padding = PaddingMode.PKCS7;
             string keyText = key.Substring(0, Math.Min(16, key.Length));
-            aes.Key = Encoding.UTF8.GetBytes(keyText);
+            byte[] keyBytes = Encoding.UTF8.GetBytes(keyText);
+            // A key of no AES size (fewer than 16 bytes, or multibyte characters) is cut or zero-padded to 16 bytes.
+            if (keyBytes.Length != 16 && keyBytes.Length != 24 && keyBytes.Length != 32) Array.Resize(ref keyBytes, 16);
+            aes.Key = keyBytes;
             try { Logger.Write(string.Format("[Simple3Des] KeySize={0} Block={1} Mode={2} keyChars={3}", aes.KeySize, aes.BlockSize, aes.Mode, keyText.Length)); } catch { }
         }
 

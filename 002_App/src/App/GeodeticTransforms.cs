@@ -24,9 +24,13 @@ namespace App
         public const double WgsFlattening = 0.0033528106647474805;
         public const double WgsEccentricitySquared = 0.0066943799901413165;
 
-        public const double SemiMajorAxisWgs72 = 6378136.0;
-        public const double FlatteningWgs72 = 0.0033528037351842955;
-        public const double EccentricitySquaredWgs72 = 0.006694366177481925;
+        public const double SemiMajorAxisWgs72 = 6378135.0;
+        public const double FlatteningWgs72 = 0.003352779454167505;
+        public const double EccentricitySquaredWgs72 = 0.006694317778266722;
+
+        public const double SemiMajorAxisGsk2011 = 6378136.5;
+        public const double FlatteningGsk2011 = 0.003352819752979053;
+        public const double EccentricitySquaredGsk2011 = 0.0066943981056621395;
 
         /// <summary>
         /// π × 6378137: half the width of the Web Mercator square in metres.
@@ -414,7 +418,15 @@ namespace App
                 SemiMajorAxis = SemiMajorAxisWgs72,
                 Flattening = FlatteningWgs72,
                 EccentricitySquared = EccentricitySquaredWgs72,
-                SemiMinorAxis = 6356751.361795686
+                SemiMinorAxis = 6356750.520016094
+            };
+
+            public static Ellipsoid Gsk2011() => new Ellipsoid
+            {
+                SemiMajorAxis = SemiMajorAxisGsk2011,
+                Flattening = FlatteningGsk2011,
+                EccentricitySquared = EccentricitySquaredGsk2011,
+                SemiMinorAxis = 6356751.757955603
             };
         }
 

@@ -234,10 +234,10 @@ namespace App
                     }
                     else
                     {
-                        int tileWidth = size, tileHeight = size;
+                        int tileWidth = size, tileHeight = size, drawn = 0;
                         int w = tileWidth * grid, h = tileHeight * grid;
                         // The canvas starts transparent, so missing or rejected sub-tiles stay as
-                        // holes instead of failing the layer.
+                        // holes instead of failing the layer; with none drawn the layer has no frame.
                         using (var big = new Bitmap(w, h, PixelFormat.Format32bppArgb))
                         {
                             using (var bg = Graphics.FromImage(big))
@@ -293,11 +293,13 @@ namespace App
                                             // lands at y = 3·size.
                                             int y = (grid - 1 - row) * tileHeight;
                                             bg.DrawImage(img, x, y, tileWidth, tileHeight);
+                                            drawn++;
                                         }
                                     }
                                 }
                             }
 
+                            if (drawn > 0)
                             using (var ms = new MemoryStream())
                             {
                                 big.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
@@ -464,11 +466,14 @@ namespace App
                 bool ellipsoidal = source.Crs == "EPSG:3395";
                 // The warp uses the bounds returned by BuildFromProvider, not the requested box,
                 // so the image and its georeference stay consistent.
-                BitmapTools.WarpImage(p, outMap,
-                    (minLon, minLat, maxLon, maxLat),
-                    (minX, minY, maxX, maxY),
-                    local, outScale, ellipsoidal, ReportTransformProgress);
-                try { File.Delete(p); } catch { }
+                try
+                {
+                    BitmapTools.WarpImage(p, outMap,
+                        (minLon, minLat, maxLon, maxLat),
+                        (minX, minY, maxX, maxY),
+                        local, outScale, ellipsoidal, ReportTransformProgress);
+                }
+                finally { try { File.Delete(p); } catch { } }
 
                 try { ImageCleaner.CrispEdgesFile(outMap, 36, true); } catch (Exception ex) { log?.Invoke("  CrispEdges: " + ex.Message); }
 

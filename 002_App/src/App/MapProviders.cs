@@ -118,7 +118,7 @@ namespace App {
             new MapLayerInfo { Id = "QUARTER_FIRE_DANGER", Title = "Классы природной пожарной опасности лесов", WmsLayers = "FOREST_LAYERS:QUARTER_FIRE_DANGER", Styles = "FOREST_LAYERS:SELECTION" },
             new MapLayerInfo { Id = "TAXATION_PIECE_PVS", Title = "Преобладающие породы и группы возраста", WmsLayers = "FOREST_LAYERS:TAXATION_PIECE_PVS", Styles = "FOREST_LAYERS:SELECTION" },
             new MapLayerInfo { Id = "TAXATION_PIECE_BONITET", Title = "Классы бонитета", WmsLayers = "FOREST_LAYERS:TAXATION_PIECE_BONITET", Styles = "FOREST_LAYERS:SELECTION" },
-            new MapLayerInfo { Id = "PHOTOFIXATION_DATE_TAXATION_PIECE", Title = "Материалы фотофиксации лесотаксационного выдела", WmsLayers = "FOREST_LAYERS:PHOTOFIXATION_DATE_CLEARCUT", Styles = "FOREST_LAYERS:SELECTION" },
+            new MapLayerInfo { Id = "PHOTOFIXATION_DATE_TAXATION_PIECE", Title = "Материалы фотофиксации лесотаксационного выдела", WmsLayers = "FOREST_LAYERS:PHOTOFIXATION_DATE_TAXATION_PIECE", Styles = "FOREST_LAYERS:SELECTION" },
             new MapLayerInfo { Id = "TAXATION_PIECE_TIMBER_STOCK", Title = "Запас древесины, куб.м/га", WmsLayers = "FOREST_LAYERS:TAXATION_PIECE_TIMBER_STOCK", Styles = "FOREST_LAYERS:SELECTION" },
             new MapLayerInfo { Id = "PHOTOFIXATION_DATE_FOREST_STEAD", Title = "Материалы фотофиксации лесного участка", WmsLayers = "FOREST_LAYERS:PHOTOFIXATION_DATE_FOREST_STEAD", Styles = "FOREST_LAYERS:SELECTION" },
             new MapLayerInfo { Id = "TAXATION_PIECE_EVENT_SCORE", Title = "Информация о результатах оценки лесохозяйственных мероприятий", WmsLayers = "FOREST_LAYERS:TAXATION_PIECE_EVENT_SCORE", Styles = "FOREST_LAYERS:SELECTION" },

@@ -32,6 +32,8 @@ namespace App
             // to 1 cell per pixel so they render at their native size instead of
             // vanishing.
             if (scale <= 0) scale = 1.0;
+            // A space comes with its cell size but an empty mask: nothing to stamp.
+            if (mask.Length == 0) return;
             // Unrotate pixel offsets back through the glyph rotation so the mask
             // lands on the raster's real, unrotated glyph.
             double cos = System.Math.Cos(angle);
@@ -846,9 +848,10 @@ namespace App
                         {
                             // A new rasterizer per call, so its glyph cache starts empty each
                             // time.
-                            BurnTextRuns(rgba, w, h, projected, new GlyphRasterizer(),
-                                textR, textG, textB, haloR, haloG, haloB,
-                                haloRadius, ToggleState.Disabled, spacing, exteriorHaloOnly);
+                            using (var rasterizer = new GlyphRasterizer())
+                                BurnTextRuns(rgba, w, h, projected, rasterizer,
+                                    textR, textG, textB, haloR, haloG, haloB,
+                                    haloRadius, ToggleState.Disabled, spacing, exteriorHaloOnly);
                         }
                     }
                 }

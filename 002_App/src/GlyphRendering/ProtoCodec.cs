@@ -124,7 +124,7 @@ namespace GlyphRendering
                     switch (field)
                     {
                         case 1:
-                            batch.Revision = (ulong)ReadVarint(stream);
+                            batch.Revision = ReadVarint64(stream);
                             break;
                         case 2:
                             batch.SelectedIndices = ReadPacked(stream);
@@ -163,7 +163,7 @@ namespace GlyphRendering
                         case 2: return ReadFloat(stream);
                         case 3: return ReadDouble(stream);
                         case 4: return ReadVarint(stream);
-                        case 5: return (ulong)ReadVarint(stream);
+                        case 5: return ReadVarint64(stream);
                         case 6: return ZigZag(ReadVarint(stream));
                         case 7: return ReadVarint(stream) != 0;
                     }
@@ -255,6 +255,22 @@ namespace GlyphRendering
                 int b = stream.ReadByte();
                 if (b < 0) throw new EndOfStreamException();
                 result |= (b & 127) << shift;
+                if ((b & 128) == 0) break;
+                shift += 7;
+            }
+            return result;
+        }
+
+        /// <summary>The same base-128 reading into 64 bits, for uint64 fields.</summary>
+        private static ulong ReadVarint64(MemoryStream stream)
+        {
+            ulong result = 0;
+            int shift = 0;
+            while (true)
+            {
+                int b = stream.ReadByte();
+                if (b < 0) throw new EndOfStreamException();
+                result |= (ulong)(b & 127) << shift;
                 if ((b & 128) == 0) break;
                 shift += 7;
             }

@@ -62,7 +62,7 @@ namespace Basemap
             // the regen below.
             var ov = new GeometryOverrule(outList, minX, minY, maxX, maxY);
             var rxClass = Autodesk.AutoCAD.Runtime.RXObject.GetClass(typeof(Autodesk.AutoCAD.DatabaseServices.Entity));
-            bool added = false;
+            bool added = false, overruling = Autodesk.AutoCAD.Runtime.Overrule.Overruling;
             try
             {
                 // The overrule must be registered before Regen, because the regen is what drives
@@ -84,6 +84,7 @@ namespace Basemap
                     // when the regen throws.
                     try { Autodesk.AutoCAD.Runtime.Overrule.RemoveOverrule(rxClass, ov); } catch { }
                 }
+                Autodesk.AutoCAD.Runtime.Overrule.Overruling = overruling;
             }
             Log($"[AcGi] traits={ov.TraitCount} prims={outList.Count}");
             return outList;
@@ -109,18 +110,18 @@ namespace Basemap
             }
 
             /// <summary>
-            /// Returns true on every path, including failures, so no exception reaches the host's
-            /// drawing code.
+            /// Every path ends in the base drawing, so the capture regen still draws each entity; a
+            /// failure of the capture itself is only logged.
             /// </summary>
             public override bool WorldDraw(Drawable drawable, WorldDraw drawableWorldDraw)
             {
                 try
                 {
                     var ent = drawable as Entity;
-                    if (ent == null || ent.IsErased) return true;
-                    if (ent is RasterImage) return true;
+                    if (ent == null || ent.IsErased) return base.WorldDraw(drawable, drawableWorldDraw);
+                    if (ent is RasterImage) return base.WorldDraw(drawable, drawableWorldDraw);
                     // Одна и та же сущность может отрисовываться несколько раз — дедуп по ObjectId.
-                    if (!_seen.Add(ent.ObjectId)) return true;
+                    if (!_seen.Add(ent.ObjectId)) return base.WorldDraw(drawable, drawableWorldDraw);
 
                     // Entity-level colour and width are fallbacks; readable trait values below
                     // replace them.
@@ -164,7 +165,7 @@ namespace Basemap
                     // failures after three emits go unlogged.
                     if (PrimitiveCount < 3) Log("[AcGi] overrule fail: " + ex.Message);
                 }
-                return true;
+                return base.WorldDraw(drawable, drawableWorldDraw);
             }
 
             // -----------------------------------------------------------------

@@ -101,10 +101,10 @@ namespace Basemap
         {
             List<KeyValuePair<string, ObjectId>> items;
             // Snapshot and clear under the lock, so DWG work runs outside it. Assignments made
-            // during a flush wait for the next flush.
+            // during a flush, or while no drawing is active, wait for the next flush.
             lock (_ramLock)
             {
-                if (_pendingAdd.Count == 0) return;
+                if (_pendingAdd.Count == 0 || Application.DocumentManager.MdiActiveDocument == null) return;
                 items = new List<KeyValuePair<string, ObjectId>>(_pendingAdd);
                 _pendingAdd.Clear();
             }

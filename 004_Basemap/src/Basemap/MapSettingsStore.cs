@@ -59,7 +59,7 @@ public static class MapSettingsStore
             }
             var rec = (Xrecord)tr.GetObject(nod2.GetAt(RecordName), OpenMode.ForRead);
 
-            ResultBuffer? rb = rec.Data;
+            using ResultBuffer? rb = rec.Data;
             if (rb == null)
             {
                 tr.Commit();

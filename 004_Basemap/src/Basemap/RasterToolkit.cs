@@ -330,7 +330,7 @@ namespace Basemap
                     parth = System.IO.Path.Combine(folder, parth);
             }
 
-            var ids = LicenseGate.FindGroupObjects(RasterState.GetSlotString(0));
+            var ids = LicenseGate.FindGroupObjects(sSs);
             using (var tr = ActiveDatabase.TransactionManager.StartTransaction())
             {
                 for (var j = 0; j < ids.Count; j++)

@@ -190,8 +190,9 @@ namespace Basemap
                 double eMxx = extents.MaxPoint.X, eMxy = extents.MaxPoint.Y;
                 double ew = eMxx - eMnx, eh = eMxy - eMny;
                 // Degenerate extents (1e-6 or less on either axis) fall through to the orientation
-                // vectors.
-                if (ew > 1e-6 && eh > 1e-6)
+                // vectors, and so does a rotated or clipped raster, whose extents are not its frame.
+                Vector3d ax = GetAxisVector(image.Orientation, "Xaxis", "XAxis"), ay = GetAxisVector(image.Orientation, "Yaxis", "YAxis");
+                if (ew > 1e-6 && eh > 1e-6 && !image.IsClipped && Math.Abs(ax.Y) <= 1e-9 * Math.Abs(ax.X) && Math.Abs(ay.X) <= 1e-9 * Math.Abs(ay.Y))
                 {
                     // Example: extents 0..1000 by 0..500 for a 2000×1000 px image give steps
                     // 0.5×0.5, C = 0.25, F = 499.75.

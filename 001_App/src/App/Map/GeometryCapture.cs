@@ -44,7 +44,7 @@ namespace App.Map
             var cls = RXObject.GetClass(typeof(Entity));
             // Guards removal so RemoveOverrule runs only for an overrule that was actually
             // attached.
-            bool added = false;
+            bool added = false, overruling = Overrule.Overruling;
             try
             {
                 // Registered on the base Entity class so every entity type passes through
@@ -57,7 +57,7 @@ namespace App.Map
                 try { ed.Regen(); } catch { }
             }
             catch (System.Exception ex) { Log("[AcGi] add/regen fail: " + ex.Message); }
-            finally { if (added) { try { Overrule.RemoveOverrule(cls, ov); } catch { } } }
+            finally { if (added) { try { Overrule.RemoveOverrule(cls, ov); } catch { } } Overrule.Overruling = overruling; }
 
             Log("[AcGi] traits=" + ov.TraitCount + " prims=" + result.Count);
             return result;
@@ -89,16 +89,16 @@ namespace App.Map
             }
 
             /// <summary>
-            /// Returns true on every path and never calls the base drawing.
+            /// Every path ends in the base drawing, so the capture regen still draws each entity.
             /// </summary>
             public override bool WorldDraw(Drawable d, WorldDraw wd)
             {
                 try
                 {
                     Entity ent = d as Entity;
-                    if (ent == null || ent.IsErased) return true;
-                    if (ent is RasterImage) return true; // RASTERIMAGE пропускаем
-                    if (!seen.Add(ent.ObjectId)) return true;
+                    if (ent == null || ent.IsErased) return base.WorldDraw(d, wd);
+                    if (ent is RasterImage) return base.WorldDraw(d, wd); // RASTERIMAGE не собираем
+                    if (!seen.Add(ent.ObjectId)) return base.WorldDraw(d, wd);
 
                     // Entity colour and width are the fallback. Readable draw-time traits replace
                     // them below.
@@ -133,8 +133,8 @@ namespace App.Map
 
                     AddEntityPrim(ent, rgb, alpha, lw);
                 }
-                catch (System.Exception ex) { if (LoggedCount < 3) GeometryCapture.Log("[AcGi] overrule fail: " + ex.Message); }
-                return true; // не дорисовываем
+                catch (System.Exception ex) { if (LoggedCount++ < 3) GeometryCapture.Log("[AcGi] overrule fail: " + ex.Message); }
+                return base.WorldDraw(d, wd);
             }
 
             /// <summary>

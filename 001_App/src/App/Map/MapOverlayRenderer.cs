@@ -244,7 +244,7 @@ namespace App.Map
                 if (!string.IsNullOrEmpty(item.Description))
                 {
                     string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(item.Description);
-                    if (!string.IsNullOrEmpty(fileNameWithoutExtension) && !fileNameWithoutExtension.ToLowerInvariant().EndsWith(".shx"))
+                    if (!string.IsNullOrEmpty(fileNameWithoutExtension) && !item.Description.ToLowerInvariant().EndsWith(".shx"))
                     {
                         name = fileNameWithoutExtension;
                     }

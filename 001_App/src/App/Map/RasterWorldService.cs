@@ -189,8 +189,9 @@ namespace App.Map
                 double eMxx = extents.MaxPoint.X, eMxy = extents.MaxPoint.Y;
                 double ew = eMxx - eMnx, eh = eMxy - eMny;
                 // Degenerate extents (1e-6 or less on either axis) fall through to the orientation
-                // vectors.
-                if (ew > 1e-6 && eh > 1e-6)
+                // vectors, and so does a rotated or clipped raster, whose extents are not its frame.
+                Vector3d ax = GetAxisVector(image.Orientation, "Xaxis", "XAxis"), ay = GetAxisVector(image.Orientation, "Yaxis", "YAxis");
+                if (ew > 1e-6 && eh > 1e-6 && !image.IsClipped && Math.Abs(ax.Y) <= 1e-9 * Math.Abs(ax.X) && Math.Abs(ay.X) <= 1e-9 * Math.Abs(ay.Y))
                 {
                     // Example: extents 0..1000 by 0..500 for a 2000×1000 px image give steps
                     // 0.5×0.5, C = 0.25, F = 499.75.
@@ -342,8 +343,8 @@ namespace App.Map
 
         /// <summary>
         /// A same-named file in the folder is reused when its size matches and its write time is
-        /// within 2 s of the source; otherwise a name with a local yyyyMMdd_HHmmss suffix is chosen
-        /// so the existing file is kept.
+        /// within 2 s of the source; otherwise a name with a local yyyyMMdd_HHmmss suffix (and a
+        /// counter while that name is taken) is chosen so the existing file is kept.
         /// </summary>
         private static string GetTargetPath(string folder, string sourcePath)
         {
@@ -361,7 +362,10 @@ namespace App.Map
             }
             string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(sourcePath);
             string extension = Path.GetExtension(sourcePath);
-            return Path.Combine(folder, fileNameWithoutExtension + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + extension);
+            string stamp = fileNameWithoutExtension + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss");
+            string stamped = Path.Combine(folder, stamp + extension);
+            for (int n = 2; File.Exists(stamped); n++) stamped = Path.Combine(folder, stamp + "_" + n + extension);
+            return stamped;
         }
 
         /// <summary>

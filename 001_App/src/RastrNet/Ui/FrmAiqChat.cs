@@ -245,8 +245,8 @@ public sealed partial class FrmAiqChat : Form
         {
             if (_raster.GetData() is { Length: > 0 } bytes)
             {
-                using var ms = new MemoryStream(bytes);
-                _picRaster.Image = System.Drawing.Image.FromStream(ms);
+                // The image reads its stream for as long as it lives, so the stream stays open.
+                _picRaster.Image = System.Drawing.Image.FromStream(new MemoryStream(bytes));
                 _lblImageInfo.Text = $"Растр {_raster.GetWidth()}×{_raster.GetHeight()} px, формат: {_raster.GetFormat()}, " +
                                      $"размер: {bytes.Length:N0} байт";
             }

@@ -43,14 +43,12 @@ namespace RastrNet.Ui
             {
                 // Any read or decode failure goes to the info label instead of propagating, and
                 // the picture box keeps whatever it showed before.
-                using (var stream = new MemoryStream(_raster.GetData()))
-                {
-                    _picRaster.Image = Image.FromStream(stream);
-                    // N0 adds group separators from the current culture, e.g. 1234567 shows as
-                    // "1,234,567" under en-US.
-                    _lblImageInfo.Text = $"Растр {_raster.GetWidth()}×{_raster.GetHeight()} px, формат: {_raster.GetFormat()}, "
-                                         + $"размер: {_raster.GetData().Length:N0} байт";
-                }
+                // The image reads its stream for as long as it lives, so the stream stays open.
+                _picRaster.Image = Image.FromStream(new MemoryStream(_raster.GetData()));
+                // N0 adds group separators from the current culture, e.g. 1234567 shows as
+                // "1,234,567" under en-US.
+                _lblImageInfo.Text = $"Растр {_raster.GetWidth()}×{_raster.GetHeight()} px, формат: {_raster.GetFormat()}, "
+                                     + $"размер: {_raster.GetData().Length:N0} байт";
             }
             catch (Exception ex)
             {

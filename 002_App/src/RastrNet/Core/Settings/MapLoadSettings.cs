@@ -87,15 +87,15 @@ namespace RastrNet.Core.Settings
         }
 
         /// <summary>
-        /// X bounds come from x0 and x1_, Y bounds from y0 and x1, each ordered min/max, so the
+        /// X bounds come from x0 and x1, Y bounds from y0 and y1, each ordered min/max, so the
         /// corners may be passed in any order.
         /// </summary>
-        public void SetLastWindow(double x0, double y0, double x1, double x1_)
+        public void SetLastWindow(double x0, double y0, double x1, double y1)
         {
-            LastWinX0 = Math.Min(x0, x1_);
-            LastWinY0 = Math.Min(y0, x1);
-            LastWinX1 = Math.Max(x0, x1_);
-            LastWinY1 = Math.Max(y0, x1);
+            LastWinX0 = Math.Min(x0, x1);
+            LastWinY0 = Math.Min(y0, y1);
+            LastWinX1 = Math.Max(x0, x1);
+            LastWinY1 = Math.Max(y0, y1);
         }
 
         public void ClearLastWindow()

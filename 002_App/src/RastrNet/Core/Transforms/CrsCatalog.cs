@@ -150,7 +150,7 @@ namespace RastrNet.Core.Transforms
                         {
                             var jsonText = reader.ReadToEnd();
                             ParseMinJsonArray(jsonText);
-                            LastLoadInfo = "embedded +" + (_entries.Count - 2) + " (total " + _entries.Count + ")";
+                            LastLoadInfo = "embedded +" + (_entries.Count - 3) + " (total " + _entries.Count + ")";
                         }
                     }
                     return;
@@ -322,7 +322,7 @@ namespace RastrNet.Core.Transforms
                 {
                     if (el.IndexOf("bessel", StringComparison.OrdinalIgnoreCase) >= 0) elps = Ellipsoid.Bessel1841();
                     else if (el.IndexOf("WGS", StringComparison.OrdinalIgnoreCase) >= 0) elps = Ellipsoid.Wgs84();
-                    else if (el.IndexOf("gsk2011", StringComparison.OrdinalIgnoreCase) >= 0) elps = Ellipsoid.Wgs72();
+                    else if (el.IndexOf("gsk2011", StringComparison.OrdinalIgnoreCase) >= 0) elps = Ellipsoid.Gsk2011();
                 }
                 return new Projection
                 {
