@@ -96,7 +96,7 @@ namespace Basemap
         {
             private readonly List<RasterOptions> _out;
             private readonly double _minX, _minY, _maxX, _maxY;
-            public int TraitCount, PrimitiveCount;
+            public int TraitCount, PrimitiveCount, FailureCount;
             /// <summary>
             /// Created per overrule instance, so deduplication covers only one CollectPrimitives
             /// call.
@@ -161,9 +161,8 @@ namespace Basemap
                 }
                 catch (System.Exception ex)
                 {
-                    // Logging depends on the number of emitted primitives, not on failures, so
-                    // failures after three emits go unlogged.
-                    if (PrimitiveCount < 3) Log("[AcGi] overrule fail: " + ex.Message);
+                    // Only the first three failures are logged.
+                    if (FailureCount++ < 3) Log("[AcGi] overrule fail: " + ex.Message);
                 }
                 return base.WorldDraw(drawable, drawableWorldDraw);
             }

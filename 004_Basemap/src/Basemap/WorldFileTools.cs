@@ -344,8 +344,8 @@ namespace Basemap
 
         /// <summary>
         /// A same-named file in the folder is reused when its size matches and its write time is
-        /// within 2 s of the source; otherwise a name with a local yyyyMMdd_HHmmss suffix is chosen
-        /// so the existing file is kept.
+        /// within 2 s of the source; otherwise a name with a local yyyyMMdd_HHmmss suffix (and a
+        /// counter while that name is taken) is chosen so the existing file is kept.
         /// </summary>
         private static string GetTargetPath(string folder, string sourcePath)
         {
@@ -363,7 +363,10 @@ namespace Basemap
             }
             string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(sourcePath);
             string extension = Path.GetExtension(sourcePath);
-            return Path.Combine(folder, fileNameWithoutExtension + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + extension);
+            string stamp = fileNameWithoutExtension + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss");
+            string stamped = Path.Combine(folder, stamp + extension);
+            for (int n = 2; File.Exists(stamped); n++) stamped = Path.Combine(folder, stamp + "_" + n + extension);
+            return stamped;
         }
 
         /// <summary>

@@ -92,15 +92,13 @@ namespace App.Map
             List<KeyValuePair<string, ObjectId>> batch;
             lock (_memLock)
             {
-                if (_pending.Count == 0) return;
+                if (_pending.Count == 0 || Application.DocumentManager.MdiActiveDocument == null) return;
                 // Copy and clear under the lock, so the DWG write runs unlocked. Assignments made
-                // meanwhile go into the next flush.
+                // meanwhile, or while no drawing is active, go into the next flush.
                 batch = new List<KeyValuePair<string, ObjectId>>(_pending);
                 _pending.Clear();
             }
             var doc = Application.DocumentManager.MdiActiveDocument;
-            // The batch has already left the queue, so with no active document these assignments
-            // stay in memory only and never reach the DWG.
             if (doc == null) return;
             var db = doc.Database;
             try
