@@ -21,6 +21,6 @@ def pack(project, dll, extras):
         for name in extras:
             z.writestr(name, b"")
     print("packed " + out)
-pack("001_App", "RastrNet_NanoCAD.dll", ["_assets/"])
+pack("RastrNet_NanoCAD", "RastrNet_NanoCAD.dll", ["_assets/"])
 pack("004_Basemap", "RastrNet_AutoCAD.dll", ["net48/rastr_net.cuix"])
 PY

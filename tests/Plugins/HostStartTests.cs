@@ -20,7 +20,7 @@ namespace RastrNet.Tests.Plugins
         }
 
         [Theory]
-        [InlineData("nanocad-host.exe", "001_App/bin/Debug/net48", "RastrNet_NanoCAD.dll", "False", "Rstr_Map_Ping\n", "✅ Rstr: плагин загружен | Host=nanoCAD\n\nCommand: Rstr_Map_Ping\n✅ Rstr_Map_Ping OK")]
+        [InlineData("nanocad-host.exe", "RastrNet_NanoCAD/bin/Debug/net48", "RastrNet_NanoCAD.dll", "False", "Rstr_Map_Ping\n", "✅ Rstr: плагин загружен | Host=nanoCAD\n\nCommand: Rstr_Map_Ping\n✅ Rstr_Map_Ping OK")]
         [InlineData("autocad-host.exe", "004_Basemap/bin/Debug/net48", "RastrNet_AutoCAD.dll", "True", "", "")]
         public void Start_RunsOnceBeforeTheFirstCommand_NativeSearchAndHostFlag(string host, string bin, string plugin, string isAutoCad, string input, string says)
         {
