@@ -22,5 +22,5 @@ def pack(project, dll, extras):
             z.writestr(name, b"")
     print("packed " + out)
 pack("RastrNet_NanoCAD", "RastrNet_NanoCAD.dll", ["_assets/"])
-pack("004_Basemap", "RastrNet_AutoCAD.dll", ["net48/rastr_net.cuix"])
+pack("RastrNet_AutoCAD", "RastrNet_AutoCAD.dll", ["net48/rastr_net.cuix"])
 PY

@@ -21,7 +21,7 @@ namespace RastrNet.Tests.Plugins
 
         [Theory]
         [InlineData("nanocad-host.exe", "RastrNet_NanoCAD/bin/Debug/net48", "RastrNet_NanoCAD.dll", "False", "Rstr_Map_Ping\n", "✅ Rstr: плагин загружен | Host=nanoCAD\n\nCommand: Rstr_Map_Ping\n✅ Rstr_Map_Ping OK")]
-        [InlineData("autocad-host.exe", "004_Basemap/bin/Debug/net48", "RastrNet_AutoCAD.dll", "True", "", "")]
+        [InlineData("autocad-host.exe", "RastrNet_AutoCAD/bin/Debug/net48", "RastrNet_AutoCAD.dll", "True", "", "")]
         public void Start_RunsOnceBeforeTheFirstCommand_NativeSearchAndHostFlag(string host, string bin, string plugin, string isAutoCad, string input, string says)
         {
             string output = Start(host, Path.Combine(bin, plugin), input + "Rstr_Native_Diag\n");
