@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Packs the built plugins into dist/RastrNet_NanoCAD.zip and dist/RastrNet_AutoCAD.zip in the layout
-# the installer reads (003_RastrNetInstall/src/InstallService.cs): <tfm>/RastrNet_*.dll with its dependencies,
+# the installer reads (RastrNetInstall/src/RastrNetInstall/InstallService.cs): <tfm>/RastrNet_*.dll with its dependencies,
 # `_assets/` for nanoCAD, `rastr_net.cuix` for AutoCAD (an empty placeholder: the real menu file is not in the sources).
 set -euo pipefail
 cd "$(dirname "$0")"
