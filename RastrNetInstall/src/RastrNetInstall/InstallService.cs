@@ -200,26 +200,21 @@ namespace RastrNetInstall
                 res.Errors.Add("PackageContents.xml не содержит .cuix — проверьте шаблон");
         }
 
-        /// <summary>
-        /// The series ranges here repeat AcadNet48Min/Max and AcadNet8Min/Max as literals, so they
-        /// must be changed together with those constants.
-        /// </summary>
         private static string BuildDefaultPackageContents()
         {
-            var v = AppVersion;
             return "<?xml version=\"1.0\" encoding=\"utf-8\"?>\r\n" +
-                "<ApplicationPackage SchemaVersion=\"1.0\" AutodeskProduct=\"AutoCAD\" ProductType=\"Application\" Name=\"RastrNet Map\" AppVersion=\"" + v + "\" " +
+                "<ApplicationPackage SchemaVersion=\"1.0\" AutodeskProduct=\"AutoCAD\" ProductType=\"Application\" Name=\"RastrNet Map\" AppVersion=\"" + AppVersion + "\" " +
                 "ProductCode=\"" + ProductCode.ToString("B") + "\" UpgradeCode=\"" + UpgradeCode.ToString("B") + "\">\r\n" +
                 "  <CompanyDetails Name=\"RastrNet\" Url=\"https://vendor.example\" />\r\n" +
                 "  <Components Description=\"RastrNet Map (net48)\">\r\n" +
-                "    <RuntimeRequirements OS=\"Win64\" Platform=\"AutoCAD\" SeriesMin=\"R24.0\" SeriesMax=\"R24.3\" />\r\n" +
-                "    <ComponentEntry AppName=\"RastrNet Map\" Version=\"" + v + "\" ModuleName=\"./Contents/Windows/net48/RastrNet_AutoCAD.dll\" LoadOnAutoCADStartup=\"True\" />\r\n" +
-                "    <ComponentEntry AppName=\"RastrNet Map UI\" Version=\"" + v + "\" ModuleName=\"./Contents/Windows/net48/rastr_net.cuix\" LoadOnAutoCADStartup=\"True\" />\r\n" +
+                "    <RuntimeRequirements OS=\"Win64\" Platform=\"AutoCAD\" SeriesMin=\"" + AcadNet48Min + "\" SeriesMax=\"" + AcadNet48Max + "\" />\r\n" +
+                "    <ComponentEntry AppName=\"RastrNet Map\" Version=\"" + AppVersion + "\" ModuleName=\"./Contents/Windows/net48/RastrNet_AutoCAD.dll\" LoadOnAutoCADStartup=\"True\" />\r\n" +
+                "    <ComponentEntry AppName=\"RastrNet Map UI\" Version=\"" + AppVersion + "\" ModuleName=\"./Contents/Windows/net48/rastr_net.cuix\" LoadOnAutoCADStartup=\"True\" />\r\n" +
                 "  </Components>\r\n" +
                 "  <Components Description=\"RastrNet Map (net8)\">\r\n" +
-                "    <RuntimeRequirements OS=\"Win64\" Platform=\"AutoCAD\" SeriesMin=\"R25.0\" SeriesMax=\"R26.0\" />\r\n" +
-                "    <ComponentEntry AppName=\"RastrNet Map\" Version=\"" + v + "\" ModuleName=\"./Contents/Windows/net8.0-windows/RastrNet_AutoCAD.dll\" LoadOnAutoCADStartup=\"True\" />\r\n" +
-                "    <ComponentEntry AppName=\"RastrNet Map UI\" Version=\"" + v + "\" ModuleName=\"./Contents/Windows/net8.0-windows/rastr_net.cuix\" LoadOnAutoCADStartup=\"True\" />\r\n" +
+                "    <RuntimeRequirements OS=\"Win64\" Platform=\"AutoCAD\" SeriesMin=\"" + AcadNet8Min + "\" SeriesMax=\"" + AcadNet8Max + "\" />\r\n" +
+                "    <ComponentEntry AppName=\"RastrNet Map\" Version=\"" + AppVersion + "\" ModuleName=\"./Contents/Windows/net8.0-windows/RastrNet_AutoCAD.dll\" LoadOnAutoCADStartup=\"True\" />\r\n" +
+                "    <ComponentEntry AppName=\"RastrNet Map UI\" Version=\"" + AppVersion + "\" ModuleName=\"./Contents/Windows/net8.0-windows/rastr_net.cuix\" LoadOnAutoCADStartup=\"True\" />\r\n" +
                 "  </Components>\r\n" +
                 "</ApplicationPackage>\r\n";
         }
