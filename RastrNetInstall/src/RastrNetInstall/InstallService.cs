@@ -130,7 +130,7 @@ namespace RastrNetInstall
             }
 
             // Старый пользовательский autoload (RastrNet_netload.lsp в %APPDATA%) — грузил бы прежнюю сборку
-            foreach (var p in new[] { Path.Combine(new[] { AppData, "RastrNet", "Map", "nanoCAD", "autoload" }), Path.Combine(AppData, "nanoCAD") })
+            foreach (var p in new[] { Path.Combine(AppData, "RastrNet", "Map", "nanoCAD", "autoload"), Path.Combine(AppData, "nanoCAD") })
                 TryDeleteDir(p);
             foreach (var n in SafeDirs(Path.Combine(AppData, "Nanosoft")))
                 TryDeleteFile(Path.Combine(n, "autoload", "RastrNet_netload.lsp"));
@@ -312,7 +312,7 @@ namespace RastrNetInstall
             // "C:\x.dll" at 1, our path becomes index 1 and x.dll moves to 2.
             lines.Insert(nm + 1, dllPath);
             File.WriteAllLines(ini, lines, enc);
-            res.Log.Add("nApp.ini [" + @"\NetModules] += " + dllPath);
+            res.Log.Add(@"nApp.ini [\NetModules] += " + dllPath);
         }
 
         private static void AddInclude(string file, string line)
