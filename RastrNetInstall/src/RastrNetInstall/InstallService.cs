@@ -108,9 +108,9 @@ namespace RastrNetInstall
                                             // The key is opened read-only just to test whether it
                                             // exists. The tree is deleted through the writable
                                             // parent key k using the same relative path.
-                                            using (var a = k.OpenSubKey(appKey))
+                                            using (var app = k.OpenSubKey(appKey))
                                             {
-                                                if (a != null) { k.DeleteSubKeyTree(appKey, false); res.Log.Add("Удалён реестр: " + appKey); }
+                                                if (app != null) { k.DeleteSubKeyTree(appKey, false); res.Log.Add("Удалён реестр: " + appKey); }
                                             }
                                         }
                                         catch { }
@@ -487,12 +487,12 @@ namespace RastrNetInstall
         private static string NanoConfigDir(string product)
         {
             // предпочитаем уже существующий каталог (Config / config)
-            string a = Path.Combine(AppData, "Nanosoft", product, "Config");
-            string b = Path.Combine(AppData, "Nanosoft", product, "config");
+            string upper = Path.Combine(AppData, "Nanosoft", product, "Config");
+            string lower = Path.Combine(AppData, "Nanosoft", product, "config");
             // Prefers an existing "config" folder only when "Config" is absent. If neither exists,
             // the caller creates "Config".
-            if (Directory.Exists(b) && !Directory.Exists(a)) return b;
-            return a;
+            if (Directory.Exists(lower) && !Directory.Exists(upper)) return lower;
+            return upper;
         }
 
         /// <summary>
@@ -502,14 +502,14 @@ namespace RastrNetInstall
         private static string FindFrameworkDir(string root, string fw, string hostDll)
         {
             Func<string, bool> ok = (string x) => Directory.Exists(x) && File.Exists(Path.Combine(x, hostDll));
-            string a = Path.Combine(root, fw);
-            if (ok(a)) return a;
+            string direct = Path.Combine(root, fw);
+            if (ok(direct)) return direct;
             // некоторые сборки кладут содержимое в подпапку
             foreach (var sub in SafeDirs(root))
             {
                 if (Path.GetFileName(sub).Equals("_assets", StringComparison.OrdinalIgnoreCase)) continue;
-                var b = Path.Combine(sub, fw);
-                if (ok(b)) return b;
+                var nested = Path.Combine(sub, fw);
+                if (ok(nested)) return nested;
             }
             return null;
         }
