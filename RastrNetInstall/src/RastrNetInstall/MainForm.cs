@@ -96,7 +96,7 @@ namespace RastrNetInstall
 
             // Height is the top of the button row plus the 34 button height and a 16 bottom
             // margin.
-            ClientSize = new Size(620, y + 34 + 16);
+            ClientSize = new Size(620, y + 34 + pad);
 
             _refresh.Click += (_, __) => Reload();
             _close.Click += (_, __) => Close();
