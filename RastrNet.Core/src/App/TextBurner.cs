@@ -893,26 +893,26 @@ namespace GlyphRendering
         /// <summary>
         /// Fixed cell height returned by Revision, independent of the font size passed in.
         /// </summary>
-        private const int ic = 48;
+        private const int FixedCellHeight = 48;
 
         /// <summary>Font used for all glyphs.</summary>
-        private readonly Font id;
+        private readonly Font font;
         /// <summary>Cell width in pixels (measured width of "M" in the constructor).</summary>
-        private readonly int ih;
+        private readonly int cellWidth;
 
         /// <summary>Cell width in pixels.</summary>
         public int Version()
-            => ih;
+            => cellWidth;
 
         /// <summary>Fixed cell height in pixels.</summary>
         public int Revision()
-            => ic;
+            => FixedCellHeight;
 
         /// <summary>character → (mask, width, height), grow-only across the instance lifetime.</summary>
-        private readonly Dictionary<char, (byte[] Mask, int Width, int Height)> ie = new Dictionary<char, (byte[] Mask, int Width, int Height)>();
+        private readonly Dictionary<char, (byte[] Mask, int Width, int Height)> glyphCache = new Dictionary<char, (byte[] Mask, int Width, int Height)>();
 
         /// <summary>Guards cache access.</summary>
-        private readonly object ig = new object();
+        private readonly object cacheLock = new object();
 
         /// <summary>
         /// Creates a rasterizer bound to one font. The font is disposed in
@@ -927,20 +927,20 @@ namespace GlyphRendering
             {
                 // GraphicsUnit.Pixel so the glyph rasterizes at exactly the width
                 // the measured cell assumes.
-                id = new Font(fontFamily, fontSize, GraphicsUnit.Pixel);
+                font = new Font(fontFamily, fontSize, GraphicsUnit.Pixel);
             }
             catch
             {
-                id = SystemFonts.DefaultFont; // Last-resort fallback.
+                font = SystemFonts.DefaultFont; // Last-resort fallback.
             }
             using (var bmp = new Bitmap(1, 1))
             using (var gfx = Graphics.FromImage(bmp))
             {
                 gfx.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
-                SizeF sizeF = gfx.MeasureString("M", id);
+                SizeF sizeF = gfx.MeasureString("M", font);
                 // Cell width is at least 1 px; glyph masks themselves use their own measured
                 // widths.
-                ih = (int)Math.Max(1, (int)Math.Ceiling((double)sizeF.Width));
+                cellWidth = (int)Math.Max(1, (int)Math.Ceiling((double)sizeF.Width));
             }
         }
 
@@ -968,9 +968,9 @@ namespace GlyphRendering
             }
 
             // Cache hit under the lock.
-            lock (ig)
+            lock (cacheLock)
             {
-                if (ie.TryGetValue(c, out var existing))
+                if (glyphCache.TryGetValue(c, out var existing))
                 {
                     mask = existing.Mask;
                     w = existing.Width;
@@ -999,7 +999,7 @@ namespace GlyphRendering
                     // glyph box plus the 2 px pad.
                     SizeF size = gfx.MeasureString(
                         c.ToString(),
-                        id,
+                        font,
                         int.MaxValue,
                         StringFormat.GenericTypographic);
                     maskW = (int)Math.Max(1, (int)Math.Ceiling((double)size.Width)) + padX * 2;
@@ -1019,7 +1019,7 @@ namespace GlyphRendering
                         // Start the draw point at (padX, padY) so the glyph starts there.
                         gfx.DrawString(
                             c.ToString(),
-                            id,
+                            font,
                             brush,
                             padX,
                             padY,
@@ -1048,11 +1048,11 @@ namespace GlyphRendering
                     }
                 }
 
-                lock (ig)
+                lock (cacheLock)
                 {
                     // The indexer, not Add, so a concurrent duplicate build overwrites an equal
                     // mask instead of throwing.
-                    ie[c] = (binary, maskW, maskH);
+                    glyphCache[c] = (binary, maskW, maskH);
                 }
 
                 mask = binary;
@@ -1072,7 +1072,7 @@ namespace GlyphRendering
         /// </summary>
         public void Dispose()
         {
-            try { id?.Dispose(); }
+            try { font?.Dispose(); }
             catch { }
         }
     }
