@@ -6,6 +6,6 @@ public interface IBlockParser
     /// Follows the Try pattern: check the result before using data, width or height.
     /// </summary>
     bool TryDecode(char symbol, out byte[] data, out int width, out int height);
-    int Version();
-    int Revision();
+    int CellWidth();
+    int CellHeight();
 }

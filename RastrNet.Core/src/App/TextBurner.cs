@@ -280,9 +280,9 @@ namespace App
                 List<string> lines = SplitLines(run.Label);
                 // A positive run Scale is the line height in pixels; otherwise the rasterizer's
                 // cell height is used unscaled.
-                double lineHeightPx = run.Scale > 0 ? run.Scale : rasterizer.Revision();
+                double lineHeightPx = run.Scale > 0 ? run.Scale : rasterizer.CellHeight();
                 // Glyph scale relative to the cell height: Scale 24 with a 48 px cell gives 0.5.
-                double scale = lineHeightPx / rasterizer.Revision();
+                double scale = lineHeightPx / rasterizer.CellHeight();
                 // A positive Index overrides the line step; otherwise it is the rounded line
                 // height plus 2, so Scale 24 steps 26 px per line.
                 int lineAdvance = run.Index > 0 ? run.Index : (int)System.Math.Round(lineHeightPx) + 2;
@@ -303,7 +303,7 @@ namespace App
                     // Line width is estimated from the fixed cell width, not from the per-glyph
                     // masks that advance the pen below. For 3 chars, cell 30, scale 0.5 and
                     // spacing 1: 3 * (15 + 0.5) - 0.5 = 46 px.
-                    double lineWidth = line.Length * ((rasterizer.Version() * scale) + (spacing * scale)) - (spacing * scale);
+                    double lineWidth = line.Length * ((rasterizer.CellWidth() * scale) + (spacing * scale)) - (spacing * scale);
                     double startX, startY;
                     if (mapToRect)
                     {
@@ -517,8 +517,8 @@ namespace App
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
             // Each output row prints one scanline of every character side by side; a space fills
             // its cell width plus the gap.
-            int cellWidth = rasterizer.Version();
-            int cellHeight = rasterizer.Revision();
+            int cellWidth = rasterizer.CellWidth();
+            int cellHeight = rasterizer.CellHeight();
             int gap = 1; // spacing
             for (int row = 0; row < cellHeight; row++)
             {
@@ -891,7 +891,7 @@ namespace GlyphRendering
     public sealed class GlyphRasterizer : App.IBlockParser, IDisposable
     {
         /// <summary>
-        /// Fixed cell height returned by Revision, independent of the font size passed in.
+        /// Fixed cell height returned by CellHeight, independent of the font size passed in.
         /// </summary>
         private const int FixedCellHeight = 48;
 
@@ -901,11 +901,11 @@ namespace GlyphRendering
         private readonly int cellWidth;
 
         /// <summary>Cell width in pixels.</summary>
-        public int Version()
+        public int CellWidth()
             => cellWidth;
 
         /// <summary>Fixed cell height in pixels.</summary>
-        public int Revision()
+        public int CellHeight()
             => FixedCellHeight;
 
         /// <summary>character → (mask, width, height), grow-only across the instance lifetime.</summary>
@@ -962,8 +962,8 @@ namespace GlyphRendering
             if (c == ' ')
             {
                 // Space has no ink and is not cached; callers get its cell size only.
-                w = Version();
-                h = Revision();
+                w = CellWidth();
+                h = CellHeight();
                 return true;
             }
 
