@@ -940,7 +940,7 @@ namespace GlyphRendering
                 SizeF sizeF = gfx.MeasureString("M", font);
                 // Cell width is at least 1 px; glyph masks themselves use their own measured
                 // widths.
-                cellWidth = (int)Math.Max(1, (int)Math.Ceiling((double)sizeF.Width));
+                cellWidth = Math.Max(1, (int)Math.Ceiling(sizeF.Width));
             }
         }
 
@@ -1002,8 +1002,8 @@ namespace GlyphRendering
                         font,
                         int.MaxValue,
                         StringFormat.GenericTypographic);
-                    maskW = (int)Math.Max(1, (int)Math.Ceiling((double)size.Width)) + padX * 2;
-                    maskH = (int)Math.Max(1, (int)Math.Ceiling((double)size.Height)) + padY * 2;
+                    maskW = Math.Max(1, (int)Math.Ceiling(size.Width)) + padX * 2;
+                    maskH = Math.Max(1, (int)Math.Ceiling(size.Height)) + padY * 2;
                 }
 
                 using var atomBmp = new Bitmap(maskW, maskH, PixelFormat.Format32bppArgb);
