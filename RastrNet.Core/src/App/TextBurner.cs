@@ -319,7 +319,7 @@ namespace App
                     }
                     // Source 0 starts the line at the anchor. ViewKind.Fallback centres the line
                     // on the anchor. Any other value puts the line's right end at the anchor.
-                    double alignedX = (int)run.Source == 0 ? startX
+                    double alignedX = run.Source == ViewKind.Default ? startX
                               : (run.Source == ViewKind.Fallback ? startX - lineWidth / 2.0 : startX - lineWidth);
                     double lineY = startY + lineIndex * lineAdvance;
                     double penX = alignedX;
@@ -449,7 +449,7 @@ namespace App
         {
             int offset = index * 4;
             // Layout 0 writes blue, green, red; any other value writes red, green, blue.
-            if ((int)layout == 0)
+            if (layout == ToggleState.Disabled)
             {
                 pixels[offset] = b;        // blue channel first
                 pixels[offset + 1] = g;    // green
