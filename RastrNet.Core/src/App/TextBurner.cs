@@ -278,22 +278,22 @@ namespace App
             {
                 if (string.IsNullOrEmpty(run.Label)) continue;
                 List<string> lines = SplitLines(run.Label);
-                // A positive run Scale is the line height in pixels; otherwise the rasterizer's
+                // A positive run LineHeight is the line height in pixels; otherwise the rasterizer's
                 // cell height is used unscaled.
-                double lineHeightPx = run.Scale > 0 ? run.Scale : rasterizer.CellHeight();
-                // Glyph scale relative to the cell height: Scale 24 with a 48 px cell gives 0.5.
+                double lineHeightPx = run.LineHeight > 0 ? run.LineHeight : rasterizer.CellHeight();
+                // Glyph scale relative to the cell height: LineHeight 24 with a 48 px cell gives 0.5.
                 double scale = lineHeightPx / rasterizer.CellHeight();
-                // A positive Index overrides the line step; otherwise it is the rounded line
-                // height plus 2, so Scale 24 steps 26 px per line.
-                int lineAdvance = run.Index > 0 ? run.Index : (int)System.Math.Round(lineHeightPx) + 2;
-                // Invert swaps in the run's own text colour; Smooth below swaps in the run's own
+                // A positive LineStep overrides the line step; otherwise it is the rounded line
+                // height plus 2, so LineHeight 24 steps 26 px per line.
+                int lineAdvance = run.LineStep > 0 ? run.LineStep : (int)System.Math.Round(lineHeightPx) + 2;
+                // OwnTextColor swaps in the run's own text colour; OwnHaloColor below swaps in the run's own
                 // halo colour.
-                byte fgR = run.Invert ? run.ThresholdR : textR;
-                byte fgG = run.Invert ? run.ThresholdG : textG;
-                byte fgB = run.Invert ? run.ThresholdB : textB;
-                byte bgR = run.Smooth ? run.ThresholdA : haloR;
-                byte bgG = run.Smooth ? run.Fill : haloG;
-                byte bgB = run.Smooth ? run.Tint : haloB;
+                byte fgR = run.OwnTextColor ? run.TextR : textR;
+                byte fgG = run.OwnTextColor ? run.TextG : textG;
+                byte fgB = run.OwnTextColor ? run.TextB : textB;
+                byte bgR = run.OwnHaloColor ? run.HaloR : haloR;
+                byte bgG = run.OwnHaloColor ? run.HaloG : haloG;
+                byte bgB = run.OwnHaloColor ? run.HaloB : haloB;
                 // One cell set per run, shared by all its lines, so the halo is built once per run
                 // and never covers that run's own glyphs.
                 HashSet<int> burned = new HashSet<int>();
@@ -317,10 +317,10 @@ namespace App
                         startX = run.Left;
                         startY = run.Top;
                     }
-                    // Source 0 starts the line at the anchor. ViewKind.Fallback centres the line
+                    // ViewKind.Default starts the line at the anchor. ViewKind.Fallback centres the line
                     // on the anchor. Any other value puts the line's right end at the anchor.
-                    double alignedX = run.Source == ViewKind.Default ? startX
-                              : (run.Source == ViewKind.Fallback ? startX - lineWidth / 2.0 : startX - lineWidth);
+                    double alignedX = run.Align == ViewKind.Default ? startX
+                              : (run.Align == ViewKind.Fallback ? startX - lineWidth / 2.0 : startX - lineWidth);
                     double lineY = startY + lineIndex * lineAdvance;
                     double penX = alignedX;
                     for (int k = 0; k < line.Length; k++)
@@ -337,7 +337,7 @@ namespace App
                             // horizontally.
                             double centerX = penX + (maskWidth * scale) / 2.0;
                             double centerY = lineY + (maskHeight * scale) / 2.0;
-                            StampGlyph(burned, width, height, mask, maskWidth, maskHeight, centerX, centerY, scale, run.Width);
+                            StampGlyph(burned, width, height, mask, maskWidth, maskHeight, centerX, centerY, scale, run.Angle);
                             penX += (maskWidth * scale) + spacing * scale;
                         }
                     }
@@ -830,18 +830,18 @@ namespace App
                                 Label = run.Label,
                                 Left = (run.Left - bounds[0]) / dh,
                                 Top = (bounds[3] - run.Top) / dv,
-                                Source = run.Source,
-                                Index = run.Index,
-                                Scale = run.Scale,
-                                Width = run.Width,
-                                ThresholdR = run.ThresholdR,
-                                ThresholdG = run.ThresholdG,
-                                ThresholdB = run.ThresholdB,
-                                ThresholdA = run.ThresholdA,
-                                Fill = run.Fill,
-                                Tint = run.Tint,
-                                Invert = run.Invert,
-                                Smooth = run.Smooth,
+                                Align = run.Align,
+                                LineStep = run.LineStep,
+                                LineHeight = run.LineHeight,
+                                Angle = run.Angle,
+                                TextR = run.TextR,
+                                TextG = run.TextG,
+                                TextB = run.TextB,
+                                HaloR = run.HaloR,
+                                HaloG = run.HaloG,
+                                HaloB = run.HaloB,
+                                OwnTextColor = run.OwnTextColor,
+                                OwnHaloColor = run.OwnHaloColor,
                             });
                         }
                         if (projected.Count > 0)

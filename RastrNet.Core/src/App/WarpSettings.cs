@@ -3,30 +3,30 @@ using System;
 namespace App
 {
     /// <summary>
-    /// Plain mutable holder; Label defaults to empty, Index to -1, Scale to 1.
+    /// Plain mutable holder; Label defaults to empty, LineStep to -1, LineHeight to 1.
     /// </summary>
     public sealed class WarpSettings
     {
         public double Left;
         public double Top;
-        public ViewKind Source;
-        public double Width;
+        public ViewKind Align;
+        public double Angle;
 
-        public byte ThresholdR;
-        public byte ThresholdG;
-        public byte ThresholdB;
-        public byte ThresholdA;
+        public byte TextR;
+        public byte TextG;
+        public byte TextB;
+        public byte HaloR;
 
-        public byte Fill;
-        public byte Tint;
+        public byte HaloG;
+        public byte HaloB;
 
-        public bool Invert;
-        public bool Smooth;
+        public bool OwnTextColor;
+        public bool OwnHaloColor;
 
         public string Label = "";
 
-        public int Index = -1;
+        public int LineStep = -1;
 
-        public double Scale = 1.0;
+        public double LineHeight = 1.0;
     }
 }

@@ -132,9 +132,9 @@ namespace App.Map
                 int c = AdjustNearWhite(t.Priority, darken);
                 return new WarpSettings
                 {
-                    Label = t.FileName, Left = t.OriginX, Top = t.OriginY + t.Width / 0.75, Scale = t.Width / px / 0.75,
-                    Width = s.TextRotate ? -t.Height : 0, Invert = s.TextColor,
-                    ThresholdR = (byte)(c >> 16), ThresholdG = (byte)(c >> 8), ThresholdB = (byte)c
+                    Label = t.FileName, Left = t.OriginX, Top = t.OriginY + t.Width / 0.75, LineHeight = t.Width / px / 0.75,
+                    Angle = s.TextRotate ? -t.Height : 0, OwnTextColor = s.TextColor,
+                    TextR = (byte)(c >> 16), TextG = (byte)(c >> 8), TextB = (byte)c
                 };
             }).ToList();
             int fg = AdjustNearWhite(s.TextFgColor, darken), halo = s.TextHaloColor;
