@@ -563,10 +563,10 @@ namespace App
                 // Stroke width to disc radius, with widths below 1 treated as 1. Widths 1 and 2
                 // give radius 1, 3 gives 2 and 5 gives 3. A radius-1 disc is a 5-pixel plus, so
                 // the thinnest stroke is about 3 px.
-                int pen = ((record.Subdivisions < 1 ? 1 : record.Subdivisions) + 1) / 2;
+                int pen = ((record.StrokeWidth < 1 ? 1 : record.StrokeWidth) + 1) / 2;
 
                 // Shape kinds not listed here are ignored.
-                switch (record.Mesh)
+                switch (record.Kind)
                 {
                     case SortOrder.None: // point
                         FillDot(pixels, width, height,
@@ -577,7 +577,7 @@ namespace App
                         break;
                     case SortOrder.Basic: // segment — Bresenham
                         DrawLine(pixels, width, height,
-                            record.OriginX, record.OriginY, record.StepX, record.StepY,
+                            record.OriginX, record.OriginY, record.EndX, record.EndY,
                             pen,
                             record.ShadeR, record.ShadeG, record.ShadeB, layout);
                         break;
@@ -596,7 +596,7 @@ namespace App
                         break;
                     case SortOrder.Standard: // circle — midpoint, radius in pixels
                         DrawCircle(pixels, width, height,
-                            record.OriginX, record.OriginY, record.Density,
+                            record.OriginX, record.OriginY, record.Radius,
                             pen,
                             record.ShadeR, record.ShadeG, record.ShadeB, layout);
                         break;
@@ -629,22 +629,22 @@ namespace App
             {
                 if (record is null) continue;
                 // New records are built, so the caller's shapes keep their geo coordinates.
-                // Density is copied unscaled and stays a pixel radius.
+                // Radius is copied unscaled and stays a pixel radius.
                 WarpMesh copy = new WarpMesh
                 {
-                    Mesh = record.Mesh,
+                    Kind = record.Kind,
                     ShadeR = record.ShadeR,
                     ShadeG = record.ShadeG,
                     ShadeB = record.ShadeB,
-                    Subdivisions = record.Subdivisions,
-                    Density = record.Density,
+                    StrokeWidth = record.StrokeWidth,
+                    Radius = record.Radius,
                 };
                 // Column = (east - originX) / pixelWidth. With origin 500000 and 10 m pixels, east
                 // 500250 gives column 25.
                 copy.OriginX = (record.OriginX - transform[0]) / pixelWidth;
                 copy.OriginY = (transform[3] - record.OriginY) / pixelHeight;
-                copy.StepX = (record.StepX - transform[0]) / pixelWidth;
-                copy.StepY = (transform[3] - record.StepY) / pixelHeight;
+                copy.EndX = (record.EndX - transform[0]) / pixelWidth;
+                copy.EndY = (transform[3] - record.EndY) / pixelHeight;
                 if (record.ControlPoints != null)
                 {
                     copy.ControlPoints = new List<(double, double)>();

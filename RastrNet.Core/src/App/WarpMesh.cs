@@ -7,13 +7,13 @@ namespace App
     /// </summary>
     public sealed class WarpMesh
     {
-        public SortOrder Mesh;
+        public SortOrder Kind;
 
         public double OriginX;
         public double OriginY;
-        public double StepX;
-        public double StepY;
-        public double Density;
+        public double EndX;
+        public double EndY;
+        public double Radius;
 
         public System.Collections.Generic.List<System.ValueTuple<double, double>> ControlPoints;
 
@@ -21,6 +21,6 @@ namespace App
         public byte ShadeG;
         public byte ShadeB;
 
-        public int Subdivisions = 1;
+        public int StrokeWidth = 1;
     }
 }
