@@ -26,8 +26,8 @@ namespace RastrNet.Tests.Core
         {
             var batch = Varint(1 << 3).Concat(Varint(0x10000000005)).Concat(Field(2, new byte[] { 0, 0 }));
             var doc = Field(2, batch).Concat(Field(3, new[] { (byte)'k' })).Concat(Field(4, Varint(5 << 3).Concat(Varint(ulong.MaxValue - 1))));
-            var page = ProtoCodec.DecodeDocuments(Field(3, doc).ToArray()).Single().Pages.Single();
-            Assert.Equal(0x10000000005UL, page.Revision);
+            var page = ProtoCodec.DecodeDocuments(Field(3, doc).ToArray()).Single().Features.Single();
+            Assert.Equal(0x10000000005UL, page.Id);
             Assert.Equal(ulong.MaxValue - 1, page.Properties["k"]);
         }
 

@@ -8,7 +8,7 @@ namespace App
         /// <summary>
         /// Stays 4096 when the decoded data has no field 5.
         /// </summary>
-        public int PageSize = 4096;
-        public List<RequestBatch> Pages = new List<RequestBatch>();
+        public int Extent = 4096;
+        public List<RequestBatch> Features = new List<RequestBatch>();
     }
 }

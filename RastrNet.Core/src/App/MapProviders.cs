@@ -8,15 +8,15 @@ using GlyphRendering;
 namespace App {
     /// <summary>
     /// The lists and the dictionary start out empty rather than null, so they can be filled without
-    /// checks. Settings has no default value.
+    /// checks. GeometryType has no default value.
     /// </summary>
     public class RequestBatch {
-        public ulong Revision;
-        public ZoomLevel Settings;
-        public List<int> SelectedIndices = new List<int>();
-        public List<int> PendingIndices = new List<int>();
+        public ulong Id;
+        public ZoomLevel GeometryType;
+        public List<int> Tags = new List<int>();
+        public List<int> Geometry = new List<int>();
         public Dictionary<string, object> Properties = new Dictionary<string, object>();
-        public List<List<(int, int)>> SpanRanges = new List<List<(int, int)>>();
+        public List<List<(int, int)>> Parts = new List<List<(int, int)>>();
     }
 
     public static class MapProviders {

@@ -82,7 +82,7 @@ namespace GlyphRendering
                                 break;
                             }
                         case 5:
-                            document.PageSize = ReadVarint(stream);
+                            document.Extent = ReadVarint(stream);
                             break;
                         default:
                             SkipField(stream, wireType);
@@ -97,16 +97,16 @@ namespace GlyphRendering
                     // Indices are read as key/value pairs: [0,2,1,0] sets keys[0] to values[2] and
                     // keys[1] to values[0]. A trailing odd index is ignored, out-of-range pairs
                     // are skipped, and a repeated key keeps the last value.
-                    for (int i = 0; i + 1 < batch.SelectedIndices.Count; i += 2)
+                    for (int i = 0; i + 1 < batch.Tags.Count; i += 2)
                     {
-                        int keyIndex = batch.SelectedIndices[i];
-                        int valueIndex = batch.SelectedIndices[i + 1];
+                        int keyIndex = batch.Tags[i];
+                        int valueIndex = batch.Tags[i + 1];
                         if (keyIndex >= 0 && valueIndex >= 0 && keyIndex < keys.Count && valueIndex < values.Count)
                             batch.Properties[keys[keyIndex]] = values[valueIndex];
                     }
                     DecodeSpans(batch);
                 }
-                document.Pages = batches;
+                document.Features = batches;
                 return document;
             }
         }
@@ -124,16 +124,16 @@ namespace GlyphRendering
                     switch (field)
                     {
                         case 1:
-                            batch.Revision = ReadVarint64(stream);
+                            batch.Id = ReadVarint64(stream);
                             break;
                         case 2:
-                            batch.SelectedIndices = ReadPacked(stream);
+                            batch.Tags = ReadPacked(stream);
                             break;
                         case 3:
-                            batch.Settings = (ZoomLevel)ReadVarint(stream);
+                            batch.GeometryType = (ZoomLevel)ReadVarint(stream);
                             break;
                         case 4:
-                            batch.PendingIndices = ReadPacked(stream);
+                            batch.Geometry = ReadPacked(stream);
                             break;
                         default:
                             SkipField(stream, wireType);
@@ -179,13 +179,13 @@ namespace GlyphRendering
             // Each command is (count << 3) | op, so 9 means op 1 with one point. Points are zigzag
             // deltas added to one cursor that runs through the whole batch and is never reset
             // between spans.
-            if (batch.PendingIndices == null) return;
+            if (batch.Geometry == null) return;
             int x = 0;
             int y = 0;
             int pos = 0;
-            while (pos < batch.PendingIndices.Count)
+            while (pos < batch.Geometry.Count)
             {
-                int command = batch.PendingIndices[pos++];
+                int command = batch.Geometry[pos++];
                 int op = command & 7;
                 int count = command >> 3;
                 // Every op 1 point starts its own span, so a count of 2 makes two one-point spans.
@@ -194,27 +194,27 @@ namespace GlyphRendering
                     for (int i = 0; i < count; i++)
                     {
                         // Stops when fewer than two values remain, so a half pair is dropped.
-                        if (pos + 1 >= batch.PendingIndices.Count) break;
-                        x += ZigZag(batch.PendingIndices[pos++]);
-                        y += ZigZag(batch.PendingIndices[pos++]);
-                        batch.SpanRanges.Add(new List<(int, int)> { (x, y) });
+                        if (pos + 1 >= batch.Geometry.Count) break;
+                        x += ZigZag(batch.Geometry[pos++]);
+                        y += ZigZag(batch.Geometry[pos++]);
+                        batch.Parts.Add(new List<(int, int)> { (x, y) });
                     }
                 }
                 else if (op == 2)
                 {
                     for (int i = 0; i < count; i++)
                     {
-                        if (pos + 1 >= batch.PendingIndices.Count) break;
-                        x += ZigZag(batch.PendingIndices[pos++]);
-                        y += ZigZag(batch.PendingIndices[pos++]);
+                        if (pos + 1 >= batch.Geometry.Count) break;
+                        x += ZigZag(batch.Geometry[pos++]);
+                        y += ZigZag(batch.Geometry[pos++]);
                         // Points before any op 1 still move the cursor but are not stored.
-                        if (batch.SpanRanges.Count > 0)
-                            batch.SpanRanges[batch.SpanRanges.Count - 1].Add((x, y));
+                        if (batch.Parts.Count > 0)
+                            batch.Parts[batch.Parts.Count - 1].Add((x, y));
                     }
                 }
-                else if (op == 7 && batch.SpanRanges.Count > 0 && batch.SpanRanges[batch.SpanRanges.Count - 1].Count > 0)
+                else if (op == 7 && batch.Parts.Count > 0 && batch.Parts[batch.Parts.Count - 1].Count > 0)
                 {
-                    var last = batch.SpanRanges[batch.SpanRanges.Count - 1];
+                    var last = batch.Parts[batch.Parts.Count - 1];
                     last.Add(last[0]);
                 }
             }
