@@ -53,9 +53,7 @@ public sealed class ChatProvider : IDataFetcher
         return reply;
     }
 
-    public Task<List<DataItem>?> A(DataSource source, CancellationToken ct) => FetchItems(source, ct);
-    public Task<DataItem?> A(DataSource source, string? id, CancellationToken ct) => FetchItem(source, id, ct);
-    public Task<string?> A(DataSource source, DataItem session, string query, byte[]? image, CancellationToken ct) => SubmitItem(source, session, query, image, ct);
+    public Task<List<DataItem>?> ListSessionsAsync(DataSource source, CancellationToken ct) => FetchItems(source, ct);
     public Task<DataItem?> CreateSessionAsync(DataSource source, string? id, CancellationToken ct) => FetchItem(source, id, ct);
     public Task<string?> SendAsync(DataSource source, DataItem session, string prompt, byte[]? image, CancellationToken ct) => SubmitItem(source, session, prompt, image, ct);
 

@@ -15,22 +15,18 @@ public sealed class DataSource
     public double Temperature { get; set; } = 0.2;
     public int MaxTokens { get; set; } = 2048;
 
-    public string A() => Provider;
-    public string a() => Endpoint;
-    public string B() => ApiKey;
-    public string b() => ModelName;
-    public string C() => ChatId;
-    public string c() => Account;
-    public double D() => Temperature;
-    public int d() => MaxTokens;
-    public void A(string v) => Provider = v;
-    public void a(string v) => Endpoint = v;
-    public void B(string v) => ApiKey = v;
-    public void b(string v) => ModelName = v;
-    public void C(string v) => ChatId = v;
-    public void c(string v) => Account = v;
-    public void A(double v) => Temperature = v;
-    public void A(int v) => MaxTokens = v;
+    public string GetProvider() => Provider;
+    public string GetEndpoint() => Endpoint;
+    public string GetApiKey() => ApiKey;
+    public string GetChatId() => ChatId;
+    public string GetAccount() => Account;
+    public double GetTemperature() => Temperature;
+    public int GetMaxTokens() => MaxTokens;
+    public void SetApiKey(string v) => ApiKey = v;
+    public void SetChatId(string v) => ChatId = v;
+    public void SetAccount(string v) => Account = v;
+    public void SetTemperature(double v) => Temperature = v;
+    public void SetMaxTokens(int v) => MaxTokens = v;
 
     public void ActiveProviderId(string v) => Provider = v;
     public void BaseUrl(string v) => Endpoint = v;
@@ -45,7 +41,6 @@ public sealed class DataItem
     public string Title { get; set; } = "";
     internal readonly List<object> Messages = new List<object>();
 
-    public string A() => Id;
-    public string a() => Title;
+    public string GetTitle() => Title;
     public string GetId() => Id;
 }

@@ -41,9 +41,9 @@ namespace App.Map
 				DiagnosticLog.LogLine("[Aiq] load settings fail: " + ex.Message);
 			}
 			AiChatSettings aiqSettings = new AiChatSettings();
-			aiqSettings.A("qwen");
-			aiqSettings.a("https://dashscope-intl.aliyuncs.com/compatible-mode/v1");
-			aiqSettings.b("qwen-vl-max");
+			aiqSettings.ActiveProviderId("qwen");
+			aiqSettings.BaseUrl("https://dashscope-intl.aliyuncs.com/compatible-mode/v1");
+			aiqSettings.Model("qwen-vl-max");
 			return aiqSettings;
 		}
 

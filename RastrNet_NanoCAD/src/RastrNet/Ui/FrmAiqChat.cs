@@ -63,7 +63,7 @@ public sealed partial class FrmAiqChat : Form
         _raster = raster;
         _provider = new AiChatProvider();
 
-        Text = $"RastrNet · AI · {_settings.A()}";
+        Text = $"RastrNet · AI · {_settings.GetProvider()}";
         Size = new System.Drawing.Size(880, 720);
         MinimumSize = new System.Drawing.Size(700, 560);
         StartPosition = FormStartPosition.CenterParent;
@@ -81,7 +81,7 @@ public sealed partial class FrmAiqChat : Form
         };
         _lblModel = new Label
         {
-            Text = $"Модель: {(string.IsNullOrEmpty(_settings.b()) ? "по умолчанию (qwen3.5-plus)" : _settings.b())}",
+            Text = $"Модель: {(string.IsNullOrEmpty(_settings.GetModel()) ? "по умолчанию (qwen3.5-plus)" : _settings.GetModel())}",
             ForeColor = System.Drawing.Color.FromArgb(167, 158, 151),
             Font = new System.Drawing.Font("Segoe UI", 9f),
             AutoSize = true,
@@ -273,10 +273,10 @@ public sealed partial class FrmAiqChat : Form
         {
             _lblStatus.Text = "Открытие чата…";
             _cts = new CancellationTokenSource();
-            _session = await _provider.A(_settings, _settings.C(), _cts.Token);
+            _session = await _provider.CreateSessionAsync(_settings, _settings.GetChatId(), _cts.Token);
             // Shows at most the first 8 characters of the chat id. A 36-character id shows 8, and
             // a 5-character id shows all 5.
-            _lblStatus.Text = $"Чат: {_session.A().Substring(0, Math.Min(8, _session.A().Length))}… · готово";
+            _lblStatus.Text = $"Чат: {_session.GetId().Substring(0, Math.Min(8, _session.GetId().Length))}… · готово";
         }
         catch (Exception ex)
         {
@@ -322,7 +322,7 @@ public sealed partial class FrmAiqChat : Form
         _cts = new CancellationTokenSource();
         try
         {
-            var reply = await _provider.A(_settings, _session, query, _raster.GetData(), _cts.Token);
+            var reply = await _provider.SendAsync(_settings, _session, query, _raster.GetData(), _cts.Token);
             Response = reply;
             _txtResponse.Text = reply;
             _lblStatus.ForeColor = System.Drawing.Color.DarkGreen;

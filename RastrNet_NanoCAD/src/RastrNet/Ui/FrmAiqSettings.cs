@@ -53,33 +53,33 @@ public sealed class FrmAiqSettings : Form
         _cmbProvider.Items.AddRange(new object[] { "qwen", "openai", "custom" });
         // A stored value that is not one of the three items leaves nothing selected, and Apply
         // then writes qwen.
-        _cmbProvider.SelectedItem = _settings.A() ?? "qwen";
+        _cmbProvider.SelectedItem = _settings.GetProvider() ?? "qwen";
         layout.Controls.Add(_cmbProvider, 1, row++);
 
         // Endpoint
         layout.Controls.Add(Label("Endpoint:"), 0, row);
-        _txtEndpoint = new TextBox { Dock = DockStyle.Fill, Text = _settings.a() };
+        _txtEndpoint = new TextBox { Dock = DockStyle.Fill, Text = _settings.GetEndpoint() };
         layout.Controls.Add(_txtEndpoint, 1, row++);
 
         // API Key
         layout.Controls.Add(Label("API Key:"), 0, row);
-        _txtApiKey = new TextBox { Dock = DockStyle.Fill, Text = _settings.B(), UseSystemPasswordChar = true };
+        _txtApiKey = new TextBox { Dock = DockStyle.Fill, Text = _settings.GetApiKey(), UseSystemPasswordChar = true };
         layout.Controls.Add(_txtApiKey, 1, row++);
 
         // Model
         layout.Controls.Add(Label("Модель:"), 0, row);
-        _txtModel = new TextBox { Dock = DockStyle.Fill, Text = _settings.b() };
+        _txtModel = new TextBox { Dock = DockStyle.Fill, Text = _settings.GetModel() };
         layout.Controls.Add(_txtModel, 1, row++);
 
         // Chat ID
         layout.Controls.Add(Label("Chat ID:"), 0, row);
-        _txtChatId = new TextBox { Dock = DockStyle.Fill, Text = _settings.C() };
+        _txtChatId = new TextBox { Dock = DockStyle.Fill, Text = _settings.GetChatId() };
         layout.Controls.Add(_txtChatId, 1, row++);
 
         // Account
         layout.Controls.Add(Label("Аккаунт:"), 0, row);
         // The field is read-only on screen, but Apply still writes its text back unchanged.
-        _txtAccount = new TextBox { Dock = DockStyle.Fill, Text = _settings.c(), ReadOnly = true };
+        _txtAccount = new TextBox { Dock = DockStyle.Fill, Text = _settings.GetAccount(), ReadOnly = true };
         layout.Controls.Add(_txtAccount, 1, row++);
 
         // Temperature
@@ -92,7 +92,7 @@ public sealed class FrmAiqSettings : Form
             Maximum = 2,
             DecimalPlaces = 2,
             Increment = 0.1M,
-            Value = (decimal)_settings.D(),
+            Value = (decimal)_settings.GetTemperature(),
         };
         layout.Controls.Add(_numTemperature, 1, row++);
 
@@ -105,7 +105,7 @@ public sealed class FrmAiqSettings : Form
             Minimum = 64,
             Maximum = 8192,
             Increment = 64,
-            Value = _settings.d(),
+            Value = _settings.GetMaxTokens(),
         };
         layout.Controls.Add(_numMaxTokens, 1, row++);
 
@@ -159,7 +159,7 @@ public sealed class FrmAiqSettings : Form
             // After 20 seconds the request is cancelled, and the resulting exception ends in the
             // error message below.
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
-            var chats = await provider.A(_settings, cts.Token);
+            var chats = await provider.ListSessionsAsync(_settings, cts.Token);
             // An empty list keeps the current Chat ID.
             if (chats.Count == 0)
             {
@@ -177,14 +177,14 @@ public sealed class FrmAiqSettings : Form
             var list = new ListBox { Dock = DockStyle.Fill };
             // Rows are added in the order of chats, so SelectedIndex maps straight back into
             // chats.
-            foreach (var c in chats) list.Items.Add($"{c.A()} — {c.a()}");
+            foreach (var c in chats) list.Items.Add($"{c.GetId()} — {c.GetTitle()}");
             var ok = new Button { Text = "OK", Dock = DockStyle.Bottom, Height = 30 };
             ok.Click += (_, __) => { sel.DialogResult = DialogResult.OK; sel.Close(); };
             sel.Controls.Add(list);
             sel.Controls.Add(ok);
             // Closing the picker without OK, or with nothing selected, keeps the current Chat ID.
             if (sel.ShowDialog(this) == DialogResult.OK && list.SelectedIndex >= 0)
-                _txtChatId.Text = chats[list.SelectedIndex].A();
+                _txtChatId.Text = chats[list.SelectedIndex].GetId();
         }
         catch (Exception ex)
         {
@@ -203,13 +203,13 @@ public sealed class FrmAiqSettings : Form
     private void Apply()
     {
         // With nothing selected, the provider falls back to qwen.
-        _settings.A(_cmbProvider.SelectedItem?.ToString() ?? "qwen");
-        _settings.a(_txtEndpoint.Text.Trim());
-        _settings.B(_txtApiKey.Text);
-        _settings.b(_txtModel.Text.Trim());
-        _settings.C(_txtChatId.Text.Trim());
-        _settings.c(_txtAccount.Text);
-        _settings.A((double)_numTemperature.Value);
-        _settings.A((int)_numMaxTokens.Value);
+        _settings.ActiveProviderId(_cmbProvider.SelectedItem?.ToString() ?? "qwen");
+        _settings.BaseUrl(_txtEndpoint.Text.Trim());
+        _settings.SetApiKey(_txtApiKey.Text);
+        _settings.Model(_txtModel.Text.Trim());
+        _settings.SetChatId(_txtChatId.Text.Trim());
+        _settings.SetAccount(_txtAccount.Text);
+        _settings.SetTemperature((double)_numTemperature.Value);
+        _settings.SetMaxTokens((int)_numMaxTokens.Value);
     }
 }
