@@ -32,10 +32,10 @@ namespace RastrNet.Tests.Core
         public void LocalGridCentre_RoundTripsAndLandsNearMoscow()
         {
             var cs = GeodeticTransforms.Projection.Msk50Zone2();
-            var (lat, lon) = GeodeticTransforms.ProjectToWebMercator(2250000, 460000, cs);
+            var (lat, lon) = GeodeticTransforms.ProjectToWgs84(2250000, 460000, cs);
             Assert.InRange(lat, 55.5, 56.0);
             Assert.InRange(lon, 38.45, 38.52);
-            var (x, y) = GeodeticTransforms.UnprojectFromWebMercator(lat, lon, cs);
+            var (x, y) = GeodeticTransforms.UnprojectFromWgs84(lat, lon, cs);
             Assert.Equal(2250000, x, 2);
             Assert.Equal(460000, y, 2);
         }

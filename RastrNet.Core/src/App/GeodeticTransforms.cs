@@ -314,7 +314,7 @@ namespace App
         }
 
         // Локальные координаты -> широта/долгота WGS-84 (градусы)
-        public static (double Lat, double Lon) ProjectToWebMercator(double x, double y, Projection cs, double height = 0.0)
+        public static (double Lat, double Lon) ProjectToWgs84(double x, double y, Projection cs, double height = 0.0)
         {
             // Goes to Web Mercator metres and straight back; the spherical formulas invert each
             // other, so only rounding is added.
@@ -323,7 +323,7 @@ namespace App
         }
 
         // Широта/долгота WGS-84 (градусы) -> локальные координаты
-        public static (double X, double Y) UnprojectFromWebMercator(double lat, double lon, Projection cs, double height = 0.0)
+        public static (double X, double Y) UnprojectFromWgs84(double lat, double lon, Projection cs, double height = 0.0)
         {
             var (mercX, mercY) = GeodeticToMercatorDeg(lat, lon);
             return UnprojectWithDatum(mercX, mercY, cs, height);
@@ -374,7 +374,7 @@ namespace App
         {
             // Local grid to WGS-84 degrees to ellipsoidal Mercator; the result is not Web Mercator
             // metres.
-            var (lat, lon) = ProjectToWebMercator(x, y, cs, height);
+            var (lat, lon) = ProjectToWgs84(x, y, cs, height);
             return EllipsoidalMercatorForward(lat, lon);
         }
 

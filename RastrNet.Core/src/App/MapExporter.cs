@@ -24,10 +24,10 @@ namespace App
         public static MapBuildResult BuildExtentInfo(
             double minX, double minY, double maxX, double maxY, GeodeticTransforms.Projection local)
         {
-            var sw = GeodeticTransforms.ProjectToWebMercator(minX, minY, local, 0.0);
+            var sw = GeodeticTransforms.ProjectToWgs84(minX, minY, local, 0.0);
             double swLat = sw.Item1;
             double swLon = sw.Item2;
-            var ne = GeodeticTransforms.ProjectToWebMercator(maxX, maxY, local, 0.0);
+            var ne = GeodeticTransforms.ProjectToWgs84(maxX, maxY, local, 0.0);
             double neLat = ne.Item1;
             double neLon = ne.Item2;
             var result = new MapBuildResult();
@@ -207,7 +207,7 @@ namespace App
                     var (w, h) = GeodeticTransforms.ProjectWithDatum(checkX, checkY, local, 170.0);
                     var (back_x, back_y) = GeodeticTransforms.UnprojectWithDatum(w, h, local, 170.0);
                     log?.Invoke(string.Format(CultureInfo.InvariantCulture, "transform check center dE={0:F3} dN={1:F3} m", back_x - checkX, back_y - checkY));
-                    var (wgsLat, wgsLon) = GeodeticTransforms.ProjectToWebMercator(checkX, checkY, local, 170.0);
+                    var (wgsLat, wgsLon) = GeodeticTransforms.ProjectToWgs84(checkX, checkY, local, 170.0);
                     log?.Invoke(string.Format(CultureInfo.InvariantCulture, "center WGS84 lat={0:F7} lon={1:F7}", wgsLat, wgsLon));
                 }
                 catch (Exception ex) { log?.Invoke("transform check: " + ex.Message); }

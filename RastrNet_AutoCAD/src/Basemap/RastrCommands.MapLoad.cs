@@ -43,7 +43,7 @@ public partial class RastrCommands
 			double[] preset = null;
 			if (settings.AreaUsePreset)
 			{
-				var c = GeodeticTransforms.UnprojectFromWebMercator(settings.AreaLat, settings.AreaLon, local);
+				var c = GeodeticTransforms.UnprojectFromWgs84(settings.AreaLat, settings.AreaLon, local);
 				double h = settings.AreaSideM / 2.0;
 				preset = new[] { c.X - h, c.Y - h, c.X + h, c.Y + h };
 			}

@@ -117,7 +117,7 @@ namespace RastrNet.Core.Settings
 
             double cx = (LastWinX0.Value + LastWinX1.Value) / 2.0;
             double cy = (LastWinY0.Value + LastWinY1.Value) / 2.0;
-            var (gLat, gLon) = GeodeticTransforms.ProjectToWebMercator(cx, cy, cs);
+            var (gLat, gLon) = GeodeticTransforms.ProjectToWgs84(cx, cy, cs);
 
             AreaLat = gLat;
             AreaLon = gLon;
