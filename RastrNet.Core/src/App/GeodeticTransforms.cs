@@ -455,7 +455,7 @@ namespace App
                 ScalePpm = -0.22
             };
 
-            public static Datum7Params PresetShiftTwo => new Datum7Params
+            public static Datum7Params MggtShift => new Datum7Params
             {
                 DeltaX = 316.151,
                 DeltaY = 78.924,
@@ -516,7 +516,7 @@ namespace App
                 p.ScaleFactor = 1.0;
                 p.FalseEasting = 16.098;
                 p.FalseNorthing = 14.512;
-                p.DatumShift = Datum7Params.PresetShiftTwo;
+                p.DatumShift = Datum7Params.MggtShift;
                 return p;
             }
 
