@@ -66,9 +66,9 @@ namespace App
         /// <param name="outputPath">Выходной PNG (создаётся или перезаписывается).</param>
         /// <param name="webBBox">Bounding box в web-координатах (x0,y0,x1,y1).</param>
         /// <param name="targetBBox">Bounding box в target-координатах (x0,y0,x1,y1).</param>
-        /// <param name="affine">Параметры проекции.</param>
+        /// <param name="projection">Параметры проекции.</param>
         /// <param name="scaleFactor">Масштаб растеризации (от 1 до 4).</param>
-        /// <param name="refinedMap">Использовать эллипсоидальную проекцию Меркатора;
+        /// <param name="ellipsoidalMercator">Использовать эллипсоидальную проекцию Меркатора;
         /// по умолчанию false.</param>
         /// <param name="onProgress">Callback прогресса (processedRows, totalRows).</param>
         public static void WarpImage(
@@ -76,9 +76,9 @@ namespace App
             string outputPath,
             ValueTuple<double, double, double, double> webBBox,
             ValueTuple<double, double, double, double> targetBBox,
-            GeodeticTransforms.Projection affine,
+            GeodeticTransforms.Projection projection,
             int scaleFactor = 1,
-            bool refinedMap = false,
+            bool ellipsoidalMercator = false,
             Action<int, int> onProgress = null
         )
         {
@@ -137,17 +137,17 @@ namespace App
 
                         double webX, webY;
 
-                        if (!refinedMap)
+                        if (!ellipsoidalMercator)
                         {
                             // Inverse mapping: each output pixel looks up where it lies in web
                             // coordinates.
-                            var inv = GeodeticTransforms.ProjectWithDatum(targetX, targetY, affine, 170.0);
+                            var inv = GeodeticTransforms.ProjectWithDatum(targetX, targetY, projection, 170.0);
                             webX = inv.Item1;
                             webY = inv.Item2;
                         }
                         else
                         {
-                            var inv = GeodeticTransforms.ProjectToEllipsoidalMercator(targetX, targetY, affine, 170.0);
+                            var inv = GeodeticTransforms.ProjectToEllipsoidalMercator(targetX, targetY, projection, 170.0);
                             webX = inv.Item1;
                             webY = inv.Item2;
                         }
