@@ -446,7 +446,7 @@ namespace App
                 string tmpTiled = Path.Combine(Path.GetTempPath(), "RastrNet", "tms_" + stamp + ".png");
                 Directory.CreateDirectory(Path.GetDirectoryName(tmpTiled)!);
 
-                var (p, minLon, minLat, maxLon, maxLat, got, total) = LayerCache.BuildFromProvider(
+                var (p, tilesMinX, tilesMinY, tilesMaxX, tilesMaxY, got, total) = LayerCache.BuildFromProvider(
                     source, webMinX, webMinY, webMaxX, webMaxY, size, tmpTiled,
                     ReportTileLoaded, IsCancelRequested, progress?.CancelToken ?? default, settings.LayerUrlTemplates);
                 // A null path or zero loaded tiles counts as failure, and the message reports
@@ -469,7 +469,7 @@ namespace App
                 try
                 {
                     BitmapTools.WarpImage(p, outMap,
-                        (minLon, minLat, maxLon, maxLat),
+                        (tilesMinX, tilesMinY, tilesMaxX, tilesMaxY),
                         (minX, minY, maxX, maxY),
                         local, outScale, ellipsoidal, ReportTransformProgress);
                 }
