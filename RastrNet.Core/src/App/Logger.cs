@@ -17,12 +17,12 @@ public static class Logger
 
 	private static readonly Encoding _utf8NoBom = new UTF8Encoding(false);
 
-	private static readonly string[] _jsonPassthroughPrefixes = new string[] { "Registration", "HardwareId", "UI", "License", "Key", "Keys" };
+	private static readonly string[] _silencedFeatures = new string[] { "Registration", "HardwareId", "UI", "License", "Key", "Keys" };
 
 	/// <summary>
 	/// A message containing any of these, in any case, is dropped whole rather than written.
 	/// </summary>
-	private static readonly string[] _mangledMarkers = new string[]
+	private static readonly string[] _silencedMarkers = new string[]
 	{
 		"[HardwareId]", "[Simple3Des]", "[StringObf]", "[Reg]", "[IsCurrentKey]", "[SaveFile]", "[GetCoder]", "[RegistrationService]", "[LicenseGate]", "[Fallback]",
 		"[License]", "gvky=", "auth XML", "hwid=", "sep="
@@ -104,14 +104,14 @@ public static class Logger
 
 	public static void Write(string? message)
 	{
-		if (!IsMangledMarker(message))
+		if (!HasSilencedMarker(message))
 		{
 			WriteLine(DebugLogPath, Stamp(message));
 		}
 	}
 
 	/// <summary>
-	/// A null or empty feature goes to the main debug log. A feature exactly matching a passthrough
+	/// A null or empty feature goes to the main debug log. A feature exactly matching a silenced
 	/// name is written nowhere.
 	/// </summary>
 	public static void WriteCategory(string? featureName, string? message)
@@ -120,7 +120,7 @@ public static class Logger
 		{
 			Write(message);
 		}
-		else if (!IsJsonPassthrough(featureName) && !IsMangledMarker(message))
+		else if (!IsSilencedFeature(featureName) && !HasSilencedMarker(message))
 		{
 			WriteLine(Path.Combine(LogFolder, SanitizeFileName(featureName!) + ".log"), Stamp(message));
 		}
@@ -129,7 +129,7 @@ public static class Logger
 	public static void WriteException(string? featureName, Exception? ex)
 	{
 		// Only the feature name is screened here, not the exception text.
-		if (IsMangledMarker(featureName))
+		if (HasSilencedMarker(featureName))
 		{
 			return;
 		}
@@ -147,16 +147,15 @@ public static class Logger
 		WriteLine(DebugLogPath, stringBuilder.ToString());
 	}
 
-	private static bool IsMangledMarker(string? value)
+	private static bool HasSilencedMarker(string? value)
 	{
 		if (string.IsNullOrEmpty(value))
 		{
 			return false;
 		}
-		string[] array = _mangledMarkers;
-		foreach (string text in array)
+		foreach (string marker in _silencedMarkers)
 		{
-			if (value!.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0)
+			if (value!.IndexOf(marker, StringComparison.OrdinalIgnoreCase) >= 0)
 			{
 				return true;
 			}
@@ -164,12 +163,11 @@ public static class Logger
 		return false;
 	}
 
-	private static bool IsJsonPassthrough(string? value)
+	private static bool IsSilencedFeature(string? value)
 	{
-		string[] array = _jsonPassthroughPrefixes;
-		foreach (string text in array)
+		foreach (string feature in _silencedFeatures)
 		{
-			if (string.Equals(value, text, StringComparison.OrdinalIgnoreCase))
+			if (string.Equals(value, feature, StringComparison.OrdinalIgnoreCase))
 			{
 				return true;
 			}
