@@ -42,38 +42,38 @@ public static class Logger
 			{
 				return _resolvedLogDir;
 			}
-			string? text = null;
+			string? dir = null;
 			try
 			{
-				text = Path.GetDirectoryName(typeof(Logger).Assembly.Location);
+				dir = Path.GetDirectoryName(typeof(Logger).Assembly.Location);
 			}
 			catch
 			{
 			}
-			if (string.IsNullOrEmpty(text))
+			if (string.IsNullOrEmpty(dir))
 			{
-				text = AppContext.BaseDirectory;
+				dir = AppContext.BaseDirectory;
 			}
 			try
 			{
-				Directory.CreateDirectory(text);
-				string path = Path.Combine(text, ".rastrnet_wprobe");
+				Directory.CreateDirectory(dir);
+				string path = Path.Combine(dir, ".rastrnet_wprobe");
 				File.WriteAllText(path, "x");
 				File.Delete(path);
 			}
 			catch
 			{
-				text = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RastrNet", "logs");
+				dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RastrNet", "logs");
 				try
 				{
-					Directory.CreateDirectory(text);
+					Directory.CreateDirectory(dir);
 				}
 				catch
 				{
 				}
 			}
 			// Falls back to "." only when no candidate path was obtained.
-			_resolvedLogDir = text ?? ".";
+			_resolvedLogDir = dir ?? ".";
 			return _resolvedLogDir;
 		}
 	}
@@ -84,15 +84,15 @@ public static class Logger
 	{
 		get
 		{
-			string text = Path.Combine(LogDirectory, "logs");
+			string dir = Path.Combine(LogDirectory, "logs");
 			try
 			{
-				Directory.CreateDirectory(text);
+				Directory.CreateDirectory(dir);
 			}
 			catch
 			{
 			}
-			return text;
+			return dir;
 		}
 	}
 
