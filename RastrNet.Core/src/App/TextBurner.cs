@@ -522,10 +522,9 @@ namespace App
             int gap = 1; // spacing
             for (int row = 0; row < cellHeight; row++)
             {
-                string chars = text;
-                for (int i = 0; i < chars.Length; i++)
+                for (int i = 0; i < text.Length; i++)
                 {
-                    char ch = chars[i];
+                    char ch = text[i];
                     if (ch == ' ')
                     {
                         sb.Append(new string(' ', cellWidth + gap));

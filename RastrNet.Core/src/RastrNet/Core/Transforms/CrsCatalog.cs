@@ -148,8 +148,7 @@ namespace RastrNet.Core.Transforms
                         }
                         using (var reader = new StreamReader(st))
                         {
-                            var jsonText = reader.ReadToEnd();
-                            ParseMinJsonArray(jsonText);
+                            ParseMinJsonArray(reader.ReadToEnd());
                             LastLoadInfo = "embedded +" + (_entries.Count - 3) + " (total " + _entries.Count + ")";
                         }
                     }
