@@ -1005,8 +1005,8 @@ namespace GlyphRendering
                     maskH = Math.Max(1, (int)Math.Ceiling(size.Height)) + padY * 2;
                 }
 
-                using var atomBmp = new Bitmap(maskW, maskH, PixelFormat.Format32bppArgb);
-                using (var gfx = Graphics.FromImage(atomBmp))
+                using var glyphBmp = new Bitmap(maskW, maskH, PixelFormat.Format32bppArgb);
+                using (var gfx = Graphics.FromImage(glyphBmp))
                 {
                     gfx.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
                     // Keep the transparent clear: the threshold below reads
@@ -1026,15 +1026,15 @@ namespace GlyphRendering
                     }
                 }
 
-                var data = atomBmp.LockBits(
+                var data = glyphBmp.LockBits(
                     new Rectangle(0, 0, maskW, maskH),
                     ImageLockMode.ReadOnly,
                     PixelFormat.Format32bppArgb);
                 int stride = data.Stride;
                 byte[] rgba = new byte[stride * maskH];
                 Marshal.Copy(data.Scan0, rgba, 0, rgba.Length);
-                atomBmp.UnlockBits(data);
-                atomBmp.Dispose();
+                glyphBmp.UnlockBits(data);
+                glyphBmp.Dispose();
 
                 var binary = new byte[maskW * maskH];
                 for (int y = 0; y < maskH; y++)
