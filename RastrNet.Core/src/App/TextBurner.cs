@@ -83,17 +83,17 @@ namespace App
         private static HashSet<int> BuildExteriorHalo(HashSet<int> mask, int width, int height, List<Offset> offsets)
         {
             HashSet<int> halo = new HashSet<int>();
-            foreach (int c in mask)
+            foreach (int cell in mask)
             {
-                int ri = c % width;
-                int rj = c / width;
+                int col = cell % width;
+                int row = cell / width;
                 foreach (Offset off in offsets)
                 {
-                    int ni = ri + off.DeltaX;
-                    int nj = rj + off.DeltaY;
-                    if (ni < 0 || ni >= width || nj < 0 || nj >= height) continue;
-                    int nc = nj * width + ni;
-                    if (!mask.Contains(nc)) halo.Add(nc);
+                    int nx = col + off.DeltaX;
+                    int ny = row + off.DeltaY;
+                    if (nx < 0 || nx >= width || ny < 0 || ny >= height) continue;
+                    int idx = ny * width + nx;
+                    if (!mask.Contains(idx)) halo.Add(idx);
                 }
             }
 
