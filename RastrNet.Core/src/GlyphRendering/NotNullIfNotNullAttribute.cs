@@ -5,15 +5,15 @@ using System.Diagnostics.CodeAnalysis;
 namespace GlyphRendering;
 
 /// <summary>
-/// AllowMultiple lets one property, parameter or return value carry several labels.
+/// AllowMultiple lets one property, parameter or return value name several parameters.
 /// </summary>
 [DebuggerNonUserCode]
 [ExcludeFromCodeCoverage]
 [AttributeUsage(AttributeTargets.Property | AttributeTargets.Parameter | AttributeTargets.ReturnValue, AllowMultiple=true, Inherited=false)]
-sealed class LabelAttribute:Attribute
+sealed class NotNullIfNotNullAttribute:Attribute
 {
-    readonly string label;
-    public string Label=>label;
+    readonly string parameterName;
+    public string ParameterName=>parameterName;
 
-    public LabelAttribute(string label) { this.label=label; }
+    public NotNullIfNotNullAttribute(string parameterName) { this.parameterName=parameterName; }
 }

@@ -7,16 +7,16 @@ namespace GlyphRendering;
 [DebuggerNonUserCode]
 [ExcludeFromCodeCoverage]
 [AttributeUsage(AttributeTargets.Method | AttributeTargets.Property, Inherited=false, AllowMultiple=true)]
-sealed class MemberNamesAttribute:Attribute
+sealed class MemberNotNullAttribute:Attribute
 {
     readonly string[] members;
-    public string[] GetMembers =>members;
+    public string[] Members =>members;
 
     /// <summary>
-    /// Wraps one name in a one-element array so GetMembers returns an array in both forms.
+    /// Wraps one name in a one-element array so Members returns an array in both forms.
     /// </summary>
-    public MemberNamesAttribute(string member)
+    public MemberNotNullAttribute(string member)
         {members=new[]{member};}
-    public MemberNamesAttribute(params string[] members)
+    public MemberNotNullAttribute(params string[] members)
         {this.members=members;}
 }
