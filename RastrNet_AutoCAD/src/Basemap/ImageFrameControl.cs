@@ -9,7 +9,6 @@ namespace Basemap
     /// <summary>
     /// Controls the <c>IMAGEFRAME</c> system variable (0 = raster frames hidden)
     /// and inspects the raster images shown in model space.
-    /// AutoCAD port of 001 App.Map.ImageFrameControl under the names the 004 commands use.
     /// </summary>
     public static class ImageFrameControl
     {

@@ -1,7 +1,7 @@
 namespace Basemap;
 
 /// <summary>
-/// Kind of a captured primitive (= 001 PickKind): Start — outline, Middle — hatch loop, End — text.
+/// Kind of a captured primitive: Start — outline, Middle — hatch loop, End — text.
 /// </summary>
 public enum PointMode
 {

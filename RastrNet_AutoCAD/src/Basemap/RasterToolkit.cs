@@ -69,7 +69,7 @@ namespace Basemap
         }
 
         /// <summary>
-        /// Moves the members of a group onto its layer (port of 001 GroupOperations.UpdateGroupLayer).
+        /// Moves the members of a group onto its layer.
         /// An empty group slot is skipped, and an empty layer name leaves the members untouched.
         /// </summary>
         private static void ApplySlotDefault(string groupName, string layerName)

@@ -92,7 +92,7 @@ public partial class RastrCommands
 		}
 	}
 
-	/// <summary> Примитив AcGi этого плагина в форме рендерера (поля 001 RasterOptions). </summary>
+	/// <summary> Примитив AcGi этого плагина в форме рендерера (поля App.Map.RasterOptions). </summary>
 	private static App.Map.RasterOptions ToMap(RasterOptions o) => new App.Map.RasterOptions
 	{
 		Kind = o.Parent == PointMode.Start ? App.Map.PickKind.Primary : o.Parent == PointMode.Middle ? App.Map.PickKind.Secondary : App.Map.PickKind.Tertiary,

@@ -15,7 +15,6 @@ namespace Basemap
     /// <summary>
     /// Writes world files for rasters placed in model space and reads them back to find rasters by
     /// area. Coordinates are in drawing units; the messages call them metres.
-    /// AutoCAD port of 001 App.Map.RasterWorldService under the names RasterCommands uses.
     /// </summary>
     public static class WorldFileTools
     {
