@@ -1,4 +1,4 @@
-// The 001 names the linked form FrmRegistration (RastrNet_NanoCAD/src/RastrNet/Ui/frmRegistration.cs) uses, pointed at their 004 twins.
+// The nanoCAD plugin's names that the linked form FrmRegistration (RastrNet_NanoCAD/src/RastrNet/Ui/frmRegistration.cs) uses, pointed at this plugin's classes.
 namespace App.Map
 {
     internal static class SessionState { public static bool AutoCadMode => Basemap.RasterState.IsAutoCAD; }
