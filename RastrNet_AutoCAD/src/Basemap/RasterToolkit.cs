@@ -98,10 +98,10 @@ namespace Basemap
 
         /// <summary>
         /// Order matters. Readiness comes first. Then registration: a failed check shows the
-        /// registration form and aborts. Then activation, where the parameter form is offered. q is
-        /// only the message box title.
+        /// registration form and aborts. Then activation, where the parameter form is offered. title
+        /// is only the message box title.
         /// </summary>
-        private static bool EnsureReady(string q)
+        private static bool EnsureReady(string title)
         {
             if (!LicenseGate.IsReady())
                 return false;
@@ -114,7 +114,7 @@ namespace Basemap
             {
                 if (MessageBox.Show(
                         "Для продолжения ввода,\nнеобходимы начальные установки",
-                        q, MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
+                        title, MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
                 {
                     ApplicationServ.ShowModalDialog(LicenseGate.CreateParameterForm());
                 }
@@ -192,22 +192,22 @@ namespace Basemap
 
             if (sysvar != 0) sysvar = 1;
 
-            string cColor, label;
+            string valCur, valNew;
             if (sysvar == 1)
             {
                 sysvar = 0;
-                cColor = "отображение контуров";
-                label = "контура не видны";
+                valCur = "отображение контуров";
+                valNew = "контура не видны";
             }
             else
             {
                 sysvar = 1;
-                cColor = "контура не видны";
-                label = "отображение контуров";
+                valCur = "контура не видны";
+                valNew = "отображение контуров";
             }
 
             if (MessageBox.Show(
-                    "Текущее значение: " + cColor + "\n\nНовое значение: " + label,
+                    "Текущее значение: " + valCur + "\n\nНовое значение: " + valNew,
                     "Переключатель отображения контуров",
                     MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
                 return;
@@ -254,24 +254,24 @@ namespace Basemap
             var p2 = ptEnd.Value;
 
             // The two corners may be picked in any order, because ScreenRect orders them.
-            var xYbb = new ScreenRect(p1.X, p1.Y, p2.X, p2.Y);
+            var rect = new ScreenRect(p1.X, p1.Y, p2.X, p2.Y);
             var allObjects = new List<RasterGroupItem>();
 
             // The slot order 3, 1, 0, 2, 4 sets the order of rows in the form. A raster in several
             // groups appears once per group. An empty result still opens the form.
-            allObjects.AddRange(CollectRastersInRect(RasterState.GetSlotString(3), xYbb));
-            allObjects.AddRange(CollectRastersInRect(RasterState.GetSlotString(1), xYbb));
-            allObjects.AddRange(CollectRastersInRect(RasterState.GetSlotString(0), xYbb));
-            allObjects.AddRange(CollectRastersInRect(RasterState.GetSlotString(2), xYbb));
-            allObjects.AddRange(CollectRastersInRect(RasterState.GetSlotString(4), xYbb));
+            allObjects.AddRange(CollectRastersInRect(RasterState.GetSlotString(3), rect));
+            allObjects.AddRange(CollectRastersInRect(RasterState.GetSlotString(1), rect));
+            allObjects.AddRange(CollectRastersInRect(RasterState.GetSlotString(0), rect));
+            allObjects.AddRange(CollectRastersInRect(RasterState.GetSlotString(2), rect));
+            allObjects.AddRange(CollectRastersInRect(RasterState.GetSlotString(4), rect));
 
             ApplicationServ.ShowModalDialog(LicenseGate.CreateSelectForm(allObjects));
         }
 
-        private static List<RasterGroupItem> CollectRastersInRect(string sSs, ScreenRect area)
+        private static List<RasterGroupItem> CollectRastersInRect(string groupName, ScreenRect area)
         {
             var list = new List<RasterGroupItem>();
-            var ids = LicenseGate.FindGroupObjects(sSs);
+            var ids = LicenseGate.FindGroupObjects(groupName);
             // Read-only pass with no commit. Disposing the transaction ends it without changes.
             using (var tr = ActiveDatabase.TransactionManager.StartTransaction())
             {
@@ -281,15 +281,15 @@ namespace Basemap
                     if (rast == null) continue;
 
                     var bounds = rast.GeometricExtents;
-                    var xyA = new ScreenRect(bounds.MinPoint.X, bounds.MinPoint.Y,
+                    var box = new ScreenRect(bounds.MinPoint.X, bounds.MinPoint.Y,
                                      bounds.MaxPoint.X, bounds.MaxPoint.Y);
 
-                    if (area.Intersects(xyA))
+                    if (area.Intersects(box))
                         list.Add(new RasterGroupItem
                         {
                             RasterObjectId = ids[j],
                             Name = Path.GetFileNameWithoutExtension(rast.Path),
-                            GroupName = sSs,
+                            GroupName = groupName,
                         });
                 }
             }
@@ -311,26 +311,26 @@ namespace Basemap
         }
 
         /// <summary>Перепривязывает незагруженные растры к файлам из папки, заданной для группы.</summary>
-        private static void RelinkGroup(string sSs)
+        private static void RelinkGroup(string groupName)
         {
             // Folder slots 10 to 13 correspond to group slots 0 to 3. When group names repeat, the
             // first match wins. A name that matches none leaves the folder as "".
-            string parth = "";
-            if (sSs == RasterState.GetSlotString(0)) parth = RasterState.GetSlotString(10);
-            else if (sSs == RasterState.GetSlotString(1)) parth = RasterState.GetSlotString(11);
-            else if (sSs == RasterState.GetSlotString(2)) parth = RasterState.GetSlotString(12);
-            else if (sSs == RasterState.GetSlotString(3)) parth = RasterState.GetSlotString(13);
+            string basePath = "";
+            if (groupName == RasterState.GetSlotString(0)) basePath = RasterState.GetSlotString(10);
+            else if (groupName == RasterState.GetSlotString(1)) basePath = RasterState.GetSlotString(11);
+            else if (groupName == RasterState.GetSlotString(2)) basePath = RasterState.GetSlotString(12);
+            else if (groupName == RasterState.GetSlotString(3)) basePath = RasterState.GetSlotString(13);
 
             var folder = System.IO.Path.GetDirectoryName(ActiveDocument.Name);
             // A path lacking ':' or '\\' is taken relative to the drawing's folder. For example,
             // "Rasters" with the drawing in "D:\Job" becomes "D:\Job\Rasters".
-            if (!parth.Contains(":") || !parth.Contains("\\"))
+            if (!basePath.Contains(":") || !basePath.Contains("\\"))
             {
                 if (folder != null)
-                    parth = System.IO.Path.Combine(folder, parth);
+                    basePath = System.IO.Path.Combine(folder, basePath);
             }
 
-            var ids = LicenseGate.FindGroupObjects(sSs);
+            var ids = LicenseGate.FindGroupObjects(groupName);
             using (var tr = ActiveDatabase.TransactionManager.StartTransaction())
             {
                 for (var j = 0; j < ids.Count; j++)
@@ -345,7 +345,7 @@ namespace Basemap
                     if (rastDef.ActiveFileName == "")
                     {
                         var srcName = rastDef.SourceFileName;
-                        var corrected = System.IO.Path.Combine(parth, System.IO.Path.GetFileName(srcName));
+                        var corrected = System.IO.Path.Combine(basePath, System.IO.Path.GetFileName(srcName));
                         if (System.IO.File.Exists(corrected))
                         {
                             rastDef.SourceFileName = corrected;
