@@ -54,12 +54,12 @@ namespace Basemap
         /// </summary>
         public static void ResetDefaultParams()
         {
-            ApplySlotDefault(RasterState.GetSlotString(25), RasterState.GetSlotString(18));
-            ApplySlotDefault(RasterState.GetSlotString(52), RasterState.GetSlotString(18));
-            ApplySlotDefault(RasterState.GetSlotString(71), RasterState.GetSlotString(72));
-            ApplySlotDefault(RasterState.GetSlotString(57), RasterState.GetSlotString(66));
-            ApplySlotDefault(RasterState.GetSlotString(58), RasterState.GetSlotString(67));
-            ApplySlotDefault(RasterState.GetSlotString(70), RasterState.GetSlotString(68));
+            UpdateGroupLayer(RasterState.GetSlotString(25), RasterState.GetSlotString(18));
+            UpdateGroupLayer(RasterState.GetSlotString(52), RasterState.GetSlotString(18));
+            UpdateGroupLayer(RasterState.GetSlotString(71), RasterState.GetSlotString(72));
+            UpdateGroupLayer(RasterState.GetSlotString(57), RasterState.GetSlotString(66));
+            UpdateGroupLayer(RasterState.GetSlotString(58), RasterState.GetSlotString(67));
+            UpdateGroupLayer(RasterState.GetSlotString(70), RasterState.GetSlotString(68));
 
             LicenseGate.SetGroupNameVisible(RasterState.GetSlotString(25), false);
             LicenseGate.SetGroupNameVisible(RasterState.GetSlotString(57), false);
@@ -72,7 +72,7 @@ namespace Basemap
         /// Moves the members of a group onto its layer.
         /// An empty group slot is skipped, and an empty layer name leaves the members untouched.
         /// </summary>
-        private static void ApplySlotDefault(string groupName, string layerName)
+        private static void UpdateGroupLayer(string groupName, string layerName)
         {
             if (string.IsNullOrEmpty(groupName)) return;
             using (var tr = ActiveDatabase.TransactionManager.StartTransaction())
