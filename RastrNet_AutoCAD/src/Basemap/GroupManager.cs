@@ -31,7 +31,7 @@ namespace Basemap
         private const string GROUPS_DICT_KEY = "RASTRNET_GROUPS";
         /// <summary>
         /// Group-code under which raster ids are stored in each group Xrecord. The Xrecord helpers
-        /// below write and read the literal 340.
+        /// below write and read it.
         /// </summary>
         private const int ID_TYPE_CODE = 340;
 
@@ -396,7 +396,7 @@ namespace Basemap
                     if (rbEx != null)
                     {
                         foreach (TypedValue tvE in rbEx)
-                            if (tvE.TypeCode == 340 && tvE.Value is ObjectId idE) existing.Add(idE);
+                            if (tvE.TypeCode == ID_TYPE_CODE && tvE.Value is ObjectId idE) existing.Add(idE);
                     }
                     // A repeated assignment leaves the record untouched, which keeps each stored
                     // id unique.
@@ -409,7 +409,7 @@ namespace Basemap
                     // nod must be open for write before SetAt; a newly created one already is.
                     if (!nod.IsWriteEnabled) nod.UpgradeOpen();
                     var xr = new Xrecord();
-                    xr.Data = new ResultBuffer(new TypedValue(340, rasterId));
+                    xr.Data = new ResultBuffer(new TypedValue(ID_TYPE_CODE, rasterId));
                     nod.SetAt(groupName, xr);
                     tr.AddNewlyCreatedDBObject(xr, true);
                 }
@@ -433,7 +433,7 @@ namespace Basemap
                 if (rb != null)
                 {
                     foreach (TypedValue tv in rb)
-                        if (tv.TypeCode == 340 && tv.Value is ObjectId oid) list.Add(oid);
+                        if (tv.TypeCode == ID_TYPE_CODE && tv.Value is ObjectId oid) list.Add(oid);
                 }
                 // List.Remove drops only the first match. Stored lists stay unique through
                 // XRecordAdd, so this removes each id fully.
@@ -503,7 +503,7 @@ namespace Basemap
                 foreach (TypedValue tv in rb)
                 {
                     // Null and invalid ids stored in the record are skipped on read.
-                    if (tv.TypeCode == 340 && tv.Value is ObjectId oid && oid != ObjectId.Null && oid.IsValid)
+                    if (tv.TypeCode == ID_TYPE_CODE && tv.Value is ObjectId oid && oid != ObjectId.Null && oid.IsValid)
                         list.Add(oid);
                 }
             }
@@ -520,7 +520,7 @@ namespace Basemap
         private static TypedValue[] RebuildTvs(List<ObjectId> ids)
         {
             var tvs = new TypedValue[ids.Count];
-            for (int i = 0; i < ids.Count; i++) tvs[i] = new TypedValue(340, ids[i]);
+            for (int i = 0; i < ids.Count; i++) tvs[i] = new TypedValue(ID_TYPE_CODE, ids[i]);
             return tvs;
         }
 #pragma warning restore CA1416, CS0618
