@@ -30,15 +30,15 @@ public static class ServiceLayerStore
                 // A missing root dictionary or record is not an error; the caller gets an empty
                 // config.
                 if (!nod.Contains(RootDictionaryName)) { tr.Commit(); return config; }
-                Autodesk.AutoCAD.DatabaseServices.DBDictionary r = (Autodesk.AutoCAD.DatabaseServices.DBDictionary)tr.GetObject(nod.GetAt(RootDictionaryName), Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead);
-                if (!r.Contains(RecordName)) { tr.Commit(); return config; }
-                Autodesk.AutoCAD.DatabaseServices.Xrecord xr = (Autodesk.AutoCAD.DatabaseServices.Xrecord)tr.GetObject(r.GetAt(RecordName), Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead);
+                Autodesk.AutoCAD.DatabaseServices.DBDictionary pluginRoot = (Autodesk.AutoCAD.DatabaseServices.DBDictionary)tr.GetObject(nod.GetAt(RootDictionaryName), Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead);
+                if (!pluginRoot.Contains(RecordName)) { tr.Commit(); return config; }
+                Autodesk.AutoCAD.DatabaseServices.Xrecord xr = (Autodesk.AutoCAD.DatabaseServices.Xrecord)tr.GetObject(pluginRoot.GetAt(RecordName), Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead);
                 if (xr.Data != null)
                 {
-                    Autodesk.AutoCAD.DatabaseServices.ResultBufferEnumerator eo = xr.Data.GetEnumerator();
-                    while (eo.MoveNext())
+                    Autodesk.AutoCAD.DatabaseServices.ResultBufferEnumerator it = xr.Data.GetEnumerator();
+                    while (it.MoveNext())
                     {
-                        Autodesk.AutoCAD.DatabaseServices.TypedValue tv = eo.Current;
+                        Autodesk.AutoCAD.DatabaseServices.TypedValue tv = it.Current;
                         // Only text entries (type code 1) are parsed. Any other entries are
                         // ignored.
                         if (tv.TypeCode == (int)Autodesk.AutoCAD.DatabaseServices.DxfCode.Text) ParseLine(tv.Value as string, config);
