@@ -50,14 +50,14 @@ public static class MapSettingsStore
                 RuntimeLog.WriteLine("[AreaTrace] load: нет словаря RastrNet -> Defaults");
                 return MapLoadSettings.Defaults();
             }
-            var nod2 = (DBDictionary)tr.GetObject(nod.GetAt(DictionaryName), OpenMode.ForRead);
-            if (!nod2.Contains(RecordName))
+            var root = (DBDictionary)tr.GetObject(nod.GetAt(DictionaryName), OpenMode.ForRead);
+            if (!root.Contains(RecordName))
             {
                 tr.Commit();
                 RuntimeLog.WriteLine("[AreaTrace] load: нет Xrecord MapLoad -> Defaults");
                 return MapLoadSettings.Defaults();
             }
-            var rec = (Xrecord)tr.GetObject(nod2.GetAt(RecordName), OpenMode.ForRead);
+            var rec = (Xrecord)tr.GetObject(root.GetAt(RecordName), OpenMode.ForRead);
 
             using ResultBuffer? rb = rec.Data;
             if (rb == null)
@@ -104,23 +104,23 @@ public static class MapSettingsStore
             using (Transaction tr = db.TransactionManager.StartTransaction())
             {
                 var nod = (DBDictionary)tr.GetObject(db.NamedObjectsDictionaryId, OpenMode.ForWrite);
-                DBDictionary nod2Map;
+                DBDictionary root;
                 if (nod.Contains(DictionaryName))
-                    nod2Map = (DBDictionary)tr.GetObject(nod.GetAt(DictionaryName), OpenMode.ForWrite);
+                    root = (DBDictionary)tr.GetObject(nod.GetAt(DictionaryName), OpenMode.ForWrite);
                 else
                 {
-                    nod2Map = new DBDictionary();
-                    nod.SetAt(DictionaryName, nod2Map);
-                    tr.AddNewlyCreatedDBObject(nod2Map, true);
+                    root = new DBDictionary();
+                    nod.SetAt(DictionaryName, root);
+                    tr.AddNewlyCreatedDBObject(root, true);
                 }
 
                 Xrecord rec;
-                if (nod2Map.Contains(RecordName))
-                    rec = (Xrecord)tr.GetObject(nod2Map.GetAt(RecordName), OpenMode.ForWrite);
+                if (root.Contains(RecordName))
+                    rec = (Xrecord)tr.GetObject(root.GetAt(RecordName), OpenMode.ForWrite);
                 else
                 {
                     rec = new Xrecord();
-                    nod2Map.SetAt(RecordName, rec);
+                    root.SetAt(RecordName, rec);
                     tr.AddNewlyCreatedDBObject(rec, true);
                 }
 
