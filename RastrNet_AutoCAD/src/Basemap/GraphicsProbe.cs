@@ -50,12 +50,12 @@ namespace Basemap
                 }
 
                 // 2) Методы DrawableOverrule.
-                var drv = System.Linq.Enumerable.FirstOrDefault(asm.GetTypes(), a => a.Name == "DrawableOverrule");
-                if (drv != null)
+                var overruleType = System.Linq.Enumerable.FirstOrDefault(asm.GetTypes(), a => a.Name == "DrawableOverrule");
+                if (overruleType != null)
                 {
                     // DeclaredOnly lists only members declared on DrawableOverrule itself;
                     // inherited ones are not reported.
-                    var ms = drv.GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly);
+                    var ms = overruleType.GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly);
                     foreach (var m in ms)
                     {
                         if (m.Name.IndexOf("WorldDraw", StringComparison.OrdinalIgnoreCase) >= 0
@@ -69,14 +69,14 @@ namespace Basemap
                 }
 
                 // 3) Тип аргумента WorldDraw.
-                var wect = System.Linq.Enumerable.FirstOrDefault(asm.GetTypes(), a => a.Name == "WorldDraw");
-                if (wect != null)
+                var wdType = System.Linq.Enumerable.FirstOrDefault(asm.GetTypes(), a => a.Name == "WorldDraw");
+                if (wdType != null)
                 {
-                    var pg = wect.GetProperty("Geometry", BindingFlags.Public | BindingFlags.Instance);
-                    Log("[GiProbe] WorldDraw.Geometry : " + (pg != null ? pg.PropertyType.Name : "НЕТ"));
-                    if (pg != null)
+                    var geomProp = wdType.GetProperty("Geometry", BindingFlags.Public | BindingFlags.Instance);
+                    Log("[GiProbe] WorldDraw.Geometry : " + (geomProp != null ? geomProp.PropertyType.Name : "НЕТ"));
+                    if (geomProp != null)
                     {
-                        var gms = System.Linq.Enumerable.Where(pg.PropertyType.GetMethods(BindingFlags.Public | BindingFlags.Instance),
+                        var gms = System.Linq.Enumerable.Where(geomProp.PropertyType.GetMethods(BindingFlags.Public | BindingFlags.Instance),
                             m => m.Name == "Draw" || m.Name == "Text" || m.Name == "Polyline" || m.Name == "RawGeometry");
                         foreach (var m in gms)
                             Log($"[GiProbe]   Geometry.{m.Name}({string.Join(",", System.Linq.Enumerable.Select(m.GetParameters(), pp => pp.ParameterType.Name))}) : ret={m.ReturnType.Name}");
