@@ -24,7 +24,7 @@ public static partial class EntityReflector
                 if (tr.GetObject(id, OpenMode.ForRead) is not Entity e || e.IsErased || !EntityVisibility.IsLayerVisible(e, tr, layers)) continue;
                 AddText(result, e, false, x0, y0, x1, y1, fallbackHeight);
                 if (withAttributes)
-                    foreach (Entity a in GetAllEntities(tr, e)) AddText(result, a, true, x0, y0, x1, y1, fallbackHeight);
+                    foreach (Entity a in EnumerateAttributes(tr, e)) AddText(result, a, true, x0, y0, x1, y1, fallbackHeight);
             }
             tr.Commit();
         }

@@ -65,11 +65,11 @@ public static partial class EntityReflector
     /// <summary>
     /// Сущности-атрибуты из свойства Attributes (неудалённые, открытые на чтение).
     /// </summary>
-    private static IEnumerable<Entity> GetAllEntities(Transaction tr, Entity ent)
+    private static IEnumerable<Entity> EnumerateAttributes(Transaction tr, Entity ent)
     {
-        PropertyInfo? contentsProp = ent.GetType().GetProperty("Attributes", BindingFlags.Public | BindingFlags.Instance);
+        PropertyInfo? attributesProp = ent.GetType().GetProperty("Attributes", BindingFlags.Public | BindingFlags.Instance);
         object? attrs = null;
-        try { attrs = contentsProp?.GetValue(ent, null); } catch { }
+        try { attrs = attributesProp?.GetValue(ent, null); } catch { }
         if (attrs == null) yield break;
 
         foreach (ObjectId id in EnumerateEntityIds(attrs))
