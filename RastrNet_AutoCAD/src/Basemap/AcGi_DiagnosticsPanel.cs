@@ -271,16 +271,16 @@ namespace Basemap
                     return;
                 }
 
-                if (ent is DBText addt)
+                if (ent is DBText dt)
                 {
-                    if (!HitWindow(addt.Position.X, addt.Position.Y)) return;
+                    if (!HitWindow(dt.Position.X, dt.Position.Y)) return;
                     _out.Add(new RasterOptions
                     {
                         Parent = PointMode.End,
-                        SourceFile = addt.TextString ?? "",
-                        ScaleX = addt.Position.X, ScaleY = addt.Position.Y,
-                        OriginX = addt.Height > 0 ? addt.Height : 1.0,
-                        OriginY = addt.Rotation,
+                        SourceFile = dt.TextString ?? "",
+                        ScaleX = dt.Position.X, ScaleY = dt.Position.Y,
+                        OriginX = dt.Height > 0 ? dt.Height : 1.0,
+                        OriginY = dt.Rotation,
                         Layer = argb, Opacity = alpha, GroupName = layer,
                     });
                     PrimitiveCount++;
