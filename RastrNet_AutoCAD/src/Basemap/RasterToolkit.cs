@@ -259,10 +259,10 @@ namespace Basemap
 
             // The slot order 3, 1, 0, 2, 4 sets the order of rows in the form. A raster in several
             // groups appears once per group. An empty result still opens the form.
-            allObjects.AddRange(CollectRastersInRect(RasterState.GetSlotString(3), rect));
-            allObjects.AddRange(CollectRastersInRect(RasterState.GetSlotString(1), rect));
-            allObjects.AddRange(CollectRastersInRect(RasterState.GetSlotString(0), rect));
-            allObjects.AddRange(CollectRastersInRect(RasterState.GetSlotString(2), rect));
+            allObjects.AddRange(CollectRastersInRect(RasterState.GetSlotString(RasterState.FourthSlot), rect));
+            allObjects.AddRange(CollectRastersInRect(RasterState.GetSlotString(RasterState.SecondSlot), rect));
+            allObjects.AddRange(CollectRastersInRect(RasterState.GetSlotString(RasterState.FirstSlot), rect));
+            allObjects.AddRange(CollectRastersInRect(RasterState.GetSlotString(RasterState.ThirdSlot), rect));
             allObjects.AddRange(CollectRastersInRect(RasterState.GetSlotString(4), rect));
 
             ApplicationServ.ShowModalDialog(LicenseGate.CreateSelectForm(allObjects));
@@ -304,10 +304,10 @@ namespace Basemap
             if (!EnsureReady("Растр.net - выбор группы"))
                 return;
 
-            RelinkGroup(RasterState.GetSlotString(0));
-            RelinkGroup(RasterState.GetSlotString(1));
-            RelinkGroup(RasterState.GetSlotString(2));
-            RelinkGroup(RasterState.GetSlotString(3));
+            RelinkGroup(RasterState.GetSlotString(RasterState.FirstSlot));
+            RelinkGroup(RasterState.GetSlotString(RasterState.SecondSlot));
+            RelinkGroup(RasterState.GetSlotString(RasterState.ThirdSlot));
+            RelinkGroup(RasterState.GetSlotString(RasterState.FourthSlot));
         }
 
         /// <summary>Перепривязывает незагруженные растры к файлам из папки, заданной для группы.</summary>
@@ -316,10 +316,10 @@ namespace Basemap
             // Folder slots 10 to 13 correspond to group slots 0 to 3. When group names repeat, the
             // first match wins. A name that matches none leaves the folder as "".
             string basePath = "";
-            if (groupName == RasterState.GetSlotString(0)) basePath = RasterState.GetSlotString(10);
-            else if (groupName == RasterState.GetSlotString(1)) basePath = RasterState.GetSlotString(11);
-            else if (groupName == RasterState.GetSlotString(2)) basePath = RasterState.GetSlotString(12);
-            else if (groupName == RasterState.GetSlotString(3)) basePath = RasterState.GetSlotString(13);
+            if (groupName == RasterState.GetSlotString(RasterState.FirstSlot)) basePath = RasterState.GetSlotString(10);
+            else if (groupName == RasterState.GetSlotString(RasterState.SecondSlot)) basePath = RasterState.GetSlotString(11);
+            else if (groupName == RasterState.GetSlotString(RasterState.ThirdSlot)) basePath = RasterState.GetSlotString(12);
+            else if (groupName == RasterState.GetSlotString(RasterState.FourthSlot)) basePath = RasterState.GetSlotString(13);
 
             var folder = System.IO.Path.GetDirectoryName(ActiveDocument.Name);
             // A path lacking ':' or '\\' is taken relative to the drawing's folder. For example,
