@@ -137,7 +137,7 @@ namespace Basemap
         public const int SixthSlot  = 6;
 
         // Строковое значение параметра по индексу
-        public static string GetSlotString(int _i) => SlotValues[_i] as string ?? "";
+        public static string GetSlotString(int slot) => SlotValues[slot] as string ?? "";
 
         #endregion
 
