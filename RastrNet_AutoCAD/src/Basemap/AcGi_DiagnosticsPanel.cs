@@ -195,19 +195,17 @@ namespace Basemap
                     // Fewer than 4 doubles means fewer than two vertices, which leaves nothing to
                     // draw.
                     if (!anyIn || coords.Count < 4) return;
-                    // Layer carries the colour as 0xRRGGBB, Opacity the alpha, Contrast the width
-                    // in px, and GroupName the layer name. Parent tags the kind: Start for
-                    // outlines, Middle for hatch loops, End for text. For polylines, IsVisible
-                    // carries the closed flag.
+                    // Color is 0xRRGGBB, Opacity the alpha and LineWidth in px. Kind tags the
+                    // primitive: Start for outlines, Middle for hatch loops, End for text.
                     _out.Add(new RasterOptions
                     {
-                        Parent = PointMode.Start,
+                        Kind = PointMode.Start,
                         Coordinates = coords.ToArray(),
-                        IsVisible = pl.Closed,
-                        Layer = argb,
+                        IsClosed = pl.Closed,
+                        Color = argb,
                         Opacity = alpha,
-                        Contrast = width,
-                        GroupName = layer,
+                        LineWidth = width,
+                        LayerName = layer,
                     });
                     PrimitiveCount++;
                     return;
@@ -220,9 +218,9 @@ namespace Basemap
                         !HitWindow(line.EndPoint.X, line.EndPoint.Y)) return;
                     _out.Add(new RasterOptions
                     {
-                        Parent = PointMode.Start,
+                        Kind = PointMode.Start,
                         Coordinates = new[] { line.StartPoint.X, line.StartPoint.Y, line.EndPoint.X, line.EndPoint.Y },
-                        Layer = argb, Opacity = alpha, Contrast = width, GroupName = layer,
+                        Color = argb, Opacity = alpha, LineWidth = width, LayerName = layer,
                     });
                     PrimitiveCount++;
                     return;
@@ -243,29 +241,29 @@ namespace Basemap
                     }
                     _out.Add(new RasterOptions
                     {
-                        Parent = PointMode.Start,
+                        Kind = PointMode.Start,
                         Coordinates = coords.ToArray(),
-                        IsVisible = true,
-                        Layer = argb, Opacity = alpha, Contrast = width, GroupName = layer,
+                        IsClosed = true,
+                        Color = argb, Opacity = alpha, LineWidth = width, LayerName = layer,
                     });
                     PrimitiveCount++;
                     return;
                 }
 
                 // AttributeReference derives from DBText, so this branch must come before the
-                // DBText one or attributes would lose IsEnabled.
+                // DBText one or attributes would lose IsAttribute.
                 if (ent is AttributeReference ar)
                 {
                     if (!HitWindow(ar.Position.X, ar.Position.Y)) return;
                     _out.Add(new RasterOptions
                     {
-                        Parent = PointMode.End,
-                        SourceFile = ar.TextString ?? "",
-                        IsEnabled = true,
-                        ScaleX = ar.Position.X, ScaleY = ar.Position.Y,
-                        OriginX = ar.Height > 0 ? ar.Height : 1.0,
-                        OriginY = ar.Rotation,
-                        Layer = argb, Opacity = alpha, GroupName = layer,
+                        Kind = PointMode.End,
+                        Text = ar.TextString ?? "",
+                        IsAttribute = true,
+                        OriginX = ar.Position.X, OriginY = ar.Position.Y,
+                        TextHeight = ar.Height > 0 ? ar.Height : 1.0,
+                        Rotation = ar.Rotation,
+                        Color = argb, Opacity = alpha, LayerName = layer,
                     });
                     PrimitiveCount++;
                     return;
@@ -276,12 +274,12 @@ namespace Basemap
                     if (!HitWindow(dt.Position.X, dt.Position.Y)) return;
                     _out.Add(new RasterOptions
                     {
-                        Parent = PointMode.End,
-                        SourceFile = dt.TextString ?? "",
-                        ScaleX = dt.Position.X, ScaleY = dt.Position.Y,
-                        OriginX = dt.Height > 0 ? dt.Height : 1.0,
-                        OriginY = dt.Rotation,
-                        Layer = argb, Opacity = alpha, GroupName = layer,
+                        Kind = PointMode.End,
+                        Text = dt.TextString ?? "",
+                        OriginX = dt.Position.X, OriginY = dt.Position.Y,
+                        TextHeight = dt.Height > 0 ? dt.Height : 1.0,
+                        Rotation = dt.Rotation,
+                        Color = argb, Opacity = alpha, LayerName = layer,
                     });
                     PrimitiveCount++;
                     return;
@@ -297,12 +295,12 @@ namespace Basemap
                     if (hMt <= 0) hMt = 2.5;
                     _out.Add(new RasterOptions
                     {
-                        Parent = PointMode.End,
-                        SourceFile = (mt.Contents ?? "").Replace("\\P", "\n").Replace("\\p", "\n"),
-                        ScaleX = mt.Location.X, ScaleY = mt.Location.Y,
-                        OriginX = hMt > 0 ? hMt : 1.0,
-                        OriginY = mt.Rotation,
-                        Layer = argb, Opacity = alpha, GroupName = layer,
+                        Kind = PointMode.End,
+                        Text = (mt.Contents ?? "").Replace("\\P", "\n").Replace("\\p", "\n"),
+                        OriginX = mt.Location.X, OriginY = mt.Location.Y,
+                        TextHeight = hMt > 0 ? hMt : 1.0,
+                        Rotation = mt.Rotation,
+                        Color = argb, Opacity = alpha, LayerName = layer,
                     });
                     PrimitiveCount++;
                     return;
@@ -331,11 +329,11 @@ namespace Basemap
                             if (!anyIn || coords.Count < 6) continue;
                             _out.Add(new RasterOptions
                             {
-                                Parent = PointMode.Middle,
+                                Kind = PointMode.Middle,
                                 Coordinates = coords.ToArray(),
-                                IsVisible = true,
+                                IsClosed = true,
                                 IsSelected = false,
-                                Layer = argb, Opacity = alpha, Contrast = width, GroupName = layer,
+                                Color = argb, Opacity = alpha, LineWidth = width, LayerName = layer,
                             });
                             PrimitiveCount++;
                         }

@@ -95,10 +95,10 @@ public partial class RastrCommands
 	/// <summary> Примитив AcGi этого плагина в форме рендерера (поля App.Map.RasterOptions). </summary>
 	private static App.Map.RasterOptions ToMap(RasterOptions o) => new App.Map.RasterOptions
 	{
-		Kind = o.Parent == PointMode.Start ? App.Map.PickKind.Primary : o.Parent == PointMode.Middle ? App.Map.PickKind.Secondary : App.Map.PickKind.Tertiary,
-		WorldParams = o.Coordinates, Enabled = o.IsVisible, Selected = o.IsSelected, Transparent = o.IsEnabled, Coefficients = o.Pixels,
-		Priority = o.Layer, Opacity = o.Opacity, Scale = o.Contrast, Group = o.GroupName, FileName = o.SourceFile, Description = o.Notes,
-		OriginX = o.ScaleX, OriginY = o.ScaleY, Width = o.OriginX, Height = o.OriginY,
+		Kind = o.Kind == PointMode.Start ? App.Map.PickKind.Primary : o.Kind == PointMode.Middle ? App.Map.PickKind.Secondary : App.Map.PickKind.Tertiary,
+		WorldParams = o.Coordinates, Enabled = o.IsClosed, Selected = o.IsSelected, Transparent = o.IsAttribute, Coefficients = o.Pixels,
+		Priority = o.Color, Opacity = o.Opacity, Scale = o.LineWidth, Group = o.LayerName, FileName = o.Text, Description = o.Notes,
+		OriginX = o.OriginX, OriginY = o.OriginY, Width = o.TextHeight, Height = o.Rotation,
 	};
 
 	/// <summary> Растры пространства модели, задевающие окно (кроме прежних выходов rstz_*). </summary>

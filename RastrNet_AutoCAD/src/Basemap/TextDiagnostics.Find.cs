@@ -8,8 +8,8 @@ public static partial class EntityReflector
 {
     /// <summary>
     /// Видимые тексты пространства модели (и атрибуты блоков при <paramref name="withAttributes"/>) с точкой вставки
-    /// в окне: элементы End — SourceFile текст, ScaleX/Y точка, OriginX высота (нет — <paramref name="fallbackHeight"/>),
-    /// OriginY угол, Layer цвет 0xRRGGBB, IsEnabled — атрибут.
+    /// в окне: элементы End с точкой OriginX/Y, высотой TextHeight (нет — <paramref name="fallbackHeight"/>),
+    /// углом Rotation, цветом Color 0xRRGGBB; IsAttribute — атрибут.
     /// </summary>
     public static List<RasterOptions> FindTexts(Database db, double x0, double y0, double x1, double y1, bool withAttributes, double fallbackHeight)
     {
@@ -41,9 +41,9 @@ public static partial class EntityReflector
         var c = ReadColor(e, ColorProps);
         result.Add(new RasterOptions
         {
-            Parent = PointMode.End, SourceFile = text, IsEnabled = attribute, ScaleX = x, ScaleY = y,
-            OriginX = h > 0 ? h : fallbackHeight, OriginY = ReadNumeric(e, RotationProps),
-            Layer = c.HasValue ? (c.Value.R << 16) | (c.Value.G << 8) | c.Value.B : 0, GroupName = e.Layer ?? ""
+            Kind = PointMode.End, Text = text, IsAttribute = attribute, OriginX = x, OriginY = y,
+            TextHeight = h > 0 ? h : fallbackHeight, Rotation = ReadNumeric(e, RotationProps),
+            Color = c.HasValue ? (c.Value.R << 16) | (c.Value.G << 8) | c.Value.B : 0, LayerName = e.Layer ?? ""
         });
     }
 }
