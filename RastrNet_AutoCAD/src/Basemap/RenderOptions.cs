@@ -2,12 +2,12 @@ namespace Basemap;
 
 public sealed class RenderOptions
 {
-    public int Left;
-    public int Top;
-    public int Depth;
+    public int Width;
+    public int Height;
+    public int RasterCount;
     public double Scale;
-    public string Title = "";
-    public string Caption = "";
+    public string ImagePath = "";
+    public string Folder = "";
     /// <summary>
     /// Six zeroed elements, so a new instance never has a null Transform.
     /// </summary>
