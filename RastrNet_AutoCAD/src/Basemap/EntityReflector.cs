@@ -230,7 +230,7 @@ public static class EntityVisibility
     /// <summary>
     /// Проверка видимости.
     /// </summary>
-    public static bool IsLayerVisible(Entity ent, Transaction tr, Dictionary<string, bool[]>? cache)
+    public static bool IsEntityVisible(Entity ent, Transaction tr, Dictionary<string, bool[]>? cache)
     {
         if (ent == null) return false;
 
