@@ -125,7 +125,7 @@ namespace Basemap
 
                     // Entity-level colour and width are fallbacks; readable trait values below
                     // replace them.
-                    int argb = GetEntityColorArgb(ent);
+                    int rgb = GetEntityColorRgb(ent);
                     byte alpha = 255;
                     float width = GetEntityWidthPx(ent);
 
@@ -134,10 +134,10 @@ namespace Basemap
                         var traits = drawableWorldDraw.SubEntityTraits;
                         try
                         {
-                            // GetLiveColorArgb returns -1 for "no usable colour", so only values
+                            // GetLiveColorRgb returns -1 for "no usable colour", so only values
                             // >= 0 replace the entity colour.
-                            int trueArgb = GetLiveColorArgb(traits.TrueColor);
-                            if (trueArgb >= 0) argb = trueArgb;
+                            int trueRgb = GetLiveColorRgb(traits.TrueColor);
+                            if (trueRgb >= 0) rgb = trueRgb;
                         }
                         catch { }
                         try
@@ -157,7 +157,7 @@ namespace Basemap
                     }
                     catch { }
 
-                    Emit(ent, argb, alpha, width);
+                    Emit(ent, rgb, alpha, width);
                 }
                 catch (System.Exception ex)
                 {
@@ -176,7 +176,7 @@ namespace Basemap
             /// side. A shape that crosses the window with all tested points outside is dropped.
             /// Entity types not handled here produce nothing.
             /// </summary>
-            private void Emit(Entity ent, int argb, byte alpha, float width)
+            private void Emit(Entity ent, int rgb, byte alpha, float width)
             {
                 // An unreadable or null layer gives an empty group name.
                 string layer = "";
@@ -202,7 +202,7 @@ namespace Basemap
                         Kind = PointMode.Start,
                         Coordinates = coords.ToArray(),
                         IsClosed = pl.Closed,
-                        Color = argb,
+                        Color = rgb,
                         Opacity = alpha,
                         LineWidth = width,
                         LayerName = layer,
@@ -220,7 +220,7 @@ namespace Basemap
                     {
                         Kind = PointMode.Start,
                         Coordinates = new[] { line.StartPoint.X, line.StartPoint.Y, line.EndPoint.X, line.EndPoint.Y },
-                        Color = argb, Opacity = alpha, LineWidth = width, LayerName = layer,
+                        Color = rgb, Opacity = alpha, LineWidth = width, LayerName = layer,
                     });
                     PrimitiveCount++;
                     return;
@@ -244,7 +244,7 @@ namespace Basemap
                         Kind = PointMode.Start,
                         Coordinates = coords.ToArray(),
                         IsClosed = true,
-                        Color = argb, Opacity = alpha, LineWidth = width, LayerName = layer,
+                        Color = rgb, Opacity = alpha, LineWidth = width, LayerName = layer,
                     });
                     PrimitiveCount++;
                     return;
@@ -263,7 +263,7 @@ namespace Basemap
                         OriginX = ar.Position.X, OriginY = ar.Position.Y,
                         TextHeight = ar.Height > 0 ? ar.Height : 1.0,
                         Rotation = ar.Rotation,
-                        Color = argb, Opacity = alpha, LayerName = layer,
+                        Color = rgb, Opacity = alpha, LayerName = layer,
                     });
                     PrimitiveCount++;
                     return;
@@ -279,7 +279,7 @@ namespace Basemap
                         OriginX = dt.Position.X, OriginY = dt.Position.Y,
                         TextHeight = dt.Height > 0 ? dt.Height : 1.0,
                         Rotation = dt.Rotation,
-                        Color = argb, Opacity = alpha, LayerName = layer,
+                        Color = rgb, Opacity = alpha, LayerName = layer,
                     });
                     PrimitiveCount++;
                     return;
@@ -300,7 +300,7 @@ namespace Basemap
                         OriginX = mt.Location.X, OriginY = mt.Location.Y,
                         TextHeight = hMt > 0 ? hMt : 1.0,
                         Rotation = mt.Rotation,
-                        Color = argb, Opacity = alpha, LayerName = layer,
+                        Color = rgb, Opacity = alpha, LayerName = layer,
                     });
                     PrimitiveCount++;
                     return;
@@ -333,7 +333,7 @@ namespace Basemap
                                 Coordinates = coords.ToArray(),
                                 IsClosed = true,
                                 IsSelected = false,
-                                Color = argb, Opacity = alpha, LineWidth = width, LayerName = layer,
+                                Color = rgb, Opacity = alpha, LineWidth = width, LayerName = layer,
                             });
                             PrimitiveCount++;
                         }
@@ -375,7 +375,7 @@ namespace Basemap
             ///   1) Если ByLayer/ByBlock — открываем layer record в своей транзакции.
             ///   2) Иначе — entity.Color.ColorValue.
             /// </summary>
-            private static int GetEntityColorArgb(Entity ent)
+            private static int GetEntityColorRgb(Entity ent)
             {
                 try
                 {
@@ -435,7 +435,7 @@ namespace Basemap
             /// Returns 0xRRGGBB, or -1 when the value is ByLayer/ByBlock, unreadable, or black not
             /// marked IsByColor. The caller then keeps its own colour.
             /// </summary>
-            private static int GetLiveColorArgb(object c)
+            private static int GetLiveColorRgb(object c)
             {
                 if (c == null) return -1;
                 var t = c.GetType();
@@ -449,7 +449,7 @@ namespace Basemap
                         {
                             var v = p.GetValue(c, null);
                             if (v is bool && (bool) v)
-                                return -1; // ByLayer — пусть GetEntityColorArgb подставит цвет слоя.
+                                return -1; // ByLayer — пусть GetEntityColorRgb подставит цвет слоя.
                         }
                         catch { }
                     }
