@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
-using a;
 using RastrNet.Core;
 using RastrNet.Core.Settings;
 using RastrNet.Ui;

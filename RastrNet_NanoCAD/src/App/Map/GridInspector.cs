@@ -5,7 +5,7 @@ using Teigha.DatabaseServices;
 using Teigha.Geometry;
 using Application = HostMgd.ApplicationServices.Application;
 
-namespace a
+namespace App.Map
 {
     /// <summary>
     /// Пиксельная сетка растров ModelSpace: охват всех неповёрнутых растров с самым мелким шагом,
