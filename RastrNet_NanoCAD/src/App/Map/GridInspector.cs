@@ -15,7 +15,7 @@ namespace App.Map
     {
         private static string _lastGrid = "last grid: нет";
 
-        public bool A(out int width, out int height, out double[] geo, out string axisDiag)
+        public bool TryDetectGrid(out int width, out int height, out double[] geo, out string axisDiag)
         {
             width = height = 0;
             geo = null;
@@ -53,7 +53,7 @@ namespace App.Map
         }
 
         /// <summary> Слои ModelSpace с геометрией (кроме растров) и число объектов на каждом. </summary>
-        public IReadOnlyList<string> A()
+        public IReadOnlyList<string> DiagLayers()
         {
             var counts = new SortedDictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             Database db = Application.DocumentManager.MdiActiveDocument.Database;
@@ -67,7 +67,7 @@ namespace App.Map
             return counts.Select(kv => $"{kv.Key}: {kv.Value}").ToList();
         }
 
-        public string B() => _lastGrid;
+        public string DiagLastGrid() => _lastGrid;
 
         private static BlockTableRecord ModelSpace(Transaction tr, Database db) =>
             (BlockTableRecord)tr.GetObject(((BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead))[BlockTableRecord.ModelSpace], OpenMode.ForRead);

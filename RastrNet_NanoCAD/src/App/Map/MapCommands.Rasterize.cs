@@ -92,7 +92,7 @@ namespace App.Map
 				double[] grid = null;
 				if (s.PixelAuto)
 				{
-					new GridInspector().A(out _, out _, out grid, out _);
+					new GridInspector().TryDetectGrid(out _, out _, out grid, out _);
 				}
 				double[] geo = MapOverlayRenderer.GridFor(x0, y0, x1, y1, grid?[1] ?? s.PixelM, s.MaxSide, out int w, out int h, grid);
 				string dwg = doc.Database.Filename;

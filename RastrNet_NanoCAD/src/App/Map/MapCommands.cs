@@ -592,25 +592,25 @@ namespace App.Map
 				string directoryName = System.IO.Path.GetDirectoryName(typeof(MapCommands).Assembly.Location) ?? "";
 				editor.WriteMessage("\nplugindir: " + directoryName);
 				editor.WriteMessage("\nmap log  : " + DiagnosticLog.GetLogPath());
-				GridInspector o = new GridInspector();
-				double[] origin;
-				string wkt;
-				if (o.A(out var w, out var h, out origin, out wkt))
+				GridInspector analyzer = new GridInspector();
+				double[] geo;
+				string axisDiag;
+				if (analyzer.TryDetectGrid(out var w, out var h, out geo, out axisDiag))
 				{
 					editor.WriteMessage($"\ngrid: {w}x{h}");
-					editor.WriteMessage($"\n  X0={origin[0]:F3}  pxW={origin[1]:F6}  Y0={origin[3]:F3}  pxH={origin[5]:F6}");
+					editor.WriteMessage($"\n  X0={geo[0]:F3}  pxW={geo[1]:F6}  Y0={geo[3]:F3}  pxH={geo[5]:F6}");
 				}
 				else
 				{
 					editor.WriteMessage("\ngrid: НЕ ОПРЕДЕЛЕНА (нет пригодных растров в ModelSpace)");
 				}
-				IReadOnlyList<string> readOnlyList = o.A();
-				editor.WriteMessage($"\nlayers with geometry: {readOnlyList.Count}");
-				foreach (string item in readOnlyList)
+				IReadOnlyList<string> layers = analyzer.DiagLayers();
+				editor.WriteMessage($"\nlayers with geometry: {layers.Count}");
+				foreach (string item in layers)
 				{
 					editor.WriteMessage("\n  " + item);
 				}
-				editor.WriteMessage("\n" + o.B());
+				editor.WriteMessage("\n" + analyzer.DiagLastGrid());
 				editor.WriteMessage("\n======================");
 			}
 			catch (System.Exception ex)
