@@ -1,7 +1,7 @@
 namespace App.Map;
 
 /// <summary>
-/// The nanoCAD plugin's name for its runtime log: 004 Basemap.RuntimeLog, compiled into this plugin too.
+/// The nanoCAD plugin's name for its runtime log: Basemap.RuntimeLog, compiled into this plugin too.
 /// </summary>
 public static class DiagnosticLog
 {

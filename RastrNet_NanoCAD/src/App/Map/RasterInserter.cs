@@ -17,7 +17,7 @@ public static class RasterInserter
     /// When true, the orientation vectors span the whole box. When false, they are one pixel step.
     /// Example: a 100×50 box and a 200×100 px image give vectors 100 and 50 here, but 0.5 and 0.5
     /// on the pixel-step path.
-    /// nanoCAD port of 004 Basemap.RasterInserter: the pixel-step path is taken unless SessionState.AutoCadMode.
+    /// The pixel-step path is taken unless SessionState.AutoCadMode.
     /// </summary>
     private static bool UseAutoCADConvention => SessionState.AutoCadMode;
     private static bool _loadOnInsert;

@@ -18,7 +18,8 @@ namespace RastrNet.Ui
     }
 
     /// <summary>
-    /// Lists the rasters of a region pick: 001 passes GroupEntry items, 004 RasterGroupItem items.
+    /// Lists the rasters of a region pick: the nanoCAD plugin passes GroupEntry items, the AutoCAD plugin
+    /// RasterGroupItem items.
     /// </summary>
     public class FrmSelectStub : Form
     {
