@@ -18,7 +18,7 @@ public static partial class AppConstants
                 var root = (DBDictionary)tr.GetObject(nod.GetAt(ProductName), OpenMode.ForRead);
                 if (root.Contains(SettingsKey) && ((Xrecord)tr.GetObject(root.GetAt(SettingsKey), OpenMode.ForRead)).Data is ResultBuffer rb)
                     foreach (TypedValue tv in rb)
-                        if (tv.TypeCode == 1 && tv.Value is string json) return RasterizeSettings.FromJson(json);
+                        if (tv.TypeCode == (int)DxfCode.Text && tv.Value is string json) return RasterizeSettings.FromJson(json);
             }
             tr.Commit();
         }
@@ -41,7 +41,7 @@ public static partial class AppConstants
             if (root.Contains(SettingsKey))
                 xrec = (Xrecord)tr.GetObject(root.GetAt(SettingsKey), OpenMode.ForWrite);
             else { xrec = new Xrecord(); root.SetAt(SettingsKey, xrec); tr.AddNewlyCreatedDBObject(xrec, true); }
-            xrec.Data = new ResultBuffer(new TypedValue(1, s.ToJson()));
+            xrec.Data = new ResultBuffer(new TypedValue((int)DxfCode.Text, s.ToJson()));
             tr.Commit();
         }
     }

@@ -764,7 +764,7 @@ namespace App.Map
 								while (enumerator.MoveNext())
 								{
 									TypedValue current = enumerator.Current;
-									if (current.TypeCode == 340 && current.Value is ObjectId item)
+									if (current.TypeCode == (int)DxfCode.HardPointerId && current.Value is ObjectId item)
 									{
 										list.Add(item);
 									}

@@ -36,7 +36,7 @@ public static class MapSettingsStore
             if (rb == null) { tr.Commit(); DiagnosticLog.LogLine("[AreaTrace] load: пустой ResultBuffer -> Defaults"); return MapLoadSettings.Defaults(); }
             foreach (TypedValue tv in rb)
             {
-                if (tv.TypeCode == 1 && tv.Value is string s) // строковое значение
+                if (tv.TypeCode == (int)DxfCode.Text && tv.Value is string s) // строковое значение
                 {
                     tr.Commit();
                     var cfg = MapLoadSettings.FromJson(s);
@@ -74,7 +74,7 @@ public static class MapSettingsStore
                 xrec = (Xrecord)tr.GetObject(root.GetAt(RECORD_KEY), OpenMode.ForWrite);
             else { xrec = new Xrecord(); root.SetAt(RECORD_KEY, xrec); tr.AddNewlyCreatedDBObject(xrec, true); }
             string json = cfg.ToJson();
-            xrec.Data = new ResultBuffer(new TypedValue(1, json));
+            xrec.Data = new ResultBuffer(new TypedValue((int)DxfCode.Text, json));
             tr.Commit();
             DiagnosticLog.LogLine($"[AreaTrace] save: COMMIT ok, json {json.Length} симв.");
         }

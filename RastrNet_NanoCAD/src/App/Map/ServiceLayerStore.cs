@@ -39,7 +39,7 @@ public static class ServiceLayerStore
                         Teigha.DatabaseServices.TypedValue tv = eo.Current;
                         // Only text entries (type code 1) are parsed. Any other entries are
                         // ignored.
-                        if (tv.TypeCode == 1) ParseLine(tv.Value as string, config);
+                        if (tv.TypeCode == (int)Teigha.DatabaseServices.DxfCode.Text) ParseLine(tv.Value as string, config);
                     }
                 }
                 tr.Commit();
