@@ -33,7 +33,7 @@ namespace App.Map
         /// Only entries with this type code are read as members. Entries with any other code are
         /// ignored.
         /// </summary>
-        private const int SoftPointerCode = 340;
+        private const int HardPointerCode = 340;
 
         public static string GetProviderKey(MapProviderId providerId)
         {
@@ -441,7 +441,7 @@ namespace App.Map
                 if (buf == null) return result;
 
                 foreach (TypedValue tv in buf)
-                    if (tv.TypeCode == SoftPointerCode && tv.Value is ObjectId oid && oid != ObjectId.Null && oid.IsValid)
+                    if (tv.TypeCode == HardPointerCode && tv.Value is ObjectId oid && oid != ObjectId.Null && oid.IsValid)
                         result.Add(oid);
             }
             catch (Exception ex)
@@ -464,7 +464,7 @@ namespace App.Map
                     var buf = xrec.Data;
                     if (buf != null)
                         foreach (TypedValue tv in buf)
-                            if (tv.TypeCode == SoftPointerCode && tv.Value is ObjectId oid) existing.Add(oid);
+                            if (tv.TypeCode == HardPointerCode && tv.Value is ObjectId oid) existing.Add(oid);
                     // A duplicate id leaves the Xrecord unchanged.
                     if (existing.Contains(id)) return;
                     existing.Add(id);
@@ -476,7 +476,7 @@ namespace App.Map
                 {
                     if (!repo.IsWriteEnabled) repo.UpgradeOpen();
                     xrec = new Xrecord();
-                    xrec.Data = new ResultBuffer(new TypedValue(SoftPointerCode, id));
+                    xrec.Data = new ResultBuffer(new TypedValue(HardPointerCode, id));
                     repo.SetAt(groupName, xrec);
                     tr.AddNewlyCreatedDBObject(xrec, true);
                 }
@@ -499,7 +499,7 @@ namespace App.Map
                 var buf = xrec.Data;
                 if (buf != null)
                     foreach (TypedValue tv in buf)
-                        if (tv.TypeCode == SoftPointerCode && tv.Value is ObjectId oid) existing.Add(oid);
+                        if (tv.TypeCode == HardPointerCode && tv.Value is ObjectId oid) existing.Add(oid);
                 // List.Remove drops only the first match. That is enough because AddMember never
                 // stores the same id twice.
                 foreach (var id in ids) existing.Remove(id);
@@ -515,7 +515,7 @@ namespace App.Map
         {
             var arr = new TypedValue[ids.Count];
             for (int i = 0; i < ids.Count; i++)
-                arr[i] = new TypedValue(SoftPointerCode, ids[i]);
+                arr[i] = new TypedValue(HardPointerCode, ids[i]);
             return arr;
         }
     }
