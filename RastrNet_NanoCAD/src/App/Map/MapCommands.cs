@@ -26,13 +26,13 @@ namespace App.Map
 		// ── AI provider settings persistence ────────────────────────────────
 		private static AiChatSettings LoadAiSettings()
 		{
-			string text = GetAiSettingsPath();
+			string path = GetAiSettingsPath();
 			try
 			{
-				if (File.Exists(text))
+				if (File.Exists(path))
 				{
-					string text2 = System.IO.File.ReadAllText(text);
-					return System.Text.Json.JsonSerializer.Deserialize<AiChatSettings>(text2) ?? new AiChatSettings();
+					string json = System.IO.File.ReadAllText(path);
+					return System.Text.Json.JsonSerializer.Deserialize<AiChatSettings>(json) ?? new AiChatSettings();
 				}
 			}
 			catch (System.Exception ex)
@@ -46,18 +46,18 @@ namespace App.Map
 			return aiqSettings;
 		}
 
-		private static void SaveAiSettings(AiChatSettings y)
+		private static void SaveAiSettings(AiChatSettings settings)
 		{
 			try
 			{
-				string text = GetAiSettingsPath();
-				string directoryName = System.IO.Path.GetDirectoryName(text);
+				string path = GetAiSettingsPath();
+				string directoryName = System.IO.Path.GetDirectoryName(path);
 				if (!string.IsNullOrEmpty(directoryName) && !System.IO.Directory.Exists(directoryName))
 				{
 					System.IO.Directory.CreateDirectory(directoryName);
 				}
-				string text2 = System.Text.Json.JsonSerializer.Serialize(y);
-				System.IO.File.WriteAllText(text, text2);
+				string json = System.Text.Json.JsonSerializer.Serialize(settings);
+				System.IO.File.WriteAllText(path, json);
 			}
 			catch (System.Exception ex)
 			{
