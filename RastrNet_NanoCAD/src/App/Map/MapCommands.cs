@@ -393,41 +393,41 @@ namespace App.Map
 			}
 		}
 
-		private static List<double[]> ParseWkt(string y, out bool an)
+		private static List<double[]> ParseWkt(string wkt, out bool isPolygon)
 		{
-			an = false;
+			isPolygon = false;
 			List<double[]> result = new List<double[]>();
 			try
 			{
-				y = y.Trim();
-				int num = y.IndexOf('(');
-				if (num < 0)
+				wkt = wkt.Trim();
+				int start = wkt.IndexOf('(');
+				if (start < 0)
 				{
 					return result;
 				}
-				string text = y.Substring(0, num).Trim().ToUpperInvariant();
-				string text2 = y.Substring(num).Trim('(', ')', ' ');
-				an = text == "POLYGON";
-				int end = y.LastIndexOf(')');
-				List<string> list = ((!an) ? new List<string> { text2 } : SplitRings(end > num ? y.Substring(num + 1, end - num - 1) : text2));
-				foreach (string item in list)
+				string type = wkt.Substring(0, start).Trim().ToUpperInvariant();
+				string body = wkt.Substring(start).Trim('(', ')', ' ');
+				isPolygon = type == "POLYGON";
+				int end = wkt.LastIndexOf(')');
+				List<string> rings = ((!isPolygon) ? new List<string> { body } : SplitRings(end > start ? wkt.Substring(start + 1, end - start - 1) : body));
+				foreach (string item in rings)
 				{
-					List<double> list2 = new List<double>();
-					string[] array = item.Split(',');
-					foreach (string text3 in array)
+					List<double> pts = new List<double>();
+					string[] pairs = item.Split(',');
+					foreach (string pair in pairs)
 					{
-						string[] array2 = text3.Trim().Split(new char[1] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries);
-						double result2;
-						double result3;
-						if (array2.Length >= 2 && double.TryParse(array2[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out result2) && double.TryParse(array2[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out result3))
+						string[] parts = pair.Trim().Split(new char[1] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries);
+						double x;
+						double y;
+						if (parts.Length >= 2 && double.TryParse(parts[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out x) && double.TryParse(parts[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out y))
 						{
-							list2.Add(result2);
-							list2.Add(result3);
+							pts.Add(x);
+							pts.Add(y);
 						}
 					}
-					if (list2.Count >= 4)
+					if (pts.Count >= 4)
 					{
-						result.Add(list2.ToArray());
+						result.Add(pts.ToArray());
 					}
 				}
 			}
@@ -437,36 +437,36 @@ namespace App.Map
 			return result;
 		}
 
-		private static List<string> SplitRings(string y)
+		private static List<string> SplitRings(string body)
 		{
-			List<string> list = new List<string>();
-			int num = 0;
-			int num2 = -1;
-			for (int i = 0; i < y.Length; i++)
+			List<string> rings = new List<string>();
+			int depth = 0;
+			int start = -1;
+			for (int i = 0; i < body.Length; i++)
 			{
-				if (y[i] == '(')
+				if (body[i] == '(')
 				{
-					if (num == 0)
+					if (depth == 0)
 					{
-						num2 = i + 1;
+						start = i + 1;
 					}
-					num++;
+					depth++;
 				}
-				else if (y[i] == ')')
+				else if (body[i] == ')')
 				{
-					num--;
-					if (num == 0 && num2 >= 0)
+					depth--;
+					if (depth == 0 && start >= 0)
 					{
-						list.Add(y.Substring(num2, i - num2));
-						num2 = -1;
+						rings.Add(body.Substring(start, i - start));
+						start = -1;
 					}
 				}
 			}
-			if (list.Count == 0 && y.Length > 0)
+			if (rings.Count == 0 && body.Length > 0)
 			{
-				list.Add(y);
+				rings.Add(body);
 			}
-			return list;
+			return rings;
 		}
 
 		private static int GetLayerColor(string y, int an)
