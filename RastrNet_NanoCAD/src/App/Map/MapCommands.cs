@@ -208,14 +208,14 @@ namespace App.Map
 				{
 					return;
 				}
-				int num = 0;
+				int total = 0;
 				foreach (string selectedKey in frmClean.SelectedKeys)
 				{
-					int num2 = CleanKey(selectedKey, frmClean.DeleteFilesFromDisk);
-					DiagnosticLog.LogLine($"[Clean] {selectedKey}: removed {num2}");
-					num += num2;
+					int removed = CleanKey(selectedKey, frmClean.DeleteFilesFromDisk);
+					DiagnosticLog.LogLine($"[Clean] {selectedKey}: removed {removed}");
+					total += removed;
 				}
-				editor.WriteMessage($"\n✅ Очистка завершена: обработано {num} элементов.");
+				editor.WriteMessage($"\n✅ Очистка завершена: обработано {total} элементов.");
 			}
 			catch (System.Exception ex)
 			{
@@ -229,9 +229,9 @@ namespace App.Map
 		/// yandex|google|rstrz), "xrec:&lt;key&gt;", "worldfiles".
 		/// Возвращает кол-во затронутых.
 		/// </summary>
-		private void CleanKey(string y, bool an, ref int @as)
+		private void CleanKey(string key, bool deleteFiles, ref int removed)
 		{
-			@as = 0;
+			removed = 0;
 			Document mdiActiveDocument = global::HostMgd.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
 			if (mdiActiveDocument == null)
 			{
@@ -240,56 +240,56 @@ namespace App.Map
 			Database database = mdiActiveDocument.Database;
 			try
 			{
-				string strA;
-				if (y.StartsWith("rasters:", System.StringComparison.Ordinal))
+				string appId;
+				if (key.StartsWith("rasters:", System.StringComparison.Ordinal))
 				{
-					switch (y.Substring("rasters:".Length))
+					switch (key.Substring("rasters:".Length))
 					{
 						case "nspd":
-							strA = "RSTR_NSPD";
+							appId = "RSTR_NSPD";
 							break;
 						case "fgislk":
-							strA = "RSTR_FGISLK";
+							appId = "RSTR_FGISLK";
 							break;
 						case "yandex":
-							strA = "RSTR_YANDEX";
+							appId = "RSTR_YANDEX";
 							break;
 						case "google":
-							strA = "RSTR_GOOGLE";
+							appId = "RSTR_GOOGLE";
 							break;
 						case "rstrz":
-							strA = "RSTR_RSTZ";
+							appId = "RSTR_RSTZ";
 							break;
 						default:
-							strA = null;
+							appId = null;
 							break;
 					}
-					if (strA == null)
+					if (appId == null)
 					{
 						return;
 					}
-					@as = EraseGroupRasters(database, strA, an);
+					removed = EraseGroupRasters(database, appId, deleteFiles);
 				}
-				else if (y.StartsWith("xrec:", System.StringComparison.Ordinal))
+				else if (key.StartsWith("xrec:", System.StringComparison.Ordinal))
 				{
-					@as = EraseSettingsRecord(database, y.Substring("xrec:".Length));
+					removed = EraseSettingsRecord(database, key.Substring("xrec:".Length));
 				}
-				else if (y == "worldfiles")
+				else if (key == "worldfiles")
 				{
-					@as = DeleteWorldFiles(mdiActiveDocument);
+					removed = DeleteWorldFiles(mdiActiveDocument);
 				}
 			}
 			catch (System.Exception ex)
 			{
-				DiagnosticLog.LogLine("[Clean] " + y + " fail: " + ex.Message);
+				DiagnosticLog.LogLine("[Clean] " + key + " fail: " + ex.Message);
 			}
 		}
 
-		private int CleanKey(string y, bool an)
+		private int CleanKey(string key, bool deleteFiles)
 		{
-			int @as = 0;
-			CleanKey(y, an, ref @as);
-			return @as;
+			int removed = 0;
+			CleanKey(key, deleteFiles, ref removed);
+			return removed;
 		}
 		// ── Rstr_Map_Settings ────────────────────────────────────────────────
 		/// <summary>
@@ -734,30 +734,30 @@ namespace App.Map
 
 		/// <summary>
 		/// Удаляет растры группы, перечисленные в словаре RASTRNET_GROUPS,
-		/// и очищает запись группы. При @as — удаляет и файлы растров
+		/// и очищает запись группы. При deleteFiles — удаляет и файлы растров
 		/// вместе с их мировыми файлами.
 		/// </summary>
-		private static int EraseGroupRasters(Database y, string an, bool @as)
+		private static int EraseGroupRasters(Database db, string appId, bool deleteFiles)
 		{
-			int by = 0;
+			int removed = 0;
 			Document mdiActiveDocument = global::HostMgd.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
 			if (mdiActiveDocument == null)
 			{
 				return 0;
 			}
-			System.Collections.Generic.HashSet<string> hashSet = new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
+			System.Collections.Generic.HashSet<string> files = new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
 			using (mdiActiveDocument.LockDocument())
 			{
-				using (Transaction transaction = y.TransactionManager.StartTransaction())
+				using (Transaction transaction = db.TransactionManager.StartTransaction())
 				{
 					List<ObjectId> list = new List<ObjectId>();
-					DBDictionary dBDictionary = (DBDictionary)transaction.GetObject(y.NamedObjectsDictionaryId, OpenMode.ForRead);
+					DBDictionary dBDictionary = (DBDictionary)transaction.GetObject(db.NamedObjectsDictionaryId, OpenMode.ForRead);
 					if (dBDictionary.Contains("RASTRNET_GROUPS"))
 					{
 						DBDictionary dBDictionary2 = (DBDictionary)transaction.GetObject(dBDictionary.GetAt("RASTRNET_GROUPS"), OpenMode.ForRead);
-						if (dBDictionary2.Contains(an))
+						if (dBDictionary2.Contains(appId))
 						{
-							Xrecord xrecord = (Xrecord)transaction.GetObject(dBDictionary2.GetAt(an), OpenMode.ForRead);
+							Xrecord xrecord = (Xrecord)transaction.GetObject(dBDictionary2.GetAt(appId), OpenMode.ForRead);
 							if (xrecord.Data != null)
 							{
 								ResultBufferEnumerator enumerator = xrecord.Data.GetEnumerator();
@@ -782,13 +782,13 @@ namespace App.Map
 								{
 									continue;
 								}
-								if (@as)
+								if (deleteFiles)
 								{
 									try
 									{
 										if (transaction.GetObject(rasterImage.ImageDefId, OpenMode.ForRead) is RasterImageDef rasterImageDef && !string.IsNullOrEmpty(rasterImageDef.ActiveFileName))
 										{
-											hashSet.Add(rasterImageDef.ActiveFileName);
+											files.Add(rasterImageDef.ActiveFileName);
 										}
 									}
 									catch
@@ -796,7 +796,7 @@ namespace App.Map
 									}
 								}
 								rasterImage.Erase();
-								by++;
+								removed++;
 							}
 							catch
 							{
@@ -807,13 +807,13 @@ namespace App.Map
 					{
 						try
 						{
-							DBDictionary dBDictionary3 = (DBDictionary)transaction.GetObject(y.NamedObjectsDictionaryId, OpenMode.ForWrite);
+							DBDictionary dBDictionary3 = (DBDictionary)transaction.GetObject(db.NamedObjectsDictionaryId, OpenMode.ForWrite);
 							if (dBDictionary3.Contains("RASTRNET_GROUPS"))
 							{
 								DBDictionary dBDictionary4 = (DBDictionary)transaction.GetObject(dBDictionary3.GetAt("RASTRNET_GROUPS"), OpenMode.ForWrite);
-								if (dBDictionary4.Contains(an))
+								if (dBDictionary4.Contains(appId))
 								{
-									Xrecord xrecord2 = (Xrecord)transaction.GetObject(dBDictionary4.GetAt(an), OpenMode.ForWrite);
+									Xrecord xrecord2 = (Xrecord)transaction.GetObject(dBDictionary4.GetAt(appId), OpenMode.ForWrite);
 									xrecord2.Data = new ResultBuffer();
 								}
 							}
@@ -825,19 +825,19 @@ namespace App.Map
 					transaction.Commit();
 				}
 			}
-			if (@as)
+			if (deleteFiles)
 			{
-				foreach (string item3 in hashSet)
+				foreach (string file in files)
 				{
 					try
 					{
-						if (System.IO.File.Exists(item3))
+						if (System.IO.File.Exists(file))
 						{
-							System.IO.File.Delete(item3);
+							System.IO.File.Delete(file);
 							string[] array = new string[4] { ".pgw", ".jgw", ".tfw", ".wld" };
 							foreach (string text in array)
 							{
-								string path = System.IO.Path.ChangeExtension(item3, text);
+								string path = System.IO.Path.ChangeExtension(file, text);
 								try
 								{
 									if (System.IO.File.Exists(path))
@@ -853,33 +853,33 @@ namespace App.Map
 					}
 					catch (System.Exception ex)
 					{
-						DiagnosticLog.LogLine("[Clean] delete file fail '" + item3 + "': " + ex.Message);
+						DiagnosticLog.LogLine("[Clean] delete file fail '" + file + "': " + ex.Message);
 					}
 				}
 			}
-			return by;
+			return removed;
 		}
 
-		private static int EraseSettingsRecord(Database y, string an)
+		private static int EraseSettingsRecord(Database db, string which)
 		{
-			string an2;
+			string ns;
 			string key;
-			switch (an)
+			switch (which)
 			{
 				case "mapload":
-					an2 = "RastrNet";
+					ns = "RastrNet";
 					key = "MapLoad";
 					break;
 				case "svclayers":
-					an2 = "RastrNet";
+					ns = "RastrNet";
 					key = "ServiceLayers";
 					break;
 				case "rstrz":
-					an2 = "RastrNet";
+					ns = "RastrNet";
 					key = "RasterizeSettings";
 					break;
 				case "aiq":
-					an2 = "RastrNet";
+					ns = "RastrNet";
 					key = "AiqSettings";
 					break;
 				default:
@@ -893,11 +893,11 @@ namespace App.Map
 			}
 			using (mdiActiveDocument.LockDocument())
 			{
-				using Transaction transaction = y.TransactionManager.StartTransaction();
-				DBDictionary dBDictionary = (DBDictionary)transaction.GetObject(y.NamedObjectsDictionaryId, OpenMode.ForRead);
-				if (dBDictionary.Contains(an2))
+				using Transaction transaction = db.TransactionManager.StartTransaction();
+				DBDictionary dBDictionary = (DBDictionary)transaction.GetObject(db.NamedObjectsDictionaryId, OpenMode.ForRead);
+				if (dBDictionary.Contains(ns))
 				{
-					DBDictionary dBDictionary2 = (DBDictionary)transaction.GetObject(dBDictionary.GetAt(an2), OpenMode.ForWrite);
+					DBDictionary dBDictionary2 = (DBDictionary)transaction.GetObject(dBDictionary.GetAt(ns), OpenMode.ForWrite);
 					if (dBDictionary2.Contains(key))
 					{
 						transaction.GetObject(dBDictionary2.GetAt(key), OpenMode.ForWrite).Erase();
@@ -909,13 +909,13 @@ namespace App.Map
 			return result;
 		}
 
-		private static int DeleteWorldFiles(Document y)
+		private static int DeleteWorldFiles(Document doc)
 		{
-			if (y == null || string.IsNullOrEmpty(y.Name))
+			if (doc == null || string.IsNullOrEmpty(doc.Name))
 			{
 				return 0;
 			}
-			string directoryName = global::System.IO.Path.GetDirectoryName(y.Name);
+			string directoryName = global::System.IO.Path.GetDirectoryName(doc.Name);
 			if (string.IsNullOrEmpty(directoryName))
 			{
 				return 0;
@@ -928,7 +928,7 @@ namespace App.Map
 			try
 			{
 				string[] array = new string[4] { "*.pgw", "*.jgw", "*.tfw", "*.wld" };
-				foreach (string folder in new[] { directoryName, System.IO.Path.Combine(directoryName, System.IO.Path.GetFileNameWithoutExtension(y.Name) + "_raster") })
+				foreach (string folder in new[] { directoryName, System.IO.Path.Combine(directoryName, System.IO.Path.GetFileNameWithoutExtension(doc.Name) + "_raster") })
 				foreach (string searchPattern in array)
 				{
 					string[] files = System.IO.Directory.Exists(folder) ? System.IO.Directory.GetFiles(folder, searchPattern) : new string[0];
