@@ -315,12 +315,12 @@ namespace App.Map
 			}
 		}
 
-		private static void WriteEditorLine(Editor y, string an)
+		private static void WriteEditorLine(Editor editor, string message)
 		{
-			if (y == null || an == null) return;
-			string text = (char)0x0A + an;
-			try { y.WriteMessage(text.Replace(@"%", @"%%")); return; } catch { }
-			try { y.WriteMessage(text.Replace(@"{", @"(").Replace(@"}", @")").Replace(@"%", @"%%")); } catch { }
+			if (editor == null || message == null) return;
+			string line = (char)0x0A + message;
+			try { editor.WriteMessage(line.Replace(@"%", @"%%")); return; } catch { }
+			try { editor.WriteMessage(line.Replace(@"{", @"(").Replace(@"}", @")").Replace(@"%", @"%%")); } catch { }
 		}
 		// ── Rstr_License_Diag ────────────────────────────────────────────────
 		/// <summary>
@@ -355,11 +355,11 @@ namespace App.Map
 			editor.WriteMessage("\nАнти-отладка обойдена: " + global::RastrNet.Core.NativeMethods.AntiDebugBypassActive);		editor.WriteMessage("\n==============================");
 		}
 		// ── вспомогательные ─────────────────────────────────────────────────
-		private static string GetAssemblyLocation(Assembly y)
+		private static string GetAssemblyLocation(Assembly assembly)
 		{
 			try
 			{
-				return string.IsNullOrEmpty(y.Location) ? "(in-memory)" : y.Location;
+				return string.IsNullOrEmpty(assembly.Location) ? "(in-memory)" : assembly.Location;
 			}
 			catch
 			{
@@ -367,12 +367,12 @@ namespace App.Map
 			}
 		}
 
-		private static string ComputeFileHash(string y)
+		private static string ComputeFileHash(string path)
 		{
 			try
 			{
 				using System.Security.Cryptography.SHA256 sHA = System.Security.Cryptography.SHA256.Create();
-				using System.IO.FileStream inputStream = System.IO.File.OpenRead(y);
+				using System.IO.FileStream inputStream = System.IO.File.OpenRead(path);
 				return System.BitConverter.ToString(sHA.ComputeHash(inputStream)).Replace("-", "").Substring(0, 12);
 			}
 			catch
@@ -381,11 +381,11 @@ namespace App.Map
 			}
 		}
 
-		private static string[] GetSubdirectories(string y)
+		private static string[] GetSubdirectories(string path)
 		{
 			try
 			{
-				return System.IO.Directory.GetDirectories(y);
+				return System.IO.Directory.GetDirectories(path);
 			}
 			catch
 			{
@@ -469,20 +469,20 @@ namespace App.Map
 			return rings;
 		}
 
-		private static int GetLayerColor(string y, int an)
+		private static int GetLayerColor(string name, int fallback)
 		{
 			try
 			{
 				Document mdiActiveDocument = global::HostMgd.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
 				if (mdiActiveDocument == null)
 				{
-					return an;
+					return fallback;
 				}
 				using Transaction transaction = mdiActiveDocument.Database.TransactionManager.StartTransaction();
 				LayerTable layerTable = (LayerTable)transaction.GetObject(mdiActiveDocument.Database.LayerTableId, OpenMode.ForRead);
-				if (layerTable.Has(y))
+				if (layerTable.Has(name))
 				{
-					System.Drawing.Color colorValue = ((LayerTableRecord)transaction.GetObject(layerTable[y], OpenMode.ForRead)).Color.ColorValue;
+					System.Drawing.Color colorValue = ((LayerTableRecord)transaction.GetObject(layerTable[name], OpenMode.ForRead)).Color.ColorValue;
 					transaction.Commit();
 					return colorValue.R << 16 | colorValue.G << 8 | colorValue.B;
 				}
@@ -491,10 +491,10 @@ namespace App.Map
 			catch
 			{
 			}
-			return an;
+			return fallback;
 		}
 
-		private static double GetLayerLineWeight(string y)
+		private static double GetLayerLineWeight(string name)
 		{
 			try
 			{
@@ -505,9 +505,9 @@ namespace App.Map
 				}
 				using Transaction transaction = mdiActiveDocument.Database.TransactionManager.StartTransaction();
 				LayerTable layerTable = (LayerTable)transaction.GetObject(mdiActiveDocument.Database.LayerTableId, OpenMode.ForRead);
-				if (layerTable.Has(y))
+				if (layerTable.Has(name))
 				{
-					int lineWeight = (int)((LayerTableRecord)transaction.GetObject(layerTable[y], OpenMode.ForRead)).LineWeight;
+					int lineWeight = (int)((LayerTableRecord)transaction.GetObject(layerTable[name], OpenMode.ForRead)).LineWeight;
 					transaction.Commit();
 					if (lineWeight > 0)
 					{
@@ -522,11 +522,11 @@ namespace App.Map
 			return 0.3;
 		}
 
-		private static void AppendCrashLog(string y)
+		private static void AppendCrashLog(string line)
 		{
 			try
 			{
-				CrashLogger.AppendLog(y);
+				CrashLogger.AppendLog(line);
 			}
 			catch
 			{
@@ -564,14 +564,14 @@ namespace App.Map
 		/// Переключает группу растров: "Rstrz" соответствует RSTR_RSTZ,
 		/// остальные имена передаются как есть.
 		/// </summary>
-		private void ToggleGroup(string y)
+		private void ToggleGroup(string target)
 		{
-			RasterGroupManager.ToggleAndSelect(y.Equals("Rstrz", System.StringComparison.OrdinalIgnoreCase) ? "RSTR_RSTZ" : y);
+			RasterGroupManager.ToggleAndSelect(target.Equals("Rstrz", System.StringComparison.OrdinalIgnoreCase) ? "RSTR_RSTZ" : target);
 		}
 
-		private void ProcessGroup(string y)
+		private void ProcessGroup(string target)
 		{
-			ToggleGroup(y);
+			ToggleGroup(target);
 		}
 		// ── Rstr_Rstz_Diag — диагностика: грид и слои с геометрией ──
 		/// <summary>
@@ -673,9 +673,9 @@ namespace App.Map
 
 		/// <summary>Слой загружается тайлами web-карты — если его тип Kind
 		/// равен TMS.</summary>
-		private static bool IsTileLayer(global::RastrNet.Core.Map.CustomWmsLayer y)
+		private static bool IsTileLayer(global::RastrNet.Core.Map.CustomWmsLayer layer)
 		{
-			return string.Equals(y.Kind, "TMS", System.StringComparison.OrdinalIgnoreCase);
+			return string.Equals(layer.Kind, "TMS", System.StringComparison.OrdinalIgnoreCase);
 		}
 		// ── Rstr_Verbose: переключение подробного лога в командную строку ──
 		/// <summary>
@@ -706,9 +706,9 @@ namespace App.Map
 			}
 			editor.WriteMessage("\n=== НАТИВНАЯ БИБЛИОТЕКА ===");
 			string[] array = global::RastrNet.Core.NativeMethods.Diag().Split('\n');
-			foreach (string y in array)
+			foreach (string line in array)
 			{
-				WriteEditorLine(editor, y.TrimEnd('\r'));
+				WriteEditorLine(editor, line.TrimEnd('\r'));
 			}
 			editor.WriteMessage("\n===========================");
 		}
@@ -717,18 +717,18 @@ namespace App.Map
 		/// Пишет сообщение в лог; в командную строку — только важные
 		/// сообщения или всё, если включён подробный вывод.
 		/// </summary>
-		internal static void LogMessage(Editor y, string an)
+		internal static void LogMessage(Editor editor, string message)
 		{
-			DiagnosticLog.LogLine(an);
-			if (y == null || an == null)
+			DiagnosticLog.LogLine(message);
+			if (editor == null || message == null)
 			{
 				return;
 			}
-			string text = an.TrimStart();
-			bool flag = text.StartsWith("✅") || text.StartsWith("❌") || text.StartsWith("Готово") || text.StartsWith("PIPELINE FAIL") || text.StartsWith("Не удалось") || text.StartsWith("Не выбран") || text.StartsWith("Нет URL") || text.StartsWith("Нет файла") || text.StartsWith("Reproject FAIL") || text.StartsWith("Окно слишком большое") || text.StartsWith("Превышен лимит");
-			if (VerboseLogging || flag)
+			string text = message.TrimStart();
+			bool important = text.StartsWith("✅") || text.StartsWith("❌") || text.StartsWith("Готово") || text.StartsWith("PIPELINE FAIL") || text.StartsWith("Не удалось") || text.StartsWith("Не выбран") || text.StartsWith("Нет URL") || text.StartsWith("Нет файла") || text.StartsWith("Reproject FAIL") || text.StartsWith("Окно слишком большое") || text.StartsWith("Превышен лимит");
+			if (VerboseLogging || important)
 			{
-				WriteEditorLine(y, an);
+				WriteEditorLine(editor, message);
 			}
 		}
 
@@ -964,9 +964,9 @@ namespace App.Map
 				}
 			}
 
-			public WindowHandleWrapper(nint y)
+			public WindowHandleWrapper(nint hwnd)
 			{
-				handle = y;
+				handle = hwnd;
 			}
 		}
 	}
