@@ -318,7 +318,7 @@ namespace App.Map
 		private static void WriteEditorLine(Editor editor, string message)
 		{
 			if (editor == null || message == null) return;
-			string line = (char)0x0A + message;
+			string line = '\n' + message;
 			try { editor.WriteMessage(line.Replace(@"%", @"%%")); return; } catch { }
 			try { editor.WriteMessage(line.Replace(@"{", @"(").Replace(@"}", @")").Replace(@"%", @"%%")); } catch { }
 		}
