@@ -26,10 +26,10 @@ namespace App.Map
         {
             public ObjectId ImageDefId;
             public string FilePath;
-            public double ScaleX;
-            public double ScaleY;
-            public double ShearX;
-            public double ShearY;
+            public double PixelSizeX;
+            public double RotationY;
+            public double RotationX;
+            public double PixelSizeY;
             public double OriginX;
             public double OriginY;
             public bool IsInFolder;
@@ -155,10 +155,10 @@ namespace App.Map
                                             {
                                                 ImageDefId = imageDef.ObjectId,
                                                 FilePath = sourcePath,
-                                                ScaleX = pixelSizeX,
-                                                ScaleY = rotationY,
-                                                ShearX = rotationX,
-                                                ShearY = pixelSizeY,
+                                                PixelSizeX = pixelSizeX,
+                                                RotationY = rotationY,
+                                                RotationX = rotationX,
+                                                PixelSizeY = pixelSizeY,
                                                 OriginX = originX,
                                                 OriginY = originY,
                                                 IsInFolder = inFolder
@@ -303,7 +303,7 @@ namespace App.Map
                             CopyIfNewer(candidate.FilePath, targetPath);
                             copied++;
                         }
-                        if (WriteWorldIfChanged(targetPath, candidate.ScaleX, candidate.ScaleY, candidate.ShearX, candidate.ShearY, candidate.OriginX, candidate.OriginY))
+                        if (WriteWorldIfChanged(targetPath, candidate.PixelSizeX, candidate.RotationY, candidate.RotationX, candidate.PixelSizeY, candidate.OriginX, candidate.OriginY))
                         {
                             written++;
                         }
