@@ -447,7 +447,7 @@ namespace App.Map
         /// </summary>
         private static Vector3d GetAxisVector(CoordinateSystem3d coordinateSystem, params string[] names)
         {
-            Type type = ((object)coordinateSystem).GetType();
+            Type type = coordinateSystem.GetType();
             foreach (string name in names)
             {
                 PropertyInfo property = type.GetProperty(name, BindingFlags.Instance | BindingFlags.Public);
@@ -559,8 +559,8 @@ namespace App.Map
             transform.OriginY = world[5];
             double absA = Math.Abs(valueA);
             double absE = Math.Abs(valueE);
-            double stepX = absA / (double)width;
-            double stepY = absE / (double)height;
+            double stepX = absA / width;
+            double stepY = absE / height;
             double scaleX;
             double scaleY;
             if (IsPlausibleStep(absA) && IsPlausibleStep(absE))
@@ -572,8 +572,8 @@ namespace App.Map
             {
                 // Example: A = 1000 on a 2000 px wide image is implausible per pixel but gives 0.5
                 // once divided.
-                scaleX = 1.0 / (double)width;
-                scaleY = 1.0 / (double)height;
+                scaleX = 1.0 / width;
+                scaleY = 1.0 / height;
             }
             else
             {
