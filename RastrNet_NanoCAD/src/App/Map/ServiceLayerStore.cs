@@ -28,15 +28,15 @@ public static class ServiceLayerStore
                 // A missing root dictionary or record is not an error; the caller gets an empty
                 // config.
                 if (!nod.Contains(RootDictionaryName)) { tr.Commit(); return config; }
-                Teigha.DatabaseServices.DBDictionary r = (Teigha.DatabaseServices.DBDictionary)tr.GetObject(nod.GetAt(RootDictionaryName), Teigha.DatabaseServices.OpenMode.ForRead);
-                if (!r.Contains(RecordName)) { tr.Commit(); return config; }
-                Teigha.DatabaseServices.Xrecord xr = (Teigha.DatabaseServices.Xrecord)tr.GetObject(r.GetAt(RecordName), Teigha.DatabaseServices.OpenMode.ForRead);
+                Teigha.DatabaseServices.DBDictionary pluginRoot = (Teigha.DatabaseServices.DBDictionary)tr.GetObject(nod.GetAt(RootDictionaryName), Teigha.DatabaseServices.OpenMode.ForRead);
+                if (!pluginRoot.Contains(RecordName)) { tr.Commit(); return config; }
+                Teigha.DatabaseServices.Xrecord xr = (Teigha.DatabaseServices.Xrecord)tr.GetObject(pluginRoot.GetAt(RecordName), Teigha.DatabaseServices.OpenMode.ForRead);
                 if (xr.Data != null)
                 {
-                    Teigha.DatabaseServices.ResultBufferEnumerator eo = xr.Data.GetEnumerator();
-                    while (eo.MoveNext())
+                    Teigha.DatabaseServices.ResultBufferEnumerator it = xr.Data.GetEnumerator();
+                    while (it.MoveNext())
                     {
-                        Teigha.DatabaseServices.TypedValue tv = eo.Current;
+                        Teigha.DatabaseServices.TypedValue tv = it.Current;
                         // Only text entries (type code 1) are parsed. Any other entries are
                         // ignored.
                         if (tv.TypeCode == (int)Teigha.DatabaseServices.DxfCode.Text) ParseLine(tv.Value as string, config);
