@@ -46,16 +46,16 @@ namespace App.Map
         /// Both checks are taken before ToggleAndSelect, so they describe the drawing as it was
         /// before this command changed it.
         /// </summary>
-        private static void ApplyPreset(string y)
+        private static void ApplyPreset(string groupName)
         {
             // Растры при IMAGEFRAME 0 в nanoCAD видны, но их НЕ ВЫБИРАЮТ.
             // Поэтому если рамки выключены и растров источника ещё нет — включаем.
-            bool g = ImageFrameControl.IsFrameHidden();
-            bool enb = ImageFrameControl.HasRasterOfSource(y);
-            RasterGroupManager.ToggleAndSelect(y);
+            bool wasFrameHidden = ImageFrameControl.IsFrameHidden();
+            bool hasRaster = ImageFrameControl.HasRasterOfSource(groupName);
+            RasterGroupManager.ToggleAndSelect(groupName);
             // Frames are switched back on only when they were hidden and this source had no
             // rasters yet; otherwise IMAGEFRAME stays as the user set it.
-            if (g && !enb)
+            if (wasFrameHidden && !hasRaster)
             {
                 ImageFrameControl.RestoreFrame();
                 HostMgd.EditorInput.Editor edt = HostMgd.ApplicationServices
@@ -79,13 +79,13 @@ namespace App.Map
 
             string pngPath;
             PromptPointResult ppr;
-            using (System.Windows.Forms.OpenFileDialog y = new System.Windows.Forms.OpenFileDialog())
+            using (System.Windows.Forms.OpenFileDialog dlg = new System.Windows.Forms.OpenFileDialog())
             {
-                y.Title = "PNG с альфой для теста прозрачности";
-                y.Filter = "PNG (*.png)|*.png|Все файлы (*.*)|*.*";
-                y.CheckFileExists = true;
-                if (y.ShowDialog() != System.Windows.Forms.DialogResult.OK) return;
-                pngPath = y.FileName;
+                dlg.Title = "PNG с альфой для теста прозрачности";
+                dlg.Filter = "PNG (*.png)|*.png|Все файлы (*.*)|*.*";
+                dlg.CheckFileExists = true;
+                if (dlg.ShowDialog() != System.Windows.Forms.DialogResult.OK) return;
+                pngPath = dlg.FileName;
             }
             ppr = ed.GetPoint("\nЛевый нижний угол площадки: ");
             if (ppr.Status != PromptStatus.OK) return;
