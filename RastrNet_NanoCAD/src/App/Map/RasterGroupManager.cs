@@ -230,12 +230,12 @@ namespace App.Map
         /// </summary>
         private static volatile bool _selecting;
 
-        public static void ToggleAndSelect(string g)
+        public static void ToggleAndSelect(string groupName)
         {
-            if (_selecting) { DiagnosticLog.LogLine("[Group] re-enter '" + g + "'"); return; }
+            if (_selecting) { DiagnosticLog.LogLine("[Group] re-enter '" + groupName + "'"); return; }
             _selecting = true;
-            try { ToggleInner(g); }
-            catch (Exception ex) { DiagnosticLog.LogLine("[Group] ToggleAndSelect FAIL '" + g + "': " + ex); }
+            try { ToggleInner(groupName); }
+            catch (Exception ex) { DiagnosticLog.LogLine("[Group] ToggleAndSelect FAIL '" + groupName + "': " + ex); }
             finally { _selecting = false; }
         }
 
