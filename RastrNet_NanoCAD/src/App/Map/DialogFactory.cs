@@ -53,9 +53,9 @@ namespace App.Map
             return new RastrNet.Ui.FrmCleanParametrStub();
         }
 
-        public static System.Windows.Forms.Form CreateSelectForm(System.Collections.Generic.List<GroupEntry> pDogs)
+        public static System.Windows.Forms.Form CreateSelectForm(System.Collections.Generic.List<GroupEntry> objects)
         {
-            return new RastrNet.Ui.FrmSelectStub(pDogs);
+            return new RastrNet.Ui.FrmSelectStub(objects);
         }
 
         public static System.Windows.Forms.Form CreateLoginForm()
