@@ -56,14 +56,14 @@ namespace App.Map
                     return;
                 }
 
-                int ext = 0;
-                foreach (RasterWorldService.RasterCandidate candidate in infos) if (!candidate.IsInFolder) ext++;
+                int outsideCount = 0;
+                foreach (RasterWorldService.RasterCandidate candidate in infos) if (!candidate.IsInFolder) outsideCount++;
                 // Prompt remains the policy when every raster is already in the folder, and then
                 // no question is asked.
                 RasterWorldService.CopyPolicy mode = RasterWorldService.CopyPolicy.Prompt;
-                if (ext > 0)
+                if (outsideCount > 0)
                 {
-                    ed.WriteMessage("\nФайлов растров ВНЕ папки чертежа: " + ext + " из " + infos.Count + ".");
+                    ed.WriteMessage("\nФайлов растров ВНЕ папки чертежа: " + outsideCount + " из " + infos.Count + ".");
                     PromptKeywordOptions pko = new PromptKeywordOptions(
                         "\nКопировать в папку чертежа и перепривязать? [All/No/Ask] <Ask>: ");
                     pko.AllowNone = true; pko.Keywords.Add("All"); pko.Keywords.Add("No"); pko.Keywords.Add("Ask");
@@ -133,24 +133,24 @@ namespace App.Map
             HashSet<string> done = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             int noWld = 0, wrongDim = 0, dupSkip = 0;
 
-            foreach (string f0 in files)
+            foreach (string raw in files)
             {
-                string a = ResolveRasterPath(f0);
-                if (!done.Add(a)) { dupSkip++; continue; } // png+world одного растра
-                DiagnosticLog.LogLine("[LoadWrd] file=" + a + " exists=" + File.Exists(a));
-                if (!File.Exists(a))
+                string pngPath = ResolveRasterPath(raw);
+                if (!done.Add(pngPath)) { dupSkip++; continue; } // png+world одного растра
+                DiagnosticLog.LogLine("[LoadWrd] file=" + pngPath + " exists=" + File.Exists(pngPath));
+                if (!File.Exists(pngPath))
                 {
                     // A missing file is counted together with a missing world file in noWld.
                     noWld++;
-                    ed.WriteMessage("\n ⚠ файл не найден: " + a);
+                    ed.WriteMessage("\n ⚠ файл не найден: " + pngPath);
                     continue;
                 }
                 double[] w;
-                if (!RasterWorldService.TryReadWorld(a, out w))
+                if (!RasterWorldService.TryReadWorld(pngPath, out w))
                 {
                     noWld++;
-                    ed.WriteMessage("\n ⚠ нет/нечитаем world: " + Path.GetFileName(a));
-                    DiagnosticLog.LogLine("[LoadWrd] world NOT found/read for " + a);
+                    ed.WriteMessage("\n ⚠ нет/нечитаем world: " + Path.GetFileName(pngPath));
+                    DiagnosticLog.LogLine("[LoadWrd] world NOT found/read for " + pngPath);
                     continue;
                 }
                 // The six values are logged in world-file line order A D B E C F; the "R" format
@@ -158,17 +158,17 @@ namespace App.Map
                 DiagnosticLog.LogLine("[LoadWrd] world A=" + w[0].ToString("R") + " D=" + w[1].ToString("R") + " B=" + w[2].ToString("R") + " E=" + w[3].ToString("R") + " C=" + w[4].ToString("R") + " F=" + w[5].ToString("R"));
                 try
                 {
-                    RasterWorldService.RasterExtent pl = RasterWorldService.ReadRasterBounds(a, w);
+                    RasterWorldService.RasterExtent pl = RasterWorldService.ReadRasterBounds(pngPath, w);
                     placements.Add(pl);
-                    ed.WriteMessage("\n ✓ " + Path.GetFileName(a) + ": рамка "
+                    ed.WriteMessage("\n ✓ " + Path.GetFileName(pngPath) + ": рамка "
                         + (pl.MaxX - pl.MinX).ToString("F2") + "×" + (pl.MaxY - pl.MinY).ToString("F2") + " м");
                 }
                 catch (System.Exception ex)
                 {
                     // Any failure of ReadRasterBounds is counted as a scale rejection.
                     wrongDim++;
-                    ed.WriteMessage("\n ⚠ " + Path.GetFileName(a) + ": " + ex.Message);
-                    DiagnosticLog.LogLine("[LoadWrd] BuildItem fail " + a + ": " + ex.Message);
+                    ed.WriteMessage("\n ⚠ " + Path.GetFileName(pngPath) + ": " + ex.Message);
+                    DiagnosticLog.LogLine("[LoadWrd] BuildItem fail " + pngPath + ": " + ex.Message);
                 }
             }
             if (dupSkip > 0) ed.WriteMessage("\nℹ Дублей (png+world одного растра) пропущено: " + dupSkip + ".");
@@ -228,8 +228,8 @@ namespace App.Map
             Document doc = PS.DocumentManager.MdiActiveDocument;
             if (doc == null) return;
             Editor ed = doc.Editor;
-            string m = ImageFrameControl.ToggleFrameVisibility();
-            ed.WriteMessage("\n🖼 IMAGEFRAME: " + m);
+            string status = ImageFrameControl.ToggleFrameVisibility();
+            ed.WriteMessage("\n🖼 IMAGEFRAME: " + status);
             // A failing Regen is ignored because the frame toggle has already been applied.
             try { doc.Editor.Regen(); } catch { }
         }
