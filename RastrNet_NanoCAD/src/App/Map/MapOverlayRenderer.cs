@@ -44,7 +44,7 @@ namespace App.Map
             int width = bitmap.Width;
             int height = bitmap.Height;
             // Radius rounds to the nearest pixel, at least 1: 2.4 gives 2, 0.3 gives 1.
-            int num = Math.Max(1, (int)Math.Round((double)radius));
+            int radiusPx = Math.Max(1, (int)Math.Round((double)radius));
             if (alpha <= 0)
             {
                 return 0;
@@ -53,8 +53,8 @@ namespace App.Map
             int stride = bitmapData.Stride;
             // Rows are stride bytes apart, which can exceed width × 4, so byte offsets go through
             // stride.
-            byte[] array = new byte[stride * height];
-            System.Runtime.InteropServices.Marshal.Copy(bitmapData.Scan0, array, 0, array.Length);
+            byte[] pixels = new byte[stride * height];
+            System.Runtime.InteropServices.Marshal.Copy(bitmapData.Scan0, pixels, 0, pixels.Length);
             bool[] opaque = new bool[width * height];
             for (int i = 0; i < height; i++)
             {
@@ -63,7 +63,7 @@ namespace App.Map
                 {
                     // Format32bppArgb lies in memory as B, G, R, A, so byte 3 of each pixel is
                     // alpha.
-                    if (array[rowOffset + j * 4 + 3] >= alphaThreshold)
+                    if (pixels[rowOffset + j * 4 + 3] >= alphaThreshold)
                     {
                         opaque[i * width + j] = true;
                     }
@@ -79,8 +79,8 @@ namespace App.Map
                 for (int l = 0; l < width; l++)
                 {
                     bool found = false;
-                    int from = Math.Max(0, l - num);
-                    int to = Math.Min(width - 1, l + num);
+                    int from = Math.Max(0, l - radiusPx);
+                    int to = Math.Min(width - 1, l + radiusPx);
                     for (int m = from; m <= to; m++)
                     {
                         if (opaque[rowStart + m])
@@ -97,8 +97,8 @@ namespace App.Map
                 for (int row = 0; row < height; row++)
                 {
                     bool found2 = false;
-                    int from2 = Math.Max(0, row - num);
-                    int to2 = Math.Min(height - 1, row + num);
+                    int from2 = Math.Max(0, row - radiusPx);
+                    int to2 = Math.Min(height - 1, row + radiusPx);
                     for (int r = from2; r <= to2; r++)
                     {
                         if (horizontal[r * width + n])
@@ -110,9 +110,9 @@ namespace App.Map
                     dilated[row * width + n] = found2;
                 }
             }
-            byte b = (byte)(color & 0xFF);
-            byte b2 = (byte)((color >> 8) & 0xFF);
-            byte b3 = (byte)((color >> 16) & 0xFF);
+            byte blue = (byte)(color & 0xFF);
+            byte green = (byte)((color >> 8) & 0xFF);
+            byte red = (byte)((color >> 16) & 0xFF);
             byte alphaByte = (byte)ClampByte(alpha);
             int painted = 0;
             for (int y = 0; y < height; y++)
@@ -126,16 +126,16 @@ namespace App.Map
                     if (dilated[index] && !opaque[index])
                     {
                         int offset = rowOffset2 + x * 4;
-                        array[offset] = b;
-                        array[offset + 1] = b2;
-                        array[offset + 2] = b3;
-                        array[offset + 3] = alphaByte;
+                        pixels[offset] = blue;
+                        pixels[offset + 1] = green;
+                        pixels[offset + 2] = red;
+                        pixels[offset + 3] = alphaByte;
                         painted++;
                     }
                 }
             }
             // Changes reach the bitmap only through this copy before UnlockBits.
-            System.Runtime.InteropServices.Marshal.Copy(array, 0, bitmapData.Scan0, array.Length);
+            System.Runtime.InteropServices.Marshal.Copy(pixels, 0, bitmapData.Scan0, pixels.Length);
             bitmap.UnlockBits(bitmapData);
             return painted;
         }
@@ -150,10 +150,10 @@ namespace App.Map
             {
                 return color;
             }
-            int num = (color >> 16) & 0xFF;
-            int num2 = (color >> 8) & 0xFF;
-            int num3 = color & 0xFF;
-            if (num >= 240 && num2 >= 240 && num3 >= 240)
+            int red = (color >> 16) & 0xFF;
+            int green = (color >> 8) & 0xFF;
+            int blue = color & 0xFF;
+            if (red >= 240 && green >= 240 && blue >= 240)
             {
                 return 1315860;
             }
@@ -171,19 +171,19 @@ namespace App.Map
             {
                 return;
             }
-            int num = item.WorldParams.Length / 2;
-            PointF[] array = new PointF[num];
-            for (int i = 0; i < num; i++)
+            int count = item.WorldParams.Length / 2;
+            PointF[] points = new PointF[count];
+            for (int i = 0; i < count; i++)
             {
-                array[i] = new PointF((float)((item.WorldParams[i * 2] - bounds[0]) / pixelWidth), (float)((bounds[3] - item.WorldParams[i * 2 + 1]) / pixelHeight));
+                points[i] = new PointF((float)((item.WorldParams[i * 2] - bounds[0]) / pixelWidth), (float)((bounds[3] - item.WorldParams[i * 2 + 1]) / pixelHeight));
             }
             // Opacity becomes alpha and must lie in 0..255 or FromArgb throws.
             Color drawColor = Color.FromArgb((int)item.Opacity, (color >> 16) & 0xFF, (color >> 8) & 0xFF, color & 0xFF);
-            if (fill && array.Length >= 3)
+            if (fill && points.Length >= 3)
             {
                 using (SolidBrush brush = new SolidBrush(drawColor))
                 {
-                    graphics.FillPolygon(brush, array);
+                    graphics.FillPolygon(brush, points);
                 }
                 return;
             }
@@ -206,13 +206,13 @@ namespace App.Map
                 }
                 // Closed outline only when Enabled with at least three points; otherwise an open
                 // polyline.
-                if (item.Enabled && array.Length >= 3)
+                if (item.Enabled && points.Length >= 3)
                 {
-                    graphics.DrawPolygon(pen, array);
+                    graphics.DrawPolygon(pen, points);
                 }
                 else
                 {
-                    graphics.DrawLines(pen, array);
+                    graphics.DrawLines(pen, points);
                 }
             }
         }
@@ -227,16 +227,16 @@ namespace App.Map
             {
                 return;
             }
-            float num = (float)((item.OriginX - bounds[0]) / pixelWidth);
-            float num2 = (float)((bounds[3] - item.OriginY) / pixelHeight);
+            float x = (float)((item.OriginX - bounds[0]) / pixelWidth);
+            float y = (float)((bounds[3] - item.OriginY) / pixelHeight);
             // Text height in pixels, at least 1; dividing by 0.75 gives the em size, so 3 px
             // becomes 4.
-            float num3 = (float)(item.Width / pixelHeight);
-            if (num3 < 1f)
+            float heightPx = (float)(item.Width / pixelHeight);
+            if (heightPx < 1f)
             {
-                num3 = 1f;
+                heightPx = 1f;
             }
-            float num4 = num3 / 0.75f;
+            float emSize = heightPx / 0.75f;
             Font font = null;
             try
             {
@@ -249,22 +249,22 @@ namespace App.Map
                         name = fileNameWithoutExtension;
                     }
                 }
-                font = new Font(name, num4, FontStyle.Regular, GraphicsUnit.Pixel);
+                font = new Font(name, emSize, FontStyle.Regular, GraphicsUnit.Pixel);
             }
             catch
             {
             }
             if (font == null)
             {
-                font = new Font(FontFamily.GenericSansSerif, num4, FontStyle.Regular, GraphicsUnit.Pixel);
+                font = new Font(FontFamily.GenericSansSerif, emSize, FontStyle.Regular, GraphicsUnit.Pixel);
             }
             // Drawing at minus the ascent puts the baseline, not the top of the text, on the
             // anchor.
-            float num5 = num4 * font.FontFamily.GetCellAscent(font.Style) / font.FontFamily.GetEmHeight(font.Style);
+            float ascent = emSize * font.FontFamily.GetCellAscent(font.Style) / font.FontFamily.GetEmHeight(font.Style);
             Color drawColor = Color.FromArgb((int)item.Opacity, (color >> 16) & 0xFF, (color >> 8) & 0xFF, color & 0xFF);
             // Save/Restore keeps the translation and rotation out of later draws.
             GraphicsState gstate = graphics.Save();
-            graphics.TranslateTransform(num, num2);
+            graphics.TranslateTransform(x, y);
             // Negated because image Y points down, so positive angles still turn
             // counter-clockwise.
             graphics.RotateTransform(-(float)(item.Height * 180.0 / Math.PI));
@@ -273,7 +273,7 @@ namespace App.Map
                 using (StringFormat stringFormat = StringFormat.GenericTypographic)
                 {
                     stringFormat.FormatFlags |= StringFormatFlags.NoWrap | StringFormatFlags.MeasureTrailingSpaces;
-                    graphics.DrawString(item.FileName, font, brush, new PointF(0f, 0f - num5), stringFormat);
+                    graphics.DrawString(item.FileName, font, brush, new PointF(0f, 0f - ascent), stringFormat);
                 }
             }
             graphics.Restore(gstate);
@@ -291,12 +291,12 @@ namespace App.Map
             {
                 Directory.CreateDirectory(directoryName);
             }
-            string text = path + ".tmp.png";
-            ((System.Drawing.Image)bitmap).Save(text, ImageFormat.Png);
-            File.Copy(text, path, overwrite: true);
+            string tempPath = path + ".tmp.png";
+            ((System.Drawing.Image)bitmap).Save(tempPath, ImageFormat.Png);
+            File.Copy(tempPath, path, overwrite: true);
             try
             {
-                File.Delete(text);
+                File.Delete(tempPath);
             }
             catch
             {
