@@ -44,7 +44,7 @@ namespace App.Map
             int width = bitmap.Width;
             int height = bitmap.Height;
             // Radius rounds to the nearest pixel, at least 1: 2.4 gives 2, 0.3 gives 1.
-            int radiusPx = Math.Max(1, (int)Math.Round((double)radius));
+            int radiusPx = Math.Max(1, (int)Math.Round(radius));
             if (alpha <= 0)
             {
                 return 0;
@@ -178,7 +178,7 @@ namespace App.Map
                 points[i] = new PointF((float)((item.WorldParams[i * 2] - bounds[0]) / pixelWidth), (float)((bounds[3] - item.WorldParams[i * 2 + 1]) / pixelHeight));
             }
             // Opacity becomes alpha and must lie in 0..255 or FromArgb throws.
-            Color drawColor = Color.FromArgb((int)item.Opacity, (color >> 16) & 0xFF, (color >> 8) & 0xFF, color & 0xFF);
+            Color drawColor = Color.FromArgb(item.Opacity, (color >> 16) & 0xFF, (color >> 8) & 0xFF, color & 0xFF);
             if (fill && points.Length >= 3)
             {
                 using (SolidBrush brush = new SolidBrush(drawColor))
@@ -261,7 +261,7 @@ namespace App.Map
             // Drawing at minus the ascent puts the baseline, not the top of the text, on the
             // anchor.
             float ascent = emSize * font.FontFamily.GetCellAscent(font.Style) / font.FontFamily.GetEmHeight(font.Style);
-            Color drawColor = Color.FromArgb((int)item.Opacity, (color >> 16) & 0xFF, (color >> 8) & 0xFF, color & 0xFF);
+            Color drawColor = Color.FromArgb(item.Opacity, (color >> 16) & 0xFF, (color >> 8) & 0xFF, color & 0xFF);
             // Save/Restore keeps the translation and rotation out of later draws.
             GraphicsState gstate = graphics.Save();
             graphics.TranslateTransform(x, y);
@@ -292,7 +292,7 @@ namespace App.Map
                 Directory.CreateDirectory(directoryName);
             }
             string tempPath = path + ".tmp.png";
-            ((System.Drawing.Image)bitmap).Save(tempPath, ImageFormat.Png);
+            bitmap.Save(tempPath, ImageFormat.Png);
             File.Copy(tempPath, path, overwrite: true);
             try
             {
