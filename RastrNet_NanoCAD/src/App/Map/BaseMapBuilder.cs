@@ -183,16 +183,14 @@ namespace App.Map
                 w, h, srcMpp, rasters.Count, originX, originY - srcMpp * h, originX + srcMpp * w, originY,
                 Path.GetFileName(pngPath)));
 
-            // LayerIndex carries the pixel width, ItemCount the height, and Flags the raster
-            // count.
             return new ViewTransform
             {
-                Name = pngPath,
-                Label = dir,
-                LayerIndex = w,
-                ItemCount = h,
+                PngPath = pngPath,
+                Folder = dir,
+                Width = w,
+                Height = h,
                 Coefficients = geo,
-                Flags = rasters.Count,
+                RasterCount = rasters.Count,
                 Scale = srcMpp
             };
         }

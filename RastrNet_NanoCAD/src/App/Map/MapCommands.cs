@@ -140,11 +140,11 @@ namespace App.Map
 		{
 			ViewTransform view = BaseMapBuilder.BuildBaseMap(x1, y1, x2, y2, Path.Combine(Path.GetTempPath(), "RastrNet", "aiq"));
 			App.Texture raster = new App.Texture();
-			raster.SetData(File.ReadAllBytes(view.Name));
-			raster.SetWidth(view.LayerIndex);
-			raster.SetHeight(view.ItemCount);
+			raster.SetData(File.ReadAllBytes(view.PngPath));
+			raster.SetWidth(view.Width);
+			raster.SetHeight(view.Height);
 			raster.SetBounds(view.Coefficients);
-			raster.SetPath(view.Name);
+			raster.SetPath(view.PngPath);
 			using FrmAiqChat frmAiqChat = new FrmAiqChat(settings, raster);
 			Application.ShowModalDialog(frmAiqChat);
 			if (frmAiqChat.DialogResult == DialogResult.OK)

@@ -1,17 +1,16 @@
 namespace App.Map;
 
 /// <summary>
-/// What BaseMapBuilder returns (= 004 Basemap.RenderOptions): the PNG path (Name), its folder (Label),
-/// width (LayerIndex) and height (ItemCount) in pixels, the GDAL geotransform (Coefficients), the raster
-/// count (Flags) and the units per pixel (Scale).
+/// What BaseMapBuilder returns: the PNG path, its folder, width and height in pixels, the GDAL
+/// geotransform (Coefficients), the raster count and the units per pixel (Scale).
 /// </summary>
 public sealed class ViewTransform
 {
-    public string Name = "";
-    public string Label = "";
-    public int LayerIndex;
-    public int ItemCount;
+    public string PngPath = "";
+    public string Folder = "";
+    public int Width;
+    public int Height;
     public double[] Coefficients = new double[6];
-    public int Flags;
+    public int RasterCount;
     public double Scale;
 }
