@@ -10,17 +10,17 @@ namespace RastrNet.Ui
         public FrmLogin()
         {
             InitializeComponent();
-            btnOk.Click += Button1_Click;
-            btnCancel.Click += Button2_Click;
+            btnOk.Click += BtnOk_Click;
+            btnCancel.Click += BtnCancel_Click;
         }
 
-        private void Button1_Click(object sender, EventArgs e)
+        private void BtnOk_Click(object sender, EventArgs e)
         {
             this.DialogResult = DialogResult.OK;
             this.Close();
         }
 
-        private void Button2_Click(object sender, EventArgs e)
+        private void BtnCancel_Click(object sender, EventArgs e)
         {
             this.DialogResult = DialogResult.Cancel;
             this.Close();
