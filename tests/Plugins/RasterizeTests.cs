@@ -97,7 +97,7 @@ namespace RastrNet.Tests.Plugins
         public void Text_StartsAndSitsOnItsAnchor_DrawnAsOnScreenAndBurned()
         {
             double[] geo = N.MapOverlayRenderer.GridFor(1000, 2000, 1100, 2050, 0.5, 4096, out int w, out int h);
-            var text = new N.RasterOptions { Kind = N.PickKind.Tertiary, FileName = "E E", OriginX = 1020, OriginY = 2010, Width = 8 };
+            var text = new N.RasterOptions { Kind = N.PickKind.Tertiary, Text = "E E", OriginX = 1020, OriginY = 2010, TextHeight = 8 };
             var s = new nano::RastrNet.Ui.RasterizeSettings();
             foreach (bool screen in new[] { true, false })
             {

@@ -49,8 +49,8 @@ public partial class RastrCommands
 			}
 			RasterizeSettings s = LoadRasterizeSettings(doc.Database);
 			var req = new RasterizeRequest { Rasters = WindowRasters(doc.Database, x0, y0, x1, y1) };
-			foreach (var g in prims.GroupBy(p => p.Group))
-				req.Layers.Add(new LayerStyle { Name = g.Key, Color = g.First().Priority, WidthMm = Math.Round(g.First().Scale / 4.0, 2) });
+			foreach (var g in prims.GroupBy(p => p.LayerName))
+				req.Layers.Add(new LayerStyle { Name = g.Key, Color = g.First().Color, WidthMm = Math.Round(g.First().LineWidth / 4.0, 2) });
 			req.Run = frm => ExportRasterize(doc, s, req, prims, x0, y0, x1, y1, frm);
 			using var dlg = new FrmRasterizeStyles(s, req);
 			Autodesk.AutoCAD.ApplicationServices.Application.ShowModalDialog(dlg);
@@ -96,9 +96,9 @@ public partial class RastrCommands
 	private static App.Map.RasterOptions ToMap(RasterOptions o) => new App.Map.RasterOptions
 	{
 		Kind = o.Kind == PointMode.Start ? App.Map.PickKind.Primary : o.Kind == PointMode.Middle ? App.Map.PickKind.Secondary : App.Map.PickKind.Tertiary,
-		WorldParams = o.Coordinates, Enabled = o.IsClosed, Selected = o.IsSelected, Transparent = o.IsAttribute, Coefficients = o.Pixels,
-		Priority = o.Color, Opacity = o.Opacity, Scale = o.LineWidth, Group = o.LayerName, FileName = o.Text, Description = o.Notes,
-		OriginX = o.OriginX, OriginY = o.OriginY, Width = o.TextHeight, Height = o.Rotation,
+		Coordinates = o.Coordinates, IsClosed = o.IsClosed, IsSelected = o.IsSelected, IsAttribute = o.IsAttribute, Coefficients = o.Pixels,
+		Color = o.Color, Opacity = o.Opacity, LineWidth = o.LineWidth, LayerName = o.LayerName, Text = o.Text, Description = o.Notes,
+		OriginX = o.OriginX, OriginY = o.OriginY, TextHeight = o.TextHeight, Rotation = o.Rotation,
 	};
 
 	/// <summary> Растры пространства модели, задевающие окно (кроме прежних выходов rstz_*). </summary>

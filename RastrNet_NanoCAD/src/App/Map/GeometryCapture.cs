@@ -156,7 +156,6 @@ namespace App.Map
                 try { layer = entity.Layer ?? ""; } catch { }
 
                 // Only vertices are read, not bulges, so arc segments become straight chords.
-                // Enabled carries the closed flag.
                 if (entity is Teigha.DatabaseServices.Polyline pl)
                 {
                     var pts = new List<double>(pl.NumberOfVertices * 2);
@@ -172,12 +171,12 @@ namespace App.Map
                     result.Add(new RasterOptions
                     {
                         Kind = PickKind.Primary,
-                        WorldParams = pts.ToArray(),
-                        Enabled = pl.Closed,
-                        Priority = rgb,
+                        Coordinates = pts.ToArray(),
+                        IsClosed = pl.Closed,
+                        Color = rgb,
                         Opacity = alpha,
-                        Scale = lw,
-                        Group = layer
+                        LineWidth = lw,
+                        LayerName = layer
                     });
                     LoggedCount++;
                 }
@@ -188,12 +187,12 @@ namespace App.Map
                     result.Add(new RasterOptions
                     {
                         Kind = PickKind.Primary,
-                        WorldParams = new[] { ln.StartPoint.X, ln.StartPoint.Y, ln.EndPoint.X, ln.EndPoint.Y },
-                        Enabled = false,
-                        Priority = rgb,
+                        Coordinates = new[] { ln.StartPoint.X, ln.StartPoint.Y, ln.EndPoint.X, ln.EndPoint.Y },
+                        IsClosed = false,
+                        Color = rgb,
                         Opacity = alpha,
-                        Scale = lw,
-                        Group = layer
+                        LineWidth = lw,
+                        LayerName = layer
                     });
                     LoggedCount++;
                 }
@@ -215,30 +214,29 @@ namespace App.Map
                     result.Add(new RasterOptions
                     {
                         Kind = PickKind.Primary,
-                        WorldParams = pts.ToArray(),
-                        Enabled = true,
-                        Priority = rgb,
+                        Coordinates = pts.ToArray(),
+                        IsClosed = true,
+                        Color = rgb,
                         Opacity = alpha,
-                        Scale = lw,
-                        Group = layer
+                        LineWidth = lw,
+                        LayerName = layer
                     });
                     LoggedCount++;
                 }
                 else if (entity is AttributeReference ar)
                 {
                     if (!Inside(ar.Position.X, ar.Position.Y)) return;
-                    // Text entries reuse fields: FileName holds the string, Width the text height
-                    // (1.0 when not positive) and Height the rotation. Only attributes set
-                    // Transparent.
+                    // TextHeight is 1.0 when the height is not positive. Only attributes set
+                    // IsAttribute.
                     result.Add(new RasterOptions
                     {
                         Kind = PickKind.Tertiary,
-                        FileName = ar.TextString ?? "",
-                        Transparent = true,
+                        Text = ar.TextString ?? "",
+                        IsAttribute = true,
                         OriginX = ar.Position.X, OriginY = ar.Position.Y,
-                        Width = ar.Height > 0 ? ar.Height : 1.0,
-                        Height = ar.Rotation,
-                        Priority = rgb, Opacity = alpha, Group = layer
+                        TextHeight = ar.Height > 0 ? ar.Height : 1.0,
+                        Rotation = ar.Rotation,
+                        Color = rgb, Opacity = alpha, LayerName = layer
                     });
                     LoggedCount++;
                 }
@@ -248,19 +246,19 @@ namespace App.Map
                     result.Add(new RasterOptions
                     {
                         Kind = PickKind.Tertiary,
-                        FileName = dt.TextString ?? "",
+                        Text = dt.TextString ?? "",
                         OriginX = dt.Position.X, OriginY = dt.Position.Y,
-                        Width = dt.Height > 0 ? dt.Height : 1.0,
-                        Height = dt.Rotation,
-                        Priority = rgb, Opacity = alpha, Group = layer
+                        TextHeight = dt.Height > 0 ? dt.Height : 1.0,
+                        Rotation = dt.Rotation,
+                        Color = rgb, Opacity = alpha, LayerName = layer
                     });
                     LoggedCount++;
                 }
                 else if (entity is MText mt)
                 {
                     if (!Inside(mt.Location.X, mt.Location.Y)) return;
-                    // Height falls back to 2.5 when it is unreadable or not positive, so Width is
-                    // always positive.
+                    // Height falls back to 2.5 when it is unreadable or not positive, so TextHeight
+                    // is always positive.
                     double h = 0; try { h = mt.TextHeight; } catch { }
                     if (h <= 0) h = 2.5;
                     // Only \P and \p become newlines. Other MText formatting codes stay in the
@@ -268,11 +266,11 @@ namespace App.Map
                     result.Add(new RasterOptions
                     {
                         Kind = PickKind.Tertiary,
-                        FileName = (mt.Contents ?? "").Replace("\\P", "\n").Replace("\\p", "\n"),
+                        Text = (mt.Contents ?? "").Replace("\\P", "\n").Replace("\\p", "\n"),
                         OriginX = mt.Location.X, OriginY = mt.Location.Y,
-                        Width = h > 0 ? h : 1.0,
-                        Height = mt.Rotation,
-                        Priority = rgb, Opacity = alpha, Group = layer
+                        TextHeight = h > 0 ? h : 1.0,
+                        Rotation = mt.Rotation,
+                        Color = rgb, Opacity = alpha, LayerName = layer
                     });
                     LoggedCount++;
                 }
@@ -308,13 +306,13 @@ namespace App.Map
                                     result.Add(new RasterOptions
                                     {
                                         Kind = PickKind.Secondary,
-                                        WorldParams = pts.ToArray(),
-                                        Enabled = true,
-                                        Selected = false,
-                                        Priority = rgb,
+                                        Coordinates = pts.ToArray(),
+                                        IsClosed = true,
+                                        IsSelected = false,
+                                        Color = rgb,
                                         Opacity = alpha,
-                                        Scale = lw,
-                                        Group = layer
+                                        LineWidth = lw,
+                                        LayerName = layer
                                     });
                                     LoggedCount++;
                                 }

@@ -61,9 +61,9 @@ namespace App.Map
 				}
 				RasterizeSettings s = AppConstants.LoadRasterizeSettings(doc.Database);
 				var req = new RasterizeRequest { Rasters = WindowRasters(doc.Database, x0, y0, x1, y1) };
-				foreach (var g in prims.GroupBy(p => p.Group))
+				foreach (var g in prims.GroupBy(p => p.LayerName))
 				{
-					req.Layers.Add(new LayerStyle { Name = g.Key, Color = g.First().Priority, WidthMm = Math.Round(g.First().Scale / 4.0, 2) });
+					req.Layers.Add(new LayerStyle { Name = g.Key, Color = g.First().Color, WidthMm = Math.Round(g.First().LineWidth / 4.0, 2) });
 				}
 				req.Run = frm => ExportRasterize(doc, s, req, prims, x0, y0, x1, y1, frm);
 				using (var frm = new FrmRasterizeStyles(s, req))

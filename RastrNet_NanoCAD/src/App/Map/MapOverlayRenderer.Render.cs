@@ -42,7 +42,7 @@ namespace App.Map
             double px = geo[1];
             double[] bounds = { geo[0], geo[3] - h * px, geo[0] + w * px, geo[3] };
             bool darken = !s.Transparent && AdjustNearWhite(s.BgColor, true) != s.BgColor;
-            var shown = items.Where(it => s.Layers.FirstOrDefault(x => x.Name == it.Group)?.On ?? true).ToList();
+            var shown = items.Where(it => s.Layers.FirstOrDefault(x => x.Name == it.LayerName)?.On ?? true).ToList();
             using (var bmp = new Bitmap(w, h, PixelFormat.Format32bppArgb))
             {
                 using (var g = Graphics.FromImage(bmp))
@@ -109,31 +109,31 @@ namespace App.Map
             {
                 if (it.Kind == PickKind.Tertiary)
                 {
-                    if (screen) DrawText(g, it, bounds, px, px, AdjustNearWhite(it.Priority, darken));
+                    if (screen) DrawText(g, it, bounds, px, px, AdjustNearWhite(it.Color, darken));
                     continue;
                 }
-                LayerStyle st = screen ? null : s.Layers.FirstOrDefault(x => x.Name == it.Group);
+                LayerStyle st = screen ? null : s.Layers.FirstOrDefault(x => x.Name == it.LayerName);
                 var d = new RasterOptions
                 {
-                    WorldParams = it.WorldParams, Enabled = it.Enabled, Opacity = it.Opacity,
-                    Scale = (float)((st == null ? it.Scale / 4.0 : st.WidthMm) * s.PxPerMm),
+                    Coordinates = it.Coordinates, IsClosed = it.IsClosed, Opacity = it.Opacity,
+                    LineWidth = (float)((st == null ? it.LineWidth / 4.0 : st.WidthMm) * s.PxPerMm),
                     Coefficients = st == null ? it.Coefficients : st.LineType > 0 && st.LineType < Dashes.Length ? Dashes[st.LineType] : null
                 };
-                DrawShape(g, d, bounds, px, px, it.Kind == PickKind.Secondary, AdjustNearWhite(st == null ? it.Priority : st.Color, darken));
+                DrawShape(g, d, bounds, px, px, it.Kind == PickKind.Secondary, AdjustNearWhite(st == null ? it.Color : st.Color, darken));
             }
         }
 
-        /// <summary>Режим «форма»: тексты прожигаются в PNG своим шрифтом с ореолом; высота — по CAD (Width), угол — Height.</summary>
+        /// <summary>Режим «форма»: тексты прожигаются в PNG своим шрифтом с ореолом; высота — по CAD (TextHeight), угол — Rotation.</summary>
         private static void BurnTexts(string path, double[] geo, List<RasterOptions> items, RasterizeSettings s, bool darken)
         {
             double px = geo[1];
             var runs = items.Where(t => t.Kind == PickKind.Tertiary).Select(t =>
             {
-                int c = AdjustNearWhite(t.Priority, darken);
+                int c = AdjustNearWhite(t.Color, darken);
                 return new WarpSettings
                 {
-                    Label = t.FileName, Left = t.OriginX, Top = t.OriginY + t.Width / 0.75, LineHeight = t.Width / px / 0.75,
-                    Angle = s.TextRotate ? -t.Height : 0, OwnTextColor = s.TextColor,
+                    Label = t.Text, Left = t.OriginX, Top = t.OriginY + t.TextHeight / 0.75, LineHeight = t.TextHeight / px / 0.75,
+                    Angle = s.TextRotate ? -t.Rotation : 0, OwnTextColor = s.TextColor,
                     TextR = (byte)(c >> 16), TextG = (byte)(c >> 8), TextB = (byte)c
                 };
             }).ToList();

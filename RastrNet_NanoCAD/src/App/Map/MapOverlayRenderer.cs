@@ -161,21 +161,21 @@ namespace App.Map
         }
 
         /// <summary>
-        /// WorldParams is read as flat x, y pairs; an odd trailing value is ignored and fewer than
+        /// Coordinates is read as flat x, y pairs; an odd trailing value is ignored and fewer than
         /// four values draws nothing. Y is flipped against bounds[3]: bounds[0] = 100, bounds[3] =
         /// 600, 0.5 per pixel maps (110, 590) to (20, 20).
         /// </summary>
         private static void DrawShape(Graphics graphics, RasterOptions item, double[] bounds, double pixelWidth, double pixelHeight, bool fill, int color)
         {
-            if (item.WorldParams == null || item.WorldParams.Length < 4)
+            if (item.Coordinates == null || item.Coordinates.Length < 4)
             {
                 return;
             }
-            int count = item.WorldParams.Length / 2;
+            int count = item.Coordinates.Length / 2;
             PointF[] points = new PointF[count];
             for (int i = 0; i < count; i++)
             {
-                points[i] = new PointF((float)((item.WorldParams[i * 2] - bounds[0]) / pixelWidth), (float)((bounds[3] - item.WorldParams[i * 2 + 1]) / pixelHeight));
+                points[i] = new PointF((float)((item.Coordinates[i * 2] - bounds[0]) / pixelWidth), (float)((bounds[3] - item.Coordinates[i * 2 + 1]) / pixelHeight));
             }
             // Opacity becomes alpha and must lie in 0..255 or FromArgb throws.
             Color drawColor = Color.FromArgb(item.Opacity, (color >> 16) & 0xFF, (color >> 8) & 0xFF, color & 0xFF);
@@ -187,7 +187,7 @@ namespace App.Map
                 }
                 return;
             }
-            using (Pen pen = new Pen(drawColor, Math.Max(0.6f, item.Scale)))
+            using (Pen pen = new Pen(drawColor, Math.Max(0.6f, item.LineWidth)))
             {
                 pen.StartCap = LineCap.Round;
                 pen.EndCap = LineCap.Round;
@@ -204,9 +204,9 @@ namespace App.Map
                     {
                     }
                 }
-                // Closed outline only when Enabled with at least three points; otherwise an open
+                // Closed outline only when IsClosed with at least three points; otherwise an open
                 // polyline.
-                if (item.Enabled && points.Length >= 3)
+                if (item.IsClosed && points.Length >= 3)
                 {
                     graphics.DrawPolygon(pen, points);
                 }
@@ -218,12 +218,12 @@ namespace App.Map
         }
 
         /// <summary>
-        /// Draws FileName anchored at OriginX, OriginY with the same mapping as DrawShape; Height
-        /// serves as the rotation in radians.
+        /// Draws Text anchored at OriginX, OriginY with the same mapping as DrawShape; Rotation is in
+        /// radians.
         /// </summary>
         private static void DrawText(Graphics graphics, RasterOptions item, double[] bounds, double pixelWidth, double pixelHeight, int color)
         {
-            if (string.IsNullOrEmpty(item.FileName))
+            if (string.IsNullOrEmpty(item.Text))
             {
                 return;
             }
@@ -231,7 +231,7 @@ namespace App.Map
             float y = (float)((bounds[3] - item.OriginY) / pixelHeight);
             // Text height in pixels, at least 1; dividing by 0.75 gives the em size, so 3 px
             // becomes 4.
-            float heightPx = (float)(item.Width / pixelHeight);
+            float heightPx = (float)(item.TextHeight / pixelHeight);
             if (heightPx < 1f)
             {
                 heightPx = 1f;
@@ -267,13 +267,13 @@ namespace App.Map
             graphics.TranslateTransform(x, y);
             // Negated because image Y points down, so positive angles still turn
             // counter-clockwise.
-            graphics.RotateTransform(-(float)(item.Height * 180.0 / Math.PI));
+            graphics.RotateTransform(-(float)(item.Rotation * 180.0 / Math.PI));
             using (SolidBrush brush = new SolidBrush(drawColor))
             {
                 using (StringFormat stringFormat = StringFormat.GenericTypographic)
                 {
                     stringFormat.FormatFlags |= StringFormatFlags.NoWrap | StringFormatFlags.MeasureTrailingSpaces;
-                    graphics.DrawString(item.FileName, font, brush, new PointF(0f, 0f - ascent), stringFormat);
+                    graphics.DrawString(item.Text, font, brush, new PointF(0f, 0f - ascent), stringFormat);
                 }
             }
             graphics.Restore(gstate);

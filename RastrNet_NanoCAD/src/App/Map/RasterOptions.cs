@@ -5,24 +5,24 @@ namespace App.Map
     public sealed class RasterOptions
     {
         public PickKind Kind;
-        public bool Enabled;
-        public bool Selected;
-        public int Priority;
+        public bool IsClosed;
+        public bool IsSelected;
+        public int Color;
         public float[] Coefficients;
         public double OriginX;
         public double OriginY;
-        public double Width;
-        public double Height;
-        public bool Transparent;
+        public double TextHeight;
+        public double Rotation;
+        public bool IsAttribute;
         /// <summary>
-        /// WorldParams and the string fields start empty rather than null; Opacity starts at the
-        /// byte maximum 255 and Scale at 1.
+        /// Coordinates and the string fields start empty rather than null; Opacity starts at the
+        /// byte maximum 255 and LineWidth at 1.
         /// </summary>
-        public double[] WorldParams = Array.Empty<double>();
+        public double[] Coordinates = Array.Empty<double>();
         public byte Opacity = 255;
-        public float Scale = 1f;
-        public string Group = "";
-        public string FileName = "";
+        public float LineWidth = 1f;
+        public string LayerName = "";
+        public string Text = "";
         public string Description = "";
     }
 }
