@@ -705,8 +705,7 @@ namespace App.Map
 				return;
 			}
 			editor.WriteMessage("\n=== НАТИВНАЯ БИБЛИОТЕКА ===");
-			string[] array = global::RastrNet.Core.NativeMethods.Diag().Split('\n');
-			foreach (string line in array)
+			foreach (string line in global::RastrNet.Core.NativeMethods.Diag().Split('\n'))
 			{
 				WriteEditorLine(editor, line.TrimEnd('\r'));
 			}
@@ -834,10 +833,9 @@ namespace App.Map
 						if (System.IO.File.Exists(file))
 						{
 							System.IO.File.Delete(file);
-							string[] array = new string[4] { ".pgw", ".jgw", ".tfw", ".wld" };
-							foreach (string text in array)
+							foreach (string ext in new string[4] { ".pgw", ".jgw", ".tfw", ".wld" })
 							{
-								string path = System.IO.Path.ChangeExtension(file, text);
+								string path = System.IO.Path.ChangeExtension(file, ext);
 								try
 								{
 									if (System.IO.File.Exists(path))
