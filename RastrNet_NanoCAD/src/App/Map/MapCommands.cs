@@ -511,7 +511,7 @@ namespace App.Map
 					transaction.Commit();
 					if (lineWeight > 0)
 					{
-						return (double)lineWeight / 100.0;
+						return lineWeight / 100.0;
 					}
 				}
 				transaction.Commit();
