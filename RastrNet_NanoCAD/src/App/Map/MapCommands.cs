@@ -534,7 +534,7 @@ namespace App.Map
 		}
 		// ── Rstr_Rstz_sv ─────────────────────────────────────────────────────
 		[CommandMethod("Rstr_Rstz_sv")]
-		public void SaveRasterizeSettings()
+		public void ToggleRasterizeGroup()
 		{
 			Editor editor = Application.DocumentManager.MdiActiveDocument?.Editor;
 			if (editor == null || !LicenseGate.IsLicensed())
