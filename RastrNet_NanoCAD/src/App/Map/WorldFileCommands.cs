@@ -222,7 +222,7 @@ namespace App.Map
         }
 
         [CommandMethod("Rstr_Frame_sv")]
-        public void ShowFrameStatus()
+        public void ToggleImageFrame()
         {
             if (!LicenseGate.IsLicensed()) return;
             Document doc = PS.DocumentManager.MdiActiveDocument;
