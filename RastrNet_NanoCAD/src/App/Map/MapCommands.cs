@@ -750,34 +750,34 @@ namespace App.Map
 				using (Transaction transaction = db.TransactionManager.StartTransaction())
 				{
 					List<ObjectId> list = new List<ObjectId>();
-					DBDictionary dBDictionary = (DBDictionary)transaction.GetObject(db.NamedObjectsDictionaryId, OpenMode.ForRead);
-					if (dBDictionary.Contains("RASTRNET_GROUPS"))
+					DBDictionary nod = (DBDictionary)transaction.GetObject(db.NamedObjectsDictionaryId, OpenMode.ForRead);
+					if (nod.Contains("RASTRNET_GROUPS"))
 					{
-						DBDictionary dBDictionary2 = (DBDictionary)transaction.GetObject(dBDictionary.GetAt("RASTRNET_GROUPS"), OpenMode.ForRead);
-						if (dBDictionary2.Contains(appId))
+						DBDictionary groups = (DBDictionary)transaction.GetObject(nod.GetAt("RASTRNET_GROUPS"), OpenMode.ForRead);
+						if (groups.Contains(appId))
 						{
-							Xrecord xrecord = (Xrecord)transaction.GetObject(dBDictionary2.GetAt(appId), OpenMode.ForRead);
+							Xrecord xrecord = (Xrecord)transaction.GetObject(groups.GetAt(appId), OpenMode.ForRead);
 							if (xrecord.Data != null)
 							{
 								ResultBufferEnumerator enumerator = xrecord.Data.GetEnumerator();
 								while (enumerator.MoveNext())
 								{
 									TypedValue current = enumerator.Current;
-									if (current.TypeCode == (int)DxfCode.HardPointerId && current.Value is ObjectId item)
+									if (current.TypeCode == (int)DxfCode.HardPointerId && current.Value is ObjectId id)
 									{
-										list.Add(item);
+										list.Add(id);
 									}
 								}
 							}
 						}
 					}
-					foreach (ObjectId item2 in list)
+					foreach (ObjectId rasterId in list)
 					{
-						if (!(item2 == ObjectId.Null) && item2.IsValid)
+						if (!(rasterId == ObjectId.Null) && rasterId.IsValid)
 						{
 							try
 							{
-								if (!(transaction.GetObject(item2, OpenMode.ForWrite) is RasterImage rasterImage) || rasterImage.IsErased)
+								if (!(transaction.GetObject(rasterId, OpenMode.ForWrite) is RasterImage rasterImage) || rasterImage.IsErased)
 								{
 									continue;
 								}
@@ -806,14 +806,14 @@ namespace App.Map
 					{
 						try
 						{
-							DBDictionary dBDictionary3 = (DBDictionary)transaction.GetObject(db.NamedObjectsDictionaryId, OpenMode.ForWrite);
-							if (dBDictionary3.Contains("RASTRNET_GROUPS"))
+							DBDictionary nodForWrite = (DBDictionary)transaction.GetObject(db.NamedObjectsDictionaryId, OpenMode.ForWrite);
+							if (nodForWrite.Contains("RASTRNET_GROUPS"))
 							{
-								DBDictionary dBDictionary4 = (DBDictionary)transaction.GetObject(dBDictionary3.GetAt("RASTRNET_GROUPS"), OpenMode.ForWrite);
-								if (dBDictionary4.Contains(appId))
+								DBDictionary groupsForWrite = (DBDictionary)transaction.GetObject(nodForWrite.GetAt("RASTRNET_GROUPS"), OpenMode.ForWrite);
+								if (groupsForWrite.Contains(appId))
 								{
-									Xrecord xrecord2 = (Xrecord)transaction.GetObject(dBDictionary4.GetAt(appId), OpenMode.ForWrite);
-									xrecord2.Data = new ResultBuffer();
+									Xrecord groupRecord = (Xrecord)transaction.GetObject(groupsForWrite.GetAt(appId), OpenMode.ForWrite);
+									groupRecord.Data = new ResultBuffer();
 								}
 							}
 						}
@@ -892,13 +892,13 @@ namespace App.Map
 			using (mdiActiveDocument.LockDocument())
 			{
 				using Transaction transaction = db.TransactionManager.StartTransaction();
-				DBDictionary dBDictionary = (DBDictionary)transaction.GetObject(db.NamedObjectsDictionaryId, OpenMode.ForRead);
-				if (dBDictionary.Contains(ns))
+				DBDictionary nod = (DBDictionary)transaction.GetObject(db.NamedObjectsDictionaryId, OpenMode.ForRead);
+				if (nod.Contains(ns))
 				{
-					DBDictionary dBDictionary2 = (DBDictionary)transaction.GetObject(dBDictionary.GetAt(ns), OpenMode.ForWrite);
-					if (dBDictionary2.Contains(key))
+					DBDictionary root = (DBDictionary)transaction.GetObject(nod.GetAt(ns), OpenMode.ForWrite);
+					if (root.Contains(key))
 					{
-						transaction.GetObject(dBDictionary2.GetAt(key), OpenMode.ForWrite).Erase();
+						transaction.GetObject(root.GetAt(key), OpenMode.ForWrite).Erase();
 						result = 1;
 					}
 				}
