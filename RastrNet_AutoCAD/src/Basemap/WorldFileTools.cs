@@ -416,8 +416,8 @@ namespace Basemap
         /// </summary>
         private static bool NearlyEqual(double first, double second)
         {
-            double num = Math.Max(1.0, Math.Max(Math.Abs(first), Math.Abs(second)));
-            return Math.Abs(first - second) <= 1E-09 * num;
+            double magnitude = Math.Max(1.0, Math.Max(Math.Abs(first), Math.Abs(second)));
+            return Math.Abs(first - second) <= 1E-09 * magnitude;
         }
 
         /// <summary>
