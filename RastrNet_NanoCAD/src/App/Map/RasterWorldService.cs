@@ -354,9 +354,9 @@ namespace App.Map
             {
                 return path;
             }
-            FileInfo fileInfo = new FileInfo(sourcePath);
-            FileInfo fileInfo2 = new FileInfo(path);
-            if (fileInfo.Length == fileInfo2.Length && (fileInfo.LastWriteTimeUtc - fileInfo2.LastWriteTimeUtc).Duration() < TimeSpan.FromSeconds(2.0))
+            FileInfo sourceInfo = new FileInfo(sourcePath);
+            FileInfo targetInfo = new FileInfo(path);
+            if (sourceInfo.Length == targetInfo.Length && (sourceInfo.LastWriteTimeUtc - targetInfo.LastWriteTimeUtc).Duration() < TimeSpan.FromSeconds(2.0))
             {
                 return path;
             }
@@ -381,9 +381,9 @@ namespace App.Map
             }
             if (File.Exists(targetPath))
             {
-                FileInfo fileInfo = new FileInfo(sourcePath);
-                FileInfo fileInfo2 = new FileInfo(targetPath);
-                if (fileInfo.Length == fileInfo2.Length && (fileInfo.LastWriteTimeUtc - fileInfo2.LastWriteTimeUtc).Duration() < TimeSpan.FromSeconds(2.0))
+                FileInfo sourceInfo = new FileInfo(sourcePath);
+                FileInfo targetInfo = new FileInfo(targetPath);
+                if (sourceInfo.Length == targetInfo.Length && (sourceInfo.LastWriteTimeUtc - targetInfo.LastWriteTimeUtc).Duration() < TimeSpan.FromSeconds(2.0))
                 {
                     return;
                 }
