@@ -112,10 +112,10 @@ public static class LayerVisibility
             }
             ObjectId layerId = lt[lname];
             DBObject ltr = tr.GetObject(layerId, OpenMode.ForRead);
-            Type lt2 = ltr.GetType();
+            Type layerType = ltr.GetType();
             foreach (string name in new[] { "IsOff", "IsFrozen", "IsLocked", "IsHidden", "IsPlottable" })
             {
-                PropertyInfo? p = lt2.GetProperty(name, BindingFlags.Public | BindingFlags.Instance);
+                PropertyInfo? p = layerType.GetProperty(name, BindingFlags.Public | BindingFlags.Instance);
                 if (p == null) continue;
                 object? v;
                 try { v = p.GetValue(ltr, null); }
